@@ -1,0 +1,34 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace Hunted;
+
+// In the killer mode, the map pin of a triggered death head stays visible once the room it lies
+// in is explored (or has no map module).
+[HarmonyPatch(typeof(PlayerDeathHead), "Update")]
+internal static class DeathHeadMap
+{
+    [HarmonyPostfix]
+    private static void Update_Postfix(PlayerDeathHead __instance)
+    {
+        if (!KillerRole.ModeActive || !__instance.triggered || __instance.mapCustom == null)
+            return;
+
+        var pin = __instance.mapCustom.mapCustomEntity;
+        if (pin == null)
+            return;
+
+        // Shown only when the head's room is explored or has no map module.
+        var room = __instance.GetComponent<RoomVolumeCheck>();
+        // No room known means the pin is left to its normal behaviour.
+        if (room == null || room.CurrentRooms.Count == 0)
+            return;
+
+        var currentRoom = room.CurrentRooms[0];
+        if (currentRoom != null && (currentRoom.Explored || currentRoom.MapModule == null))
+        {
+            // Resetting the hide timer every frame keeps the pin from ever hiding.
+            pin.mapCustomHideTimer = 0f;
+        }
+    }
+}
