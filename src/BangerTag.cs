@@ -82,7 +82,7 @@ namespace Hunted
 
         internal static void Tick(float dt)
         {
-            if (!KillerRole.ModeActive || KillerRole.KillerSteamId == null || KillerKinds.Current != KillerKind.Bomber)
+            if (!KillerRole.ModeActive || KillerRole.KillerSteamId == null || KillerKinds.Current != KillerKind.Skelespawn)
             {
                 return;
             }
@@ -148,7 +148,7 @@ namespace Hunted
 
         internal static bool OnSlotPressed(int index)
         {
-            if (!KillerRole.ModeActive || !KillerRole.LocalIsKiller || KillerKinds.Current != KillerKind.Bomber)
+            if (!KillerRole.ModeActive || !KillerRole.LocalIsKiller || KillerKinds.Current != KillerKind.Skelespawn)
             {
                 return true;
             }
@@ -266,7 +266,7 @@ namespace Hunted
 
         internal static void DrawSlot(InventorySpot spot)
         {
-            if (!KillerRole.ModeActive || !KillerRole.LocalIsKiller || KillerKinds.Current != KillerKind.Bomber
+            if (!KillerRole.ModeActive || !KillerRole.LocalIsKiller || KillerKinds.Current != KillerKind.Skelespawn
                 || spot.inventorySpotIndex != 1 || spot.CurrentItem != null)
             {
                 return;

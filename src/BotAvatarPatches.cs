@@ -165,7 +165,7 @@ internal static class BotAvatarPatches
         // and held cocoons apply nothing, and the game's body is skipped either way.
         if (SemiFunc.IsMasterClient() && __instance.impactHurtTimer > 0f && !__instance.CocoonHeld())
         {
-            BotAvatar.Hurt(__instance.playerAvatar.playerHealth, __instance.impactHurtDamage, true);
+            BotAvatar.Hurt(__instance.playerAvatar.playerHealth, __instance.impactHurtDamage, true, -1, false);
             __instance.impactHurtTimer = 0f;
         }
         return false;

@@ -53,7 +53,7 @@ namespace Hunted {
         }
 
         internal void Unpatch() {
-            Harmony?.UnpatchSelf();
+            Harmony?.UnpatchAll(Harmony.Id);
         }
 
         /// <summary>

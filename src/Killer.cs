@@ -133,14 +133,14 @@ internal static class KillerBody
         {
             _baseCrouchDrop = crouch.Position;
             crouch.Position *= Tuning.Killer.Scale;
-            Logger.LogDebug($"Killer's eyes: raised {offset.y - _baseEyeOffset.Value:0.##} m to an offset of {offset.y:0.##}, crouch drop {_baseCrouchDrop:0.##} -> {crouch.Position:0.##}.");
+            Hunted.Logger.LogDebug($"Killer's eyes: raised {offset.y - _baseEyeOffset.Value:0.##} m to an offset of {offset.y:0.##}, crouch drop {_baseCrouchDrop:0.##} -> {crouch.Position:0.##}.");
         }
 
         if (craw != null && !_baseCrawlDrop.HasValue)
         {
             _baseCrawlDrop = craw.Position;
             craw.Position *= Tuning.Killer.Scale;
-            Logger.LogDebug($"Killer's eyes: crawl drop {_baseCrawlDrop:0.##} -> {craw.Position:0.##}.");
+            Hunted.Logger.LogDebug($"Killer's eyes: crawl drop {_baseCrawlDrop:0.##} -> {craw.Position:0.##}.");
         }
     }
 
@@ -214,7 +214,7 @@ internal static class KillerBody
             if (_scaled != null) _scaled.playerAvatarVisuals.transform.localScale = _baseScale;
             _scaled = killer;
             _baseScale = killer.playerAvatarVisuals.transform.localScale;
-            Logger.LogInfo($"Killer {killer.playerName} scaled x{Tuning.Killer.Scale:0.##} (model {_baseScale} -> {_baseScale * Tuning.Killer.Scale}, this game is {(killer.isLocal ? "the killer" : "a survivor")}).");
+            Hunted.Logger.LogInfo($"Killer {killer.playerName} scaled x{Tuning.Killer.Scale:0.##} (model {_baseScale} -> {_baseScale * Tuning.Killer.Scale}, this game is {(killer.isLocal ? "the killer" : "a survivor")}).");
         }
         // Set from the stored base each tick rather than multiplied, so it stays at base × Scale
         // however often this runs.

@@ -41,7 +41,7 @@ internal static class KillerWeapon
     internal static void Tick(float dt)
     {
         if (!KillerRole.ModeActive) return;
-        if (KillerRole.KillerSteamId == null || KillerKinds.Current != KillerKind.Sword) return;
+        if (KillerRole.KillerSteamId == null || KillerKinds.Current != KillerKind.Skelespawn) return;
         ResolveWeapon();
         KillerBody.AddItemSounds(Weapon);
         if (Weapon != null)

@@ -108,7 +108,7 @@ namespace Hunted
 
 			builder.AppendLine(TruckReport(generator));
 
-			Logger.LogDebug("\n" + builder.ToString().TrimEnd());
+			Hunted.Logger.LogDebug("\n" + builder.ToString().TrimEnd());
 		}
 
 		static string Path(Transform transform)

@@ -19,7 +19,7 @@ internal static class PlantedEyes
     private const byte PlantEvent = 81;
 
     /// <summary>Raised when an eye is destroyed.</summary>
-    private const byte DestroyEvent = 82;
+    private const byte DestroyEvent = 84;
 
     private static readonly Dictionary<int, PlantedEye> Eyes = [];
 

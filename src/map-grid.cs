@@ -84,8 +84,8 @@ namespace Hunted
 				yield return instruction;
 			}
 
-			if (!replaced) Logger.LogWarning("Could not find the place to replace the level grid.");
-			if (replaced && !addReplaced) Logger.LogWarning("Could not find the place to keep extraction rooms away from the trucks.");
+			if (!replaced) Hunted.Logger.LogWarning("Could not find the place to replace the level grid.");
+			if (replaced && !addReplaced) Hunted.Logger.LogWarning("Could not find the place to keep extraction rooms away from the trucks.");
 		}
 
 		static readonly HashSet<Vector2Int> Slots = new HashSet<Vector2Int>();
@@ -142,11 +142,11 @@ namespace Hunted
 			Slots.Clear();
 			Slots.UnionWith(plan.Slots);
 			KillerCell = plan.Killer;
-			Logger.LogInfo($"{rooms} extraction and special rooms: the map has {rows} rows.");
+			Hunted.Logger.LogInfo($"{rooms} extraction and special rooms: the map has {rows} rows.");
 
 			// Dead ends only fit in the side slots left over after the extraction and special rooms.
 			var deadEnds = Mathf.Min(generator.DeadEndAmount, Mathf.Max(0, plan.Slots.Count - rooms));
-			if (deadEnds < generator.DeadEndAmount) Logger.LogInfo($"Dead ends reduced from {generator.DeadEndAmount} to {deadEnds} to fit beside {rows} rows.");
+			if (deadEnds < generator.DeadEndAmount) Hunted.Logger.LogInfo($"Dead ends reduced from {generator.DeadEndAmount} to {deadEnds} to fit beside {rows} rows.");
 			generator.DeadEndAmount = deadEnds;
 
 			// Columns run along the generator's X axis and rows along its Z axis; the first
@@ -161,7 +161,7 @@ namespace Hunted
 			grid[width / 2, 0].first = true;
 			SecondTruck.Tile = grid[secondTruckColumn, height - 1];
 			var filled = plan.Rooms.Count;
-			if (plan.Short > 0) Logger.LogInfo($"The map keeps {plan.Short} more rooms than its fill asks for: taking them out would make corridors.");
+			if (plan.Short > 0) Hunted.Logger.LogInfo($"The map keeps {plan.Short} more rooms than its fill asks for: taking them out would make corridors.");
 			generator.LevelWidth = width;
 			generator.LevelHeight = height;
 			generator.LevelGrid = grid;
@@ -184,7 +184,7 @@ namespace Hunted
 			}
 			// Loops are connections - (cells - 1), meaningful only when the tiles are all
 			// connected.
-			Logger.LogInfo($"Map grid {width}x{height}: {cells} tiles, {connections} connections ({connections - (cells - 1)} loops), " +
+			Hunted.Logger.LogInfo($"Map grid {width}x{height}: {cells} tiles, {connections} connections ({connections - (cells - 1)} loops), " +
 				$"{filled} of {columns * rows} inner cells ({columns}x{rows}) filled, {requestedExtractionPoints} extraction rooms wanted, second truck above column {secondTruckColumn}.");
 		}
 	}
