@@ -87,10 +87,17 @@ public class EnemyParent : MonoBehaviour
             EnemyDirector.instance.enemiesSpawned.Add(this);
     }
 
-    // Out for DespawnedTimer, then in for SpawnedTimer, once set up.
+    // Out for DespawnedTimer, then in for SpawnedTimer, once set up. It is set up once the level is
+    // generated: the director picks its first spawn point then.
     public void Update()
     {
-        if (!SetupDone) return;
+        if (!SetupDone)
+        {
+            if (LevelGenerator.Instance == null || !LevelGenerator.Instance.Generated || EnemyDirector.instance == null) return;
+            EnemyDirector.instance.FirstSpawnPointAdd(this);
+            SetupDone = true;
+            return;
+        }
         if (Spawned)
         {
             SpawnedTimer -= Time.deltaTime;
@@ -1007,8 +1014,10 @@ public class MenuPageMain : MonoBehaviour
 
     public void Start() { }
 
-    // The game would open the region and server pages here.
-    public void ButtonEventHostGame() { }
+    // Set when the game's host handler runs: it opens the region page, then the server list.
+    public bool regionPageOpened;
+
+    public void ButtonEventHostGame() { regionPageOpened = true; }
 }
 
 public class MenuPageLobby : MonoBehaviour
@@ -1030,8 +1039,10 @@ public class MenuPageLobby : MonoBehaviour
         MenuLib.MenuAPI.OpenLobbyMenu(transform);
     }
 
-    // The game would start the run here.
-    public void ButtonStart() { }
+    // How often the game's start went through (the game would load the run's first level here).
+    public int starts;
+
+    public void ButtonStart() { starts++; }
 }
 
 public class MenuPageEsc : MonoBehaviour { }
@@ -1067,7 +1078,7 @@ public class LevelUI : MonoBehaviour { public static LevelUI instance; public vo
 public class HealthUI : MonoBehaviour { public static HealthUI instance; public void Awake() { instance = this; } }
 public class GoalUI : MonoBehaviour { public static GoalUI instance; public void Awake() { instance = this; } }
 public class EnergyUI : MonoBehaviour { public static EnergyUI instance; public void Awake() { instance = this; } }
-public class BigMessageUI : MonoBehaviour { public static BigMessageUI instance; public void Awake() { instance = this; } }
+public class BigMessageUI : MonoBehaviour { public static BigMessageUI instance; public string message; public void Awake() { instance = this; } }
 public class ItemInfoUI : MonoBehaviour
 {
     public static ItemInfoUI instance;

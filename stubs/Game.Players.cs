@@ -34,6 +34,8 @@ public class PlayerAvatar : MonoBehaviour
     public FlashlightLightAim flashlightLightAim;
     public PlayerHealthGrab healthGrab;
     public PlayerPhysPusher playerPhysPusher;
+    // The avatar's own sounds (the plug-in collects every Sound field of the avatar).
+    public Sound footstepSound;
 
     public bool deadSet;
     public bool isDisabled;
@@ -69,6 +71,17 @@ public class PlayerAvatar : MonoBehaviour
         isLocal = !SemiFunc.IsMultiplayer() || (photonView != null && photonView.IsMine);
         if (isLocal) instance = this;
         if (GameDirector.instance != null) GameDirector.instance.PlayerList.Add(this);
+    }
+
+    // A remote avatar's body goes to each new network position it is given.
+    private Vector3 _shownPosition;
+
+    void Update()
+    {
+        if (isLocal || clientPosition == _shownPosition) return;
+        _shownPosition = clientPosition;
+        transform.position = clientPosition;
+        transform.rotation = clientRotation;
     }
 
     public void Spawn(Vector3 position, Quaternion rotation, bool _debug = false)
@@ -192,8 +205,9 @@ public class PlayerHealth : MonoBehaviour
         if (playerAvatar != null) playerAvatar.PlayerDeath(-1);
     }
 
-    // A flash of colour on the body: only looks.
-    public void SetMaterialSpecial(Color color) { }
+    // A flash of colour on the body: the colour last flashed.
+    public Color materialSpecialColor;
+    public void SetMaterialSpecial(Color color) { materialSpecialColor = color; }
 }
 
 public class PlayerController : MonoBehaviour
@@ -745,8 +759,11 @@ public static class SemiFunc
         PhotonNetwork.IsMasterClient = true;
     }
 
-    // Shows a big message on the HUD: only looks.
-    public static void UIBigMessage(string message, string emoji, float size, Color colorMain, Color colorFlash) { }
+    // Shows a big message on the HUD: the big message UI holds the text.
+    public static void UIBigMessage(string message, string emoji, float size, Color colorMain, Color colorFlash)
+    {
+        if (BigMessageUI.instance != null) BigMessageUI.instance.message = message;
+    }
 
     // ---- players ----
 

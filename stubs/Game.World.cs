@@ -13,6 +13,8 @@ public class Level : MonoBehaviour
 {
     public List<PrefabRef> StartRooms = new List<PrefabRef>();
     public PrefabRef BlockObject;
+    // The level's room modules (their rooms, level points and lights): one goes on each active tile.
+    public List<PrefabRef> Modules = new List<PrefabRef>();
 }
 
 public class LevelGenerator : MonoBehaviour
@@ -23,7 +25,7 @@ public class LevelGenerator : MonoBehaviour
     public static float TileSize = 3f;
 
     // In the order generation goes through them.
-    public enum LevelState { Start, Tiles, StartRoom, Modules, ConnectObjects, BlockObjects, Player, Enemies, Finish }
+    public enum LevelState { Start, Tiles, StartRoom, Modules, ConnectObjects, BlockObjects, Finish }
 
     public class Tile
     {
@@ -83,16 +85,15 @@ public class LevelGenerator : MonoBehaviour
         // The level's path points are the level points now in the scene.
         foreach (LevelPoint point in FindObjectsByType<LevelPoint>(FindObjectsSortMode.None))
             if (!LevelPathPoints.Contains(point)) LevelPathPoints.Add(point);
-        State = LevelState.Player;
+        // The level is built; players and enemies then spawn into it.
+        State = LevelState.Finish;
         PlayerSpawn();
         yield return null;
         if (!DebugNoEnemy)
         {
-            State = LevelState.Enemies;
             EnemySpawn();
             yield return null;
         }
-        State = LevelState.Finish;
         Generated = true;
     }
 
@@ -139,6 +140,8 @@ public class LevelGenerator : MonoBehaviour
     public IEnumerator StartRoomGeneration()
     {
         if (Level == null || Level.StartRooms.Count == 0 || Level.StartRooms[0] == null) yield break;
+        // In multiplayer the master makes it as a room object; the other clients get that one.
+        if (GameManager.Multiplayer() && !PhotonNetwork.IsMasterClient) yield break;
         PrefabRef prefab = Level.StartRooms[0];
         yield return PrefabsPrepare(new PrefabRef[] { prefab }, null, null);
         GameObject room = GameManager.instance != null && GameManager.instance.gameMode != 0
@@ -147,7 +150,8 @@ public class LevelGenerator : MonoBehaviour
         if (room != null) room.transform.parent = LevelParent.transform;
     }
 
-    // A plain module on every active tile; tiles of a mega tile are marked Mega.
+    // A module on every active tile, from the level's module prefabs (a plain one when it has none);
+    // tiles of a mega tile are marked Mega.
     public IEnumerator ModuleGeneration()
     {
         foreach (MegaTile megaTile in MegaTiles)
@@ -156,10 +160,17 @@ public class LevelGenerator : MonoBehaviour
         foreach (Tile tile in LevelGrid)
         {
             if (!tile.active) continue;
-            GameObject go = new GameObject("Module " + tile.x + "," + tile.y);
-            go.transform.position = GridGetTilePosition(tile.x, tile.y);
+            Vector3 position = GridGetTilePosition(tile.x, tile.y);
+            PrefabRef prefab = Level != null && Level.Modules.Count > 0 ? Level.Modules[UnityEngine.Random.Range(0, Level.Modules.Count)] : null;
+            // In multiplayer the master makes them as room objects; the other clients get those.
+            GameObject go = prefab == null ? new GameObject("Module " + tile.x + "," + tile.y)
+                : !GameManager.Multiplayer() ? Instantiate(prefab.Prefab, position, Quaternion.identity)
+                : PhotonNetwork.IsMasterClient ? PhotonNetwork.InstantiateRoomObject(prefab.ResourcePath, position, Quaternion.identity)
+                : null;
+            if (go == null) continue;
+            go.transform.position = position;
             go.transform.parent = LevelParent.transform;
-            Module module = go.AddComponent<Module>();
+            Module module = go.GetComponent<Module>() ?? go.AddComponent<Module>();
             module.GridX = tile.x;
             module.GridY = tile.y;
             module.type = tile.type;
@@ -232,6 +243,8 @@ public class LevelGenerator : MonoBehaviour
     public void EnemySpawn()
     {
         if (EnemyDirector.instance == null) return;
+        // The director draws the level's enemies first.
+        EnemyDirector.instance.AmountSetup();
         foreach (EnemySetup setup in EnemyDirector.instance.enemyListCurrent)
             if (setup != null)
                 foreach (PrefabRef enemy in setup.spawnObjects)
@@ -640,8 +653,12 @@ public class DirtFinderMapFloor : MonoBehaviour
 
 public class TruckDoor : MonoBehaviour
 {
+    public bool open;
+
+    // The door opens once the level has been generated.
     public void Update()
     {
+        if (!open && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated) open = true;
     }
 }
 

@@ -98,11 +98,16 @@ namespace Photon.Pun
         // with NetworkingClient.OnEvent.
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
+            var photonEvent = new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber };
+            Sent.Add(photonEvent);
             if (raiseEventOptions != null && raiseEventOptions.Receivers == ReceiverGroup.Others)
                 return true;
-            NetworkingClient.OnEvent(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber });
+            NetworkingClient.OnEvent(photonEvent);
             return true;
         }
+
+        // Every event this client raised, in order (what went out to the room).
+        public static readonly List<EventData> Sent = new List<EventData>();
 
         // Makes the registered prefab (inactive while its views are numbered, as a pooled instance would be),
         // then activates it. Only the master client may do this.

@@ -316,8 +316,10 @@ namespace UnityEngine
         public void Stop() { isPlaying = false; time = 0f; }
         public void Pause() => isPlaying = false;
         public void UnPause() => isPlaying = true;
-        // A one-shot is fire and forget: it does not change the source's state.
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        // A one-shot is fire and forget: it does not change the playing state; it is only counted.
+        public int oneShots;
+        public AudioClip lastOneShot;
+        public void PlayOneShot(AudioClip clip, float volumeScale) { oneShots++; lastOneShot = clip; }
     }
 
     public class Collider : Component
@@ -420,27 +422,71 @@ namespace UnityEngine
         public Collider collider;
     }
 
-    // There is no geometry: every cast and check finds nothing.
+    // No geometry but what a caller puts in Geometry: rays and lines hit only those colliders' bounds;
+    // every other cast and check finds nothing.
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
+
+        // The scene's solid walls: empty unless a caller adds some.
+        public static readonly List<Collider> Geometry = new List<Collider>();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             hitInfo = default;
-            return false;
+            var ray = direction.normalized;
+            foreach (var collider in Geometry)
+            {
+                if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy || (layerMask & (1 << collider.gameObject.layer)) == 0
+                    || (collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)) continue;
+                if (Enter(collider.bounds, origin, ray, out var distance, out var normal) && distance <= maxDistance
+                    && (hitInfo.collider == null || distance < hitInfo.distance))
+                    hitInfo = new RaycastHit { point = origin + ray * distance, normal = normal, distance = distance, collider = collider };
+            }
+            return hitInfo.collider != null;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        // Where a ray from outside first enters a box, and the face's outward normal.
+        private static bool Enter(Bounds box, Vector3 origin, Vector3 ray, out float distance, out Vector3 normal)
+        {
+            distance = 0f;
+            normal = Vector3.zero;
+            float far = float.PositiveInfinity;
+            float[] o = { origin.x, origin.y, origin.z }, d = { ray.x, ray.y, ray.z };
+            float[] min = { box.min.x, box.min.y, box.min.z }, max = { box.max.x, box.max.y, box.max.z };
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Mathf.Abs(d[axis]) < 1e-8f)
+                {
+                    if (o[axis] < min[axis] || o[axis] > max[axis]) return false;
+                    continue;
+                }
+                float t1 = (min[axis] - o[axis]) / d[axis], t2 = (max[axis] - o[axis]) / d[axis];
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > distance)
+                {
+                    distance = t1;
+                    float side = d[axis] > 0f ? -1f : 1f;
+                    normal = axis == 0 ? new Vector3(side, 0f, 0f) : axis == 1 ? new Vector3(0f, side, 0f) : new Vector3(0f, 0f, side);
+                }
+                far = Mathf.Min(far, t2);
+                if (distance > far) return false;
+            }
+            return normal != Vector3.zero;
+        }
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             new RaycastHit[0];
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, out _, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
@@ -453,8 +499,14 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
 
-        // Nothing collides here, so there is nothing to ignore.
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
+        // The pairs told to ignore each other, both ways round.
+        public static readonly HashSet<(Collider, Collider)> IgnoredPairs = new HashSet<(Collider, Collider)>();
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ignore) { IgnoredPairs.Add((collider1, collider2)); IgnoredPairs.Add((collider2, collider1)); }
+            else { IgnoredPairs.Remove((collider1, collider2)); IgnoredPairs.Remove((collider2, collider1)); }
+        }
     }
 
     public class RuntimeAnimatorController : Object { }
@@ -760,7 +812,8 @@ namespace UnityEngine.UI
         public Color color = Color.white;
         public bool raycastTarget = true;
 
-        public RectTransform rectTransform => transform as RectTransform;
+        // A UI graphic requires a RectTransform, as Unity's does: one is added on first use.
+        public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
     }
 
     public class Image : Graphic

@@ -59,7 +59,11 @@ namespace UnityEngine
             else obj._destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go._keptAcrossLoads = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
@@ -200,6 +204,7 @@ namespace UnityEngine
         internal Transform _transform;
         internal bool _activeSelf = true;
         internal bool _isAsset;
+        internal bool _keptAcrossLoads;
 
         public int layer;
         public string tag = "Untagged";
@@ -668,6 +673,15 @@ namespace UnityEngine
         public static void Steps(int frames, float deltaTime = 1f / 60f)
         {
             for (int i = 0; i < frames; i++) Step(deltaTime);
+        }
+
+        /// Loads a new, empty scene: destroys every root object but those kept across scene loads
+        /// (DontDestroyOnLoad) and those marked HideAndDontSave.
+        public static void LoadScene()
+        {
+            foreach (var go in GameObject.Live.ToArray())
+                if (go._transform._parent == null && !go._keptAcrossLoads && go.hideFlags != HideFlags.HideAndDontSave)
+                    Object.DestroyImmediate(go);
         }
 
         /// Takes an object out of the scene as a prefab asset would be: it gets no messages and Find* doesn't

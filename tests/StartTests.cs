@@ -12,6 +12,7 @@ namespace Hunted.Tests
         public void LoadsAppliesEveryPatchAndTicks()
         {
             var plugin = Plugin.Instance;
+            World.Clear();
             var exceptions = EngineLoop.Exceptions;
             EngineLoop.Steps(30);
 

@@ -10,18 +10,13 @@ namespace Hunted.Tests
     internal static class World
     {
         /// <summary>
-        /// Destroys every object but the plug-in's and leaves a lone host in a multiplayer room.
+        /// Loads an empty scene (what the game keeps across scene loads stays, the plug-in's object
+        /// with it) and leaves a lone host in a multiplayer room.
         /// </summary>
         internal static void Clear()
         {
-            var keep = Plugin.Instance.gameObject;
-            foreach (var go in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-            {
-                if (go != null && go != keep && go.transform.parent == null)
-                {
-                    Object.DestroyImmediate(go);
-                }
-            }
+            _ = Plugin.Instance;
+            EngineLoop.LoadScene();
             PhotonView.Registry.Clear();
             PhotonNetwork.Prefabs.Clear();
             PhotonNetwork.IsMasterClient = true;
@@ -45,7 +40,7 @@ namespace Hunted.Tests
             Make<RunManager>("Run Manager");
         }
 
-        /// <summary>A Photon player in the room, with the mod's build set unless <paramref name="modded"/> is false.</summary>
+        /// <summary>A Photon player in the room.</summary>
         internal static Player RoomPlayer(int actor, string name)
         {
             var player = new Player { ActorNumber = actor, NickName = name };
@@ -107,11 +102,13 @@ namespace Hunted.Tests
         }
 
         /// <summary>
-        /// Makes the run's current level a playable one and lets its generator run to the end.
+        /// Makes the run's current level a playable one and lets its generator run to the end. With
+        /// <paramref name="rooms"/> the level has the prefabs of <see cref="Rooms"/>.
         /// </summary>
-        internal static LevelGenerator Level(int frames = 600)
+        internal static LevelGenerator Level(int frames = 600, bool rooms = false)
         {
             var level = new GameObject("Level").AddComponent<Level>();
+            if (rooms) Rooms(level);
             var run = RunManager.instance;
             run.levels.Add(level);
             run.levelCurrent = level;
@@ -122,6 +119,56 @@ namespace Hunted.Tests
                 EngineLoop.Step();
             }
             return generator;
+        }
+
+        /// <summary>
+        /// Gives a level the prefabs its generator builds from, registered with Photon: the truck
+        /// ("Start Room": a truck room volume and level point), a room module ("Room": a room volume
+        /// filling its 15 m tile, three level points, a lamp and a map floor) and a wall plug.
+        /// </summary>
+        internal static void Rooms(Level level)
+        {
+            var truck = new GameObject("Start Room");
+            truck.AddComponent<StartRoom>();
+            truck.AddComponent<Module>().StartRoom = true;
+            var truckVolume = Part<RoomVolume>(truck, "Truck Volume", new Vector3(0f, 0f, -5f));
+            truckVolume.Truck = true;
+            truckVolume.gameObject.AddComponent<BoxCollider>().size = new Vector3(8f, 4f, 10f);
+            var truckPoint = Part<LevelPoint>(truck, "Truck Point", new Vector3(0f, 0f, -5f));
+            truckPoint.Truck = truckPoint.inStartRoom = true;
+            truckPoint.Room = truckVolume;
+            level.StartRooms.Add(Prefab(truck));
+
+            var room = new GameObject("Room");
+            var module = room.AddComponent<Module>();
+            var volume = Part<RoomVolume>(room, "Room Volume", Vector3.zero);
+            volume.Module = module;
+            volume.gameObject.AddComponent<BoxCollider>().size = new Vector3(15f, 6f, 15f);
+            foreach (var spot in new[] { new Vector3(-4f, 0f, -4f), new Vector3(4f, 0f, 4f), new Vector3(4f, 0f, -4f) })
+                Part<LevelPoint>(room, "Level Point", spot).Room = volume;
+            var lamp = Part<Light>(room, "Lamp", Vector3.up * 3f);
+            var prop = lamp.gameObject.AddComponent<PropLight>();
+            prop.lightComponent = lamp;
+            prop.originalIntensity = lamp.intensity;
+            var floor = Part<DirtFinderMapFloor>(room, "Map Floor", Vector3.zero);
+            floor.MapObject = Part<MapObject>(floor.gameObject, "Map Object", Vector3.zero);
+            Part<SpriteRenderer>(floor.MapObject.gameObject, "Sprite", Vector3.zero);
+            level.Modules.Add(Prefab(room));
+
+            level.BlockObject = new PrefabRef { ResourcePath = "Level/Wall Plug" };
+        }
+
+        private static PrefabRef Prefab(GameObject go)
+        {
+            PhotonNetwork.Prefabs["Level/" + go.name] = EngineLoop.MakePrefab(go);
+            return new PrefabRef { Prefab = go, ResourcePath = "Level/" + go.name };
+        }
+
+        private static T Part<T>(GameObject parent, string name, Vector3 position) where T : Component
+        {
+            var part = Part<T>(parent, name);
+            part.transform.localPosition = position;
+            return part;
         }
     }
 }

@@ -1,0 +1,298 @@
+using System.Linq;
+using ExitGames.Client.Photon;
+using MenuLib.MonoBehaviors;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace Hunted.Tests
+{
+    public class BotTests : System.IDisposable
+    {
+        // Other tests' rounds have no bots.
+        public void Dispose()
+        {
+            PhotonNetwork.IsMasterClient = true;
+            SetLobbyBots(0);
+        }
+
+        [Fact]
+        public void LobbyBotsSpawnAsAvatarsKeptOutOfRealPlayerLists()
+        {
+            var host = Round(2, out var ann);
+
+            Assert.Contains(Plugin.Log, line => line == "Info: Spawned 2 bot avatar(s).");
+            Assert.Equal(2, PhotonNetwork.CurrentRoom.CustomProperties["Hunted.Bots"]);
+            var bots = Bots();
+            Assert.Equal(new[] { "Bot 1", "Bot 2" }, bots.Select(b => b.playerName).OrderBy(n => n));
+            Assert.All(bots, b => Assert.False(b.photonView.IsMine));
+            Assert.All(bots, b => Assert.True(b.spawned));
+            Assert.NotNull(GameObject.Find("Hunted Bot 1 Mind"));
+            Assert.NotNull(GameObject.Find("Hunted Bot 2 Mind"));
+
+            // The killer is a real player; the stats, the photon-player lookup and the camera,
+            // throttle and voice lists see real players only.
+            Assert.Equal(host.steamID, KillerRole.KillerSteamId);
+            StatsManager.instance.PlayersAddAll();
+            Assert.Equal(new[] { "1", "2" }, StatsManager.instance.playerNames.Keys.OrderBy(k => k));
+            Assert.Null(SemiFunc.PlayerAvatarGetFromPhotonPlayer(null));
+            Assert.Same(ann, SemiFunc.PlayerAvatarGetFromPhotonPlayer(ann.photonView.Owner));
+            SemiFunc.NetworkThrottleViewpointsTick();
+            Assert.Equal(2, SemiFunc.networkViewpoints.Count);
+            var voice = host.gameObject.AddComponent<PlayerVoiceChat>();
+            voice.playerAvatar = host;
+            voice.VoiceTargetPlayersTick();
+            Assert.Equal(new[] { ann }, voice.voiceTargets);
+        }
+
+        [Fact]
+        public void BotHealthDamageDeathReviveAndBoostRunOnTheHost()
+        {
+            Round(1, out _);
+            var bot = Bots().Single();
+            var health = bot.playerHealth;
+            var max = health.maxHealth;
+            Assert.Equal(max, health.health);
+
+            // The game's own Hurt would skip a view that is not ours.
+            health.Hurt(10, false);
+            Assert.Equal(max - 10, health.health);
+            health.Heal(5);
+            Assert.Equal(max - 5, health.health);
+
+            // Down to the boost threshold: boosted.
+            health.Hurt(max / 2, false);
+            EngineLoop.Steps(5);
+            Assert.Contains(Plugin.Log, line => line == "Debug: Boost seen on Bot 1 (local: False).");
+
+            health.Hurt(max, false);
+            Assert.True(bot.deadSet);
+            Assert.Contains(Plugin.Log, line => line == $"Info: Bot 1 took {max} damage: 0/{max} left.");
+
+            bot.ReviveRPC();
+            Assert.Equal(max / 2, health.health);
+            Assert.Contains(Plugin.Log, line => line == "Info: Bot 1 was revived.");
+        }
+
+        [Fact]
+        public void BotStateReachesClientsThroughEvent82()
+        {
+            Round(1, out _);
+            var bot = Bots().Single();
+            PhotonNetwork.Sent.Clear();
+            EngineLoop.Steps(10);
+            var data = (object[])PhotonNetwork.Sent.Last(e => e.Code == 82).CustomData;
+            // Slot, position, rotation, flags (32: grounded), velocity.
+            Assert.Equal(5, data.Length);
+            Assert.Equal(0, data[0]);
+            Assert.Equal(bot.clientPosition, data[1]);
+            Assert.IsType<Quaternion>(data[2]);
+            Assert.Equal(32, (int)data[3] & 32);
+
+            // A client applies a packet of that form to the bot with that slot.
+            PhotonNetwork.IsMasterClient = false;
+            data[1] = new Vector3(7f, 0f, 3f);
+            data[3] = 1 | 16 | 32;
+            PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = 82, CustomData = data });
+            Assert.Equal(new Vector3(7f, 0f, 3f), bot.clientPosition);
+            Assert.True(bot.isCrouching && bot.isMoving && bot.isGrounded);
+        }
+
+        [Fact]
+        public void BotScavengesAValuableAndBringsItToAnExtractionPoint()
+        {
+            var point = Round(1, out _, () =>
+            {
+                World.Make<RoundDirector>("Round Director");
+                Valuable(new Vector3(8f, 0f, 0f), 900f);
+                return ExtractionPointAt(new Vector3(0f, 0f, 20f));
+            });
+            point.ButtonPress();
+            var valuable = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Single();
+
+            EngineLoop.Steps(60 * 30);
+
+            Assert.Contains(Plugin.Log, line => line.StartsWith("Info: Bot 1 brought a valuable ($900) to an extraction point"));
+            Assert.True(ExtractionPatches.InZone(point, valuable.transform.position));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BotRunsFromTheKillerAndFromMonsters(bool monster)
+        {
+            Round(1, out _, () => LevelPoints(20f));
+            var bot = Bots().Single();
+            Transform danger;
+            if (monster)
+            {
+                var go = new GameObject("Monster");
+                var enemy = new GameObject("Enemy");
+                enemy.transform.SetParent(go.transform, false);
+                enemy.AddComponent<Enemy>().CenterTransform = enemy.transform;
+                go.AddComponent<EnemyParent>().Spawned = true;
+                danger = go.transform;
+            }
+            else
+            {
+                // The killer is the host: its eyes are the main camera, looking at the bot.
+                var eyes = World.Make<Camera>("Main Camera");
+                World.Make<CameraUtils>("Camera Utils").MainCamera = eyes;
+                eyes.transform.rotation = Quaternion.LookRotation(Vector3.left);
+                danger = eyes.transform;
+            }
+            danger.position = bot.clientPosition + new Vector3(4f, 1.5f, 0f);
+
+            // Out of a monster's 7 m reach, and well away from the killer, within 3 s.
+            EngineLoop.Steps(60 * 3);
+
+            Assert.True(Vector3.Distance(bot.clientPosition, danger.position) > 8f);
+        }
+
+        [Fact]
+        public void BotFetchesADeadPlayersHeadToAnExtractionPoint()
+        {
+            var point = Round(1, out var ann, () =>
+            {
+                World.Make<RoundDirector>("Round Director");
+                return ExtractionPointAt(new Vector3(0f, 0f, 20f));
+            });
+            point.ButtonPress();
+            var head = ann.playerDeathHead;
+            head.gameObject.AddComponent<Rigidbody>();
+            head.physGrabObject = head.gameObject.AddComponent<PhysGrabObject>();
+            head.roomVolumeCheck = head.gameObject.AddComponent<RoomVolumeCheck>();
+            ann.transform.position = new Vector3(6f, 0f, 0f);
+            ann.PlayerDeath(-1);
+
+            EngineLoop.Steps(60 * 30);
+
+            Assert.Contains(Plugin.Log, line => line == "Info: Bot 1 picked up the head of Ann.");
+            Assert.Contains(Plugin.Log, line => line == "Info: Bot 1 brought the head of Ann to an extraction point.");
+            Assert.True(ExtractionPatches.InZone(point, head.transform.position));
+        }
+
+        [Fact]
+        public void BotEscapesToTheTruckOnceThePointsAreDone()
+        {
+            var truck = Round(1, out _, () =>
+            {
+                World.Make<RoundDirector>("Round Director");
+                ExtractionPointAt(new Vector3(0f, 0f, 20f));
+                return TruckAt(new Vector3(-15f, 0f, 0f));
+            });
+            var bot = Bots().Single();
+            EngineLoop.Steps(60);
+            Assert.False(bot.RoomVolumeCheck.inTruck);
+
+            RoundDirector.instance.extractionPointsCompleted = 1;
+            EngineLoop.Steps(60 * 20);
+
+            Assert.True(bot.RoomVolumeCheck.inTruck);
+        }
+
+        // ---- helpers ----
+
+        /// <summary>
+        /// A multiplayer round: the lobby's Bots slider set to <paramref name="bots"/>, the host's
+        /// avatar and a second player's, the game's player prefab, a generated level, then a second.
+        /// </summary>
+        private static PlayerAvatar Round(int bots, out PlayerAvatar ann)
+        {
+            Round(bots, out ann, () => 0);
+            return PlayerAvatar.instance;
+        }
+
+        /// <summary>... with <paramref name="scene"/> built before the level generates; returns what it returns.</summary>
+        private static T Round<T>(int bots, out PlayerAvatar ann, System.Func<T> scene)
+        {
+            _ = Plugin.Instance;
+            World.Clear();
+            World.Game();
+            SetLobbyBots(bots);
+            PlayerPrefab();
+            var host = World.Avatar("Host", "1", true);
+            ann = World.Avatar("Ann", "2", false, World.RoomPlayer(2, "Ann"));
+            var built = scene();
+            World.Level();
+            EngineLoop.Steps(60);
+            return built;
+        }
+
+        private static void SetLobbyBots(int count)
+        {
+            var lobby = World.Make<MenuPageLobby>("Lobby");
+            EngineLoop.Step();
+            var slider = Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Single(s => s.text == "Bots");
+            slider.SetValue(count);
+            Object.DestroyImmediate(lobby.gameObject);
+        }
+
+        /// <summary>The game's player prefab, registered with Photon under its name.</summary>
+        private static void PlayerPrefab()
+        {
+            var avatar = World.Avatar("Player", null, false);
+            GameDirector.instance.PlayerList.Remove(avatar);
+            PhotonNetwork.Prefabs[avatar.gameObject.name] = EngineLoop.MakePrefab(avatar.gameObject);
+            World.Make<NetworkManager>("Network Manager").playerAvatarPrefab = avatar.gameObject;
+        }
+
+        private static ValuableObject Valuable(Vector3 at, float dollars)
+        {
+            var go = new GameObject("Valuable");
+            go.transform.position = at;
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<BoxCollider>();
+            var valuable = go.AddComponent<ValuableObject>();
+            valuable.physGrabObject = go.AddComponent<PhysGrabObject>();
+            valuable.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+            valuable.dollarValueOriginal = dollars;
+            valuable.DollarValueSetLogic();
+            RoundDirector.instance.dollarHaulList.Add(go);
+            return valuable;
+        }
+
+        /// <summary>An extraction point with its area and its room volume, a 4 m box.</summary>
+        private static ExtractionPoint ExtractionPointAt(Vector3 at)
+        {
+            var go = new GameObject("Extraction Point");
+            go.transform.position = at;
+            var point = go.AddComponent<ExtractionPoint>();
+            point.extractionArea = new GameObject("Extraction Area");
+            point.extractionArea.transform.SetParent(go.transform, false);
+            var room = new GameObject("Room Volume");
+            room.transform.SetParent(go.transform, false);
+            room.AddComponent<RoomVolume>().Extraction = true;
+            room.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 4f);
+            point.roomVolume = room;
+            return point;
+        }
+
+        /// <summary>Level path points on a ring around the origin.</summary>
+        private static int LevelPoints(float radius)
+        {
+            for (var angle = 0; angle < 360; angle += 45)
+            {
+                var point = World.Make<LevelPoint>("Level Point");
+                point.transform.position = Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius;
+            }
+            return 8;
+        }
+
+        /// <summary>A truck room, a 6 m box, with its level point.</summary>
+        private static RoomVolume TruckAt(Vector3 at)
+        {
+            var room = World.Make<RoomVolume>("Truck Room");
+            room.Truck = true;
+            room.transform.position = at;
+            room.gameObject.AddComponent<BoxCollider>().size = new Vector3(6f, 4f, 6f);
+            var point = World.Make<LevelPoint>("Truck Point");
+            point.Truck = true;
+            point.transform.position = at;
+            return room;
+        }
+
+        private static PlayerAvatar[] Bots() =>
+            GameDirector.instance.PlayerList.Where(p => p != null && p.playerName.StartsWith("Bot ")).ToArray();
+    }
+}
