@@ -227,6 +227,8 @@ public class PlayerController : MonoBehaviour
     public float EnergySprintDrain = 8f;
     public float sprintRechargeAmount = 2f;
     public float antiGravityTimer;
+    // The movement keys' direction in the world (zero when none is held).
+    public Vector3 InputDirection;
 
     void Awake()
     {
@@ -234,9 +236,12 @@ public class PlayerController : MonoBehaviour
         rb = GetComponent<Rigidbody>();
     }
 
+    // Moves the body along the input at the walk speed, or the sprint speed while sprint is held.
     void FixedUpdate()
     {
         if (antiGravityTimer > 0f) antiGravityTimer -= Time.fixedDeltaTime;
+        float speed = SemiFunc.InputHold(InputKey.Sprint) ? SprintSpeed : MoveSpeed;
+        transform.position += InputDirection * speed * Time.fixedDeltaTime;
     }
 
     public void AntiGravity(float _timer)

@@ -9,11 +9,13 @@ namespace Hunted.Tests
 {
     public class BotTests : System.IDisposable
     {
-        // Other tests' rounds have no bots.
+        // Other tests' rounds have no bots, no walls and a Skelespawn.
         public void Dispose()
         {
             PhotonNetwork.IsMasterClient = true;
-            SetLobbyBots(0);
+            Lobby("Bots", 0);
+            Lobby("Killer", 0);
+            Physics.Geometry.Clear();
         }
 
         [Fact]
@@ -135,11 +137,7 @@ namespace Hunted.Tests
             }
             else
             {
-                // The killer is the host: its eyes are the main camera, looking at the bot.
-                var eyes = World.Make<Camera>("Main Camera");
-                World.Make<CameraUtils>("Camera Utils").MainCamera = eyes;
-                eyes.transform.rotation = Quaternion.LookRotation(Vector3.left);
-                danger = eyes.transform;
+                danger = KillerEyes(Vector3.zero, Vector3.left);
             }
             danger.position = bot.clientPosition + new Vector3(4f, 1.5f, 0f);
 
@@ -191,6 +189,67 @@ namespace Hunted.Tests
             Assert.True(bot.RoomVolumeCheck.inTruck);
         }
 
+        [Fact]
+        public void BotHidesInTheGamesHidingPlaceWhenItHearsTheKillerComingUnseen()
+        {
+            // A floor, the game's hide trigger over it 4 m behind the bot, a wall in front, the
+            // killer 16 m off behind the wall.
+            var killer = Round(1, out _, () =>
+            {
+                Solid(new Vector3(0f, -0.5f, 0f), new Vector3(60f, 1f, 60f));
+                Solid(new Vector3(0f, 1.5f, 5f), new Vector3(6f, 3f, 0.3f));
+                var trigger = new GameObject("Hide Trigger") { layer = LayerMask.NameToLayer("HideTriggers") }.AddComponent<BoxCollider>();
+                trigger.isTrigger = true;
+                trigger.transform.position = new Vector3(0f, 0.4f, -4f);
+                trigger.size = new Vector3(1.5f, 0.8f, 1.5f);
+                return KillerEyes(new Vector3(0f, 1.5f, 16f), Vector3.back);
+            });
+            var bot = Bots().Single();
+
+            // The killer walks up to 9 m at 3 m/s, then stands.
+            while (killer.position.z > 9f)
+            {
+                killer.position += Vector3.back * (3f * Time.deltaTime);
+                EngineLoop.Step();
+            }
+            EngineLoop.Steps(60 * 4);
+
+            Assert.True(Vector3.Distance(bot.clientPosition, new Vector3(0f, 0.03f, -4f)) < 0.3f);
+            Assert.True(bot.isCrawling);
+        }
+
+        [Fact]
+        public void BotDestroysAPlantedEyeInFrontOfIt()
+        {
+            // The Everseer stands 25 m off, turned away, so the bot faces it; a pillar 6 m ahead, off that line.
+            Round(1, out _, () =>
+            {
+                Lobby("Killer", 1);
+                EverseerAssets();
+                Solid(new Vector3(1.5f, 1.5f, 6f), new Vector3(0.5f, 3f, 0.5f));
+                return KillerEyes(new Vector3(0f, 1.5f, 25f), Vector3.forward);
+            });
+            // The staff's shot hits the pillar and plants an eye there.
+            var shot = new GameObject("Shot");
+            shot.transform.position = new Vector3(1.5f, 1.5f, 3f);
+            shot.AddComponent<PhotonView>();
+            var projectile = shot.AddComponent<SlowProjectile>();
+            projectile.spawner = Object.FindObjectsByType<ItemStaffVoid>(FindObjectsSortMode.None).Single().gameObject;
+            for (int i = 0; i < 20 && projectile != null; i++)
+            {
+                projectile.transform.position += Vector3.forward * 0.5f;
+                EngineLoop.Step();
+            }
+            var eye = GameObject.Find("Hunted Planted Eye 1");
+            Assert.NotNull(eye);
+            PhotonNetwork.Sent.Clear();
+
+            EngineLoop.Steps(60 * 12);
+
+            Assert.True(eye == null);
+            Assert.Contains(PhotonNetwork.Sent, e => e.Code == 84);
+        }
+
         // ---- helpers ----
 
         /// <summary>
@@ -209,7 +268,7 @@ namespace Hunted.Tests
             _ = Plugin.Instance;
             World.Clear();
             World.Game();
-            SetLobbyBots(bots);
+            Lobby("Bots", bots);
             PlayerPrefab();
             var host = World.Avatar("Host", "1", true);
             ann = World.Avatar("Ann", "2", false, World.RoomPlayer(2, "Ann"));
@@ -219,12 +278,13 @@ namespace Hunted.Tests
             return built;
         }
 
-        private static void SetLobbyBots(int count)
+        /// <summary>The host's lobby panel slider of that name set to that value.</summary>
+        private static void Lobby(string name, int value)
         {
             var lobby = World.Make<MenuPageLobby>("Lobby");
             EngineLoop.Step();
-            var slider = Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Single(s => s.text == "Bots");
-            slider.SetValue(count);
+            var slider = Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Single(s => s.text == name);
+            slider.SetValue(value);
             Object.DestroyImmediate(lobby.gameObject);
         }
 
@@ -290,6 +350,56 @@ namespace Hunted.Tests
             point.Truck = true;
             point.transform.position = at;
             return room;
+        }
+
+        /// <summary>The killer (the host) sees through the main camera, here placed and turned.</summary>
+        private static Transform KillerEyes(Vector3 at, Vector3 look)
+        {
+            var eyes = World.Make<Camera>("Main Camera");
+            World.Make<CameraUtils>("Camera Utils").MainCamera = eyes;
+            eyes.transform.SetPositionAndRotation(at, Quaternion.LookRotation(look));
+            return eyes.transform;
+        }
+
+        /// <summary>A solid box that rays hit.</summary>
+        private static void Solid(Vector3 at, Vector3 size)
+        {
+            var box = new GameObject("Solid").AddComponent<BoxCollider>();
+            box.transform.position = at;
+            box.size = size;
+            Physics.Geometry.Add(box);
+        }
+
+        /// <summary>The game's Void staff in its item catalogue, and its ceiling eye among the enemy setups.</summary>
+        private static void EverseerAssets()
+        {
+            var staff = Asset("Item Staff Void");
+            staff.AddComponent<PhotonView>();
+            staff.AddComponent<ItemStaffVoid>();
+            var item = Asset("Item Staff Void Data").AddComponent<Item>();
+            item.itemName = "Void Staff";
+            item.prefab = new PrefabRef { Prefab = staff, ResourcePath = "Items/Item Staff Void" };
+            PhotonNetwork.Prefabs[item.prefab.ResourcePath] = Prefab(staff);
+            StatsManager.instance.itemDictionary["Item Staff Void"] = item;
+
+            var eye = Asset("Enemy - Ceiling Eye");
+            new GameObject("Visuals").AddComponent<EnemyCeilingEyeAnim>().transform.SetParent(eye.transform, false);
+            var setup = Asset("Enemy - Ceiling Eye Setup").AddComponent<EnemySetup>();
+            setup.spawnObjects.Add(new PrefabRef { Prefab = Prefab(eye), ResourcePath = "Enemies/Enemy - Ceiling Eye" });
+            EnemyDirector.instance.enemiesDifficulty1.Add(setup);
+        }
+
+        private static GameObject Asset(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        private static GameObject Prefab(GameObject asset)
+        {
+            EngineLoop.MakePrefab(asset).SetActive(true);
+            return asset;
         }
 
         private static PlayerAvatar[] Bots() =>

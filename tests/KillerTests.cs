@@ -170,6 +170,14 @@ namespace Hunted.Tests
             Assert.False(killer.deadSet);
             killer.tumble.TumbleRequest(true, false);
             Assert.False(killer.isTumbling);
+            // Sprint held, he walks a second at his pace times a survivor's; his speed is put back after each step.
+            var controller = killer.GetComponent<PlayerController>();
+            var (from, pace) = (killer.transform.position, controller.MoveSpeed);
+            controller.InputDirection = Vector3.forward;
+            EngineLoop.Steps(60);
+            controller.InputDirection = Vector3.zero;
+            Assert.Equal(pace * HuntedConfig.SkelespawnWalkSpeed.Value, Vector3.Distance(from, killer.transform.position), 0.1f);
+            Assert.Equal(pace, controller.MoveSpeed);
 
             PhysGrabObject Thing(Component under) => Part<PhysGrabObject>(under, "Thing");
             var valuable = World.Make<ValuableObject>("Valuable").gameObject.AddComponent<PhysGrabObject>();

@@ -34,7 +34,7 @@ namespace Hunted.Tests
             var tag = head.GetComponent<BangerTag>();
             Assert.True(tag.Held);
             Assert.Equal(Camera.main.transform.position + Camera.main.transform.forward * 2f, head.transform.position);
-            Assert.Same(head.enemy.Rigidbody.physGrabObject, PhysGrabber.instance.grabbedPhysGrabObject);
+            Assert.Same(head.enemy.Rigidbody.physGrabObject, PhysGrabber.instance.grabbedPhysGrabObject); // job 27: a held head is his to grab
 
             Press(InputKey.Interact);
             EngineLoop.Steps(3);
@@ -86,12 +86,37 @@ namespace Hunted.Tests
         }
 
         [Fact]
+        public void BomberUsesRechargeTwiceAsFastInTheKillerRoom()
+        {
+            var (killer, _) = Round(Skelespawn, rooms: true);
+            killer.transform.position = KillerRoom.KillerSpawn.Value;
+            for (int i = 0; i < 3; i++)
+            {
+                Slot(1).HandleInput();
+                EngineLoop.Steps(20);
+                Slot(0).HandleInput();
+                EngineLoop.Steps(20);
+            }
+            // Out of uses: in his room one is back after half of BomberSecondsPerUse (17 s of 30, outside 0.57 of a use).
+            EngineLoop.Steps(Steps(HuntedConfig.BomberSecondsPerUse.Value / 2f));
+            Slot(1).HandleInput();
+            EngineLoop.Steps(20);
+            Assert.Single(Heads(), head => head.GetComponent<BangerTag>().Held);
+        }
+
+        [Fact]
         public void EverseerMaskChargesTheLaserAndItsShotHurtsSurvivorsButNeverTheKiller()
         {
             var (killer, survivor) = Round(Everseer);
             Slot(0).HandleInput();
             EngineLoop.Steps(5);
             Assert.True(GameObject.Find("Hunted Screen Tint").GetComponent<Image>().color.a > 0f);
+            // Under the mask he walks a second at the mask's pace times a survivor's.
+            var controller = killer.GetComponent<PlayerController>();
+            controller.InputDirection = Vector3.forward;
+            EngineLoop.Steps(60);
+            controller.InputDirection = Vector3.zero;
+            Assert.Equal(controller.MoveSpeed * Tuning.Everseer.MaskSpeedMultiplier, killer.transform.position.z, 0.1f);
 
             Press(InputKey.Interact);
             Assert.Null(GameObject.Find("Hunted Eye Laser 2"));
@@ -229,9 +254,10 @@ namespace Hunted.Tests
 
         /// <summary>
         /// A generated level with the host as the killer of that kind, a survivor 'Sam' whose blows
-        /// land on his own game (his view counts as ours), the camera at the killer's eyes and the inventory.
+        /// land on his own game (his view counts as ours), the camera at the killer's eyes and the inventory;
+        /// with <paramref name="rooms"/> the level has rooms and a killer room.
         /// </summary>
-        private static (PlayerAvatar killer, PlayerAvatar survivor) Round(int kind)
+        private static (PlayerAvatar killer, PlayerAvatar survivor) Round(int kind, bool rooms = false)
         {
             _ = Plugin.Instance;
             World.Clear();
@@ -255,7 +281,7 @@ namespace Hunted.Tests
                 spot.inventorySpotIndex = i;
             }
             World.Make<Map>("Map").CustomObject = new GameObject("Map Custom");
-            World.Level();
+            World.Level(rooms: rooms);
             EngineLoop.Steps(30);
             killer.transform.position = Vector3.zero;
             survivor.transform.position = new Vector3(0f, 0f, 20f);
