@@ -108,9 +108,11 @@ namespace Hunted.Tests
         public void EverseerMaskChargesTheLaserAndItsShotHurtsSurvivorsButNeverTheKiller()
         {
             var (killer, survivor) = Round(Everseer);
+            PhotonNetwork.Sent.Clear();
             Slot(0).HandleInput();
             EngineLoop.Steps(5);
             Assert.True(GameObject.Find("Hunted Screen Tint").GetComponent<Image>().color.a > 0f);
+            Assert.Contains(PhotonNetwork.Sent, e => e.Code == 83);
             // Under the mask he walks a second at the mask's pace times a survivor's.
             var controller = killer.GetComponent<PlayerController>();
             controller.InputDirection = Vector3.forward;
@@ -123,6 +125,7 @@ namespace Hunted.Tests
             EngineLoop.Steps(Steps(HuntedConfig.LaserChargeSeconds.Value));
             Press(InputKey.Interact);
             EngineLoop.Steps(2);
+            Assert.Contains(PhotonNetwork.Sent, e => e.Code == 80);
             var strike = GameObject.Find("Hunted Eye Laser 2").GetComponent<SemiLaser>().hurtCollider;
             Assert.False(GameObject.Find("Hunted Eye Laser 0").GetComponent<SemiLaser>().hurtCollider.playerLogic);
             Assert.True(strike.playerLogic);
@@ -154,6 +157,7 @@ namespace Hunted.Tests
             cast.AddComponent<PhotonView>();
             var shot = cast.AddComponent<SlowProjectile>();
             shot.spawner = staff.gameObject;
+            PhotonNetwork.Sent.Clear();
             survivor.transform.position = new Vector3(2f, 0f, 0f);
             for (int i = 0; i < 30 && shot != null; i++)
             {
@@ -161,6 +165,7 @@ namespace Hunted.Tests
                 EngineLoop.Step();
             }
             Assert.True(shot == null);
+            Assert.Contains(PhotonNetwork.Sent, e => e.Code == 81);
             var eye = GameObject.Find("Hunted Planted Eye 1").GetComponent<PlantedEye>();
             Assert.Equal(new Vector3(0f, 1.5f, 5.5f), eye.transform.position);
             EngineLoop.Steps(20);
