@@ -269,7 +269,7 @@ namespace Hunted.Tests
             World.Clear();
             World.Game();
             Lobby("Bots", bots);
-            PlayerPrefab();
+            World.PlayerPrefab();
             var host = World.Avatar("Host", "1", true);
             ann = World.Avatar("Ann", "2", false, World.RoomPlayer(2, "Ann"));
             var built = scene();
@@ -286,15 +286,6 @@ namespace Hunted.Tests
             var slider = Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Single(s => s.text == name);
             slider.SetValue(value);
             Object.DestroyImmediate(lobby.gameObject);
-        }
-
-        /// <summary>The game's player prefab, registered with Photon under its name.</summary>
-        private static void PlayerPrefab()
-        {
-            var avatar = World.Avatar("Player", null, false);
-            GameDirector.instance.PlayerList.Remove(avatar);
-            PhotonNetwork.Prefabs[avatar.gameObject.name] = EngineLoop.MakePrefab(avatar.gameObject);
-            World.Make<NetworkManager>("Network Manager").playerAvatarPrefab = avatar.gameObject;
         }
 
         private static ValuableObject Valuable(Vector3 at, float dollars)

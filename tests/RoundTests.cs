@@ -35,8 +35,11 @@ namespace Hunted.Tests
         [Fact]
         public void KillerPick_WithoutTheHostsAvatarARealPlayerIsPicked()
         {
-            var scene = Round(hostAvatar: false);
+            // Bots are never picked.
+            var scene = Round(hostAvatar: false, bots: 2);
             EngineLoop.Steps(40);
+            LobbyOptions.BotCount = 0;
+            Assert.Equal(3, GameDirector.instance.PlayerList.Count);
 
             Assert.Equal(SurvivorId, Room<string>("Hunted.Killer"));
             Assert.Equal(new[] { SurvivorId }, EnemyDirector.instance.debugNoVision);
@@ -307,12 +310,13 @@ namespace Hunted.Tests
         /// extraction module. As a client the survivor is the local player and the host has
         /// published itself as the killer and a one-point objective.
         /// </summary>
-        private static Scene Round(bool asClient = false, bool hostAvatar = true)
+        private static Scene Round(bool asClient = false, bool hostAvatar = true, int bots = 0)
         {
             _ = Plugin.Instance;
             World.Clear();
             World.Game();
-            LobbyOptions.BotCount = 0;
+            LobbyOptions.BotCount = bots;
+            if (bots > 0) World.PlayerPrefab();
             // Out of a level first, as between levels: the previous killer is cleared.
             EngineLoop.Steps(40);
             var scene = new Scene { Director = World.Make<RoundDirector>("Round Director") };

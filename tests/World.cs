@@ -94,6 +94,15 @@ namespace Hunted.Tests
             return avatar;
         }
 
+        /// <summary>The game's player prefab, registered with Photon under its name.</summary>
+        internal static void PlayerPrefab()
+        {
+            var avatar = Avatar("Player", null, false);
+            GameDirector.instance.PlayerList.Remove(avatar);
+            PhotonNetwork.Prefabs[avatar.gameObject.name] = EngineLoop.MakePrefab(avatar.gameObject);
+            Make<NetworkManager>("Network Manager").playerAvatarPrefab = avatar.gameObject;
+        }
+
         private static T Part<T>(GameObject parent, string name) where T : Component
         {
             var part = new GameObject(name);
