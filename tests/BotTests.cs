@@ -364,33 +364,19 @@ namespace Hunted.Tests
         /// <summary>The game's Void staff in its item catalogue, and its ceiling eye among the enemy setups.</summary>
         private static void EverseerAssets()
         {
-            var staff = Asset("Item Staff Void");
+            var staff = World.Asset("Item Staff Void");
             staff.AddComponent<PhotonView>();
             staff.AddComponent<ItemStaffVoid>();
-            var item = Asset("Item Staff Void Data").AddComponent<Item>();
+            var item = World.Asset("Item Staff Void Data").AddComponent<Item>();
             item.itemName = "Void Staff";
-            item.prefab = new PrefabRef { Prefab = staff, ResourcePath = "Items/Item Staff Void" };
-            PhotonNetwork.Prefabs[item.prefab.ResourcePath] = Prefab(staff);
+            item.prefab = World.Prefab("Items/Item Staff Void", staff);
             StatsManager.instance.itemDictionary["Item Staff Void"] = item;
 
-            var eye = Asset("Enemy - Ceiling Eye");
+            var eye = World.Asset("Enemy - Ceiling Eye");
             new GameObject("Visuals").AddComponent<EnemyCeilingEyeAnim>().transform.SetParent(eye.transform, false);
-            var setup = Asset("Enemy - Ceiling Eye Setup").AddComponent<EnemySetup>();
-            setup.spawnObjects.Add(new PrefabRef { Prefab = Prefab(eye), ResourcePath = "Enemies/Enemy - Ceiling Eye" });
+            var setup = World.Asset("Enemy - Ceiling Eye Setup").AddComponent<EnemySetup>();
+            setup.spawnObjects.Add(World.Prefab("Enemies/Enemy - Ceiling Eye", eye));
             EnemyDirector.instance.enemiesDifficulty1.Add(setup);
-        }
-
-        private static GameObject Asset(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go;
-        }
-
-        private static GameObject Prefab(GameObject asset)
-        {
-            EngineLoop.MakePrefab(asset).SetActive(true);
-            return asset;
         }
 
         private static PlayerAvatar[] Bots() =>

@@ -314,11 +314,11 @@ namespace Hunted.Tests
         {
             var director = EnemyDirector.instance;
             var bangs = Setup("Enemy - Bang");
-            bangs.spawnObjects.Add(Prefab("Enemies/Enemy - Bang Director", BangDirector()));
-            bangs.spawnObjects.Add(Prefab("Enemies/Enemy - Bang", Bang()));
+            bangs.spawnObjects.Add(World.Prefab("Enemies/Enemy - Bang Director", BangDirector()));
+            bangs.spawnObjects.Add(World.Prefab("Enemies/Enemy - Bang", Bang()));
             director.enemiesDifficulty1.Add(bangs);
             var eye = Setup("Enemy - Ceiling Eye");
-            eye.spawnObjects.Add(Prefab("Enemies/Enemy - Ceiling Eye", CeilingEye()));
+            eye.spawnObjects.Add(World.Prefab("Enemies/Enemy - Ceiling Eye", CeilingEye()));
             director.enemiesDifficulty1.Add(eye);
         }
 
@@ -331,13 +331,13 @@ namespace Hunted.Tests
             foreach (var (type, field) in new[] { (typeof(global::Hunted.Everseer), "_searched"), (typeof(PlantedEyes), "_visualSearched") })
                 type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             var stats = StatsManager.instance;
-            var cart = Asset("Item Cart Laser");
+            var cart = World.Asset("Item Cart Laser");
             var laser = Part(cart, "Semi Laser").AddComponent<SemiLaser>();
             laser.gameObject.AddComponent<LineRenderer>().positionCount = 2;
             laser.hurtCollider = Part(laser.gameObject, "Hurt Collider").AddComponent<HurtCollider>();
             cart.AddComponent<ItemCartLaser>().semiLaser = laser;
             stats.itemDictionary["Item Cart Laser"] = Item("Items/Item Cart Laser", cart);
-            var staff = Asset("Item Staff Void");
+            var staff = World.Asset("Item Staff Void");
             staff.AddComponent<PhotonView>();
             staff.AddComponent<PhysGrabObject>();
             staff.AddComponent<ItemEquippable>();
@@ -349,36 +349,22 @@ namespace Hunted.Tests
 
         private static Item Item(string path, GameObject prefab)
         {
-            var item = Asset(prefab.name + " Data").AddComponent<Item>();
+            var item = World.Asset(prefab.name + " Data").AddComponent<Item>();
             item.itemName = prefab.name;
-            item.prefab = Prefab(path, prefab);
+            item.prefab = World.Prefab(path, prefab);
             return item;
         }
 
         private static EnemySetup Setup(string name)
         {
-            var setup = Asset(name).AddComponent<EnemySetup>();
+            var setup = World.Asset(name).AddComponent<EnemySetup>();
             EngineLoop.MakePrefab(setup.gameObject);
             return setup;
         }
 
-        private static GameObject Asset(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            return go;
-        }
-
-        private static PrefabRef Prefab(string path, GameObject go)
-        {
-            PhotonNetwork.Prefabs[path] = EngineLoop.MakePrefab(go);
-            go.SetActive(true);
-            return new PrefabRef { Prefab = go, ResourcePath = path };
-        }
-
         private static GameObject BangDirector()
         {
-            var go = Asset("Enemy - Bang Director");
+            var go = World.Asset("Enemy - Bang Director");
             go.AddComponent<PhotonView>();
             go.AddComponent<EnemyBangDirector>();
             return go;
@@ -386,7 +372,7 @@ namespace Hunted.Tests
 
         private static GameObject Bang()
         {
-            var go = Asset("Enemy - Bang");
+            var go = World.Asset("Enemy - Bang");
             go.AddComponent<EnemyParent>();
             var body = Part(go, "Enable");
             body.AddComponent<PhotonView>();
@@ -404,7 +390,7 @@ namespace Hunted.Tests
 
         private static GameObject CeilingEye()
         {
-            var go = Asset("Enemy - Ceiling Eye");
+            var go = World.Asset("Enemy - Ceiling Eye");
             go.AddComponent<EnemyParent>();
             var visual = Part(go, "Visuals");
             visual.AddComponent<Animator>();

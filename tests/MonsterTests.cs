@@ -161,12 +161,12 @@ namespace Hunted.Tests
             inside.Truck = inside.inStartRoom = true;
             inside.Room = volume;
             Part<LevelPoint>(truck, "Truck Front", new Vector3(0f, 0f, -2f)).inStartRoom = true;
-            level.StartRooms.Add(Prefab(truck, "Level/"));
+            level.StartRooms.Add(World.Prefab("Level/" + truck.name, truck));
             var room = new GameObject("Room");
             room.AddComponent<Module>();
             foreach (var spot in new[] { new Vector3(-4f, 0f, -4f), new Vector3(4f, 0f, 4f), new Vector3(4f, 0f, -4f), new Vector3(-4f, 0f, 4f) })
                 Part<LevelPoint>(room, "Level Point", spot);
-            level.Modules.Add(Prefab(room, "Level/"));
+            level.Modules.Add(World.Prefab("Level/" + room.name, room));
             RunManager.instance.levels.Add(level);
             RunManager.instance.levelCurrent = level;
             var generator = new GameObject("Level Generator").AddComponent<LevelGenerator>();
@@ -183,8 +183,7 @@ namespace Hunted.Tests
                 // Made a prefab before it wakes, so only its copies join the director's list.
                 var monster = Monster(Vector3.zero, active: false).gameObject;
                 monster.name = part;
-                setup.spawnObjects.Add(Prefab(monster, "Enemies/"));
-                monster.SetActive(true);
+                setup.spawnObjects.Add(World.Prefab("Enemies/" + part, monster));
             }
             return setup;
         }
@@ -207,12 +206,6 @@ namespace Hunted.Tests
             parent.SetupDone = parent.Spawned = active;
             parent.SpawnedTimer = 300f;
             return parent;
-        }
-
-        private static PrefabRef Prefab(GameObject go, string folder)
-        {
-            PhotonNetwork.Prefabs[folder + go.name] = EngineLoop.MakePrefab(go);
-            return new PrefabRef { Prefab = go, ResourcePath = folder + go.name };
         }
 
         private static T Part<T>(GameObject parent, string name, Vector3 position) where T : Component

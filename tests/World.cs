@@ -146,7 +146,7 @@ namespace Hunted.Tests
             var truckPoint = Part<LevelPoint>(truck, "Truck Point", new Vector3(0f, 0f, -5f));
             truckPoint.Truck = truckPoint.inStartRoom = true;
             truckPoint.Room = truckVolume;
-            level.StartRooms.Add(Prefab(truck));
+            level.StartRooms.Add(Prefab("Level/" + truck.name, truck));
 
             var room = new GameObject("Room");
             var module = room.AddComponent<Module>();
@@ -162,15 +162,28 @@ namespace Hunted.Tests
             var floor = Part<DirtFinderMapFloor>(room, "Map Floor", Vector3.zero);
             floor.MapObject = Part<MapObject>(floor.gameObject, "Map Object", Vector3.zero);
             Part<SpriteRenderer>(floor.MapObject.gameObject, "Sprite", Vector3.zero);
-            level.Modules.Add(Prefab(room));
+            level.Modules.Add(Prefab("Level/" + room.name, room));
 
             level.BlockObject = new PrefabRef { ResourcePath = "Level/Wall Plug" };
         }
 
-        private static PrefabRef Prefab(GameObject go)
+        /// <summary>An object made switched off, so it wakes only once it is a prefab or in place.</summary>
+        internal static GameObject Asset(string name)
         {
-            PhotonNetwork.Prefabs["Level/" + go.name] = EngineLoop.MakePrefab(go);
-            return new PrefabRef { Prefab = go, ResourcePath = "Level/" + go.name };
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>
+        /// Makes an object a prefab asset, registered with Photon under <paramref name="path"/>, and
+        /// switches it on, so its copies wake.
+        /// </summary>
+        internal static PrefabRef Prefab(string path, GameObject go)
+        {
+            PhotonNetwork.Prefabs[path] = EngineLoop.MakePrefab(go);
+            go.SetActive(true);
+            return new PrefabRef { Prefab = go, ResourcePath = path };
         }
 
         private static T Part<T>(GameObject parent, string name, Vector3 position) where T : Component
