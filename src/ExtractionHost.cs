@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Hunted;
 
 /// Host: once the game has fetched the extraction points, sets how many must be completed and their goal,
-/// keeps the round in line with it and presses every active point.
+/// keeps the round in line with it and presses every idle point.
 internal static class ExtractionHost
 {
     internal static void Tick()
@@ -30,7 +30,7 @@ internal static class ExtractionHost
         // Example: a $500 goal with 3 required points gives a haul goal of $1500.
         round.haulGoal = ExtractionState.Goal * ExtractionState.Required;
         foreach (var point in points)
-            if (point != null && point.currentState == ExtractionPoint.State.Active) point.ButtonPress();
+            if (point != null && point.currentState == ExtractionPoint.State.Idle) point.ButtonPress();
     }
 }
 

@@ -404,14 +404,18 @@ public class ExtractionPoint : MonoBehaviour
         ButtonPress();
     }
 
-    // An idle point becomes active.
+    // An idle point becomes active, and the round's current one, while no other point is active.
     public void ButtonPress()
     {
-        if (currentState == State.Idle) StateSet(State.Active);
+        RoundDirector round = RoundDirector.instance;
+        if (currentState != State.Idle) return;
+        if (round != null && round.extractionPointCurrent != null && round.extractionPointCurrent.currentState == State.Active) return;
+        StateSet(State.Active);
+        if (round != null) round.extractionPointCurrent = this;
     }
 
-    // An active point succeeds once the round's haul reaches its share of the haul goal; a
-    // successful point then completes and counts for the round.
+    // An active point succeeds once the round's haul reaches its share of the haul goal, and the
+    // haul it counted is extracted; a successful point then completes and counts for the round.
     public void Update()
     {
         bool start = stateStart;
@@ -421,7 +425,10 @@ public class ExtractionPoint : MonoBehaviour
         if (currentState == State.Active)
         {
             int goal = round.haulGoal / Mathf.Max(1, round.extractionPoints);
-            if (round.currentHaul > 0 && round.currentHaul >= goal) StateSet(State.Success);
+            if (round.currentHaul <= 0 || round.currentHaul < goal) return;
+            StateSet(State.Success);
+            foreach (GameObject valuable in round.dollarHaulList) Destroy(valuable);
+            round.dollarHaulList.Clear();
         }
         else if (currentState == State.Success && !start)
         {
@@ -474,6 +481,12 @@ public class ValuableObject : MonoBehaviour
     public float dollarValueCurrent;
     public bool dollarValueSet;
     public bool committedToExtraction;
+
+    // A valuable counts in the round's haul from its start.
+    void Start()
+    {
+        if (RoundDirector.instance != null) RoundDirector.instance.dollarHaulList.Add(gameObject);
+    }
 
     // Once: the current value starts at the original.
     public void DollarValueSetLogic()

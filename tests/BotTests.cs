@@ -106,16 +106,18 @@ namespace Hunted.Tests
             var point = Round(1, out _, () =>
             {
                 World.Make<RoundDirector>("Round Director");
-                Valuable(new Vector3(8f, 0f, 0f), 900f);
+                Valuable(new Vector3(8f, 0f, 0f), 1500f);
+                Valuable(new Vector3(-8f, 0f, 0f), 1500f);
                 return ExtractionPointAt(new Vector3(0f, 0f, 20f));
             });
-            point.ButtonPress();
-            var valuable = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Single();
+            var valuables = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
 
-            EngineLoop.Steps(60 * 30);
+            EngineLoop.Steps(60 * 60);
 
-            Assert.Contains(Plugin.Log, line => line.StartsWith("Info: Bot 1 brought a valuable ($900) to an extraction point"));
-            Assert.True(ExtractionPatches.InZone(point, valuable.transform.position));
+            // The host opened the point; the load is extracted there.
+            Assert.Contains(Plugin.Log, line => line.StartsWith("Info: Bot 1 brought a valuable ($1500) to an extraction point"));
+            Assert.All(valuables, valuable => Assert.True(valuable == null));
+            Assert.Equal(ExtractionPoint.State.Complete, point.currentState);
         }
 
         [Theory]
@@ -155,7 +157,6 @@ namespace Hunted.Tests
                 World.Make<RoundDirector>("Round Director");
                 return ExtractionPointAt(new Vector3(0f, 0f, 20f));
             });
-            point.ButtonPress();
             var head = ann.playerDeathHead;
             head.gameObject.AddComponent<Rigidbody>();
             head.physGrabObject = head.gameObject.AddComponent<PhysGrabObject>();
@@ -299,7 +300,6 @@ namespace Hunted.Tests
             valuable.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
             valuable.dollarValueOriginal = dollars;
             valuable.DollarValueSetLogic();
-            RoundDirector.instance.dollarHaulList.Add(go);
             return valuable;
         }
 

@@ -48,26 +48,33 @@ namespace Hunted.Tests
         [Fact]
         public void Extraction_RequiredPointsGoalZonesMarkersAndSync()
         {
-            var scene = Round();
+            var scene = Round(survivors: 2);
             EngineLoop.Steps(40);
 
-            // One survivor: one point required, goal 30 hundreds.
-            Assert.Equal("3000|1", Room<string>("Hunted.Gen"));
-            Assert.Equal(1, scene.Director.extractionPoints);
-            Assert.Equal(3000, scene.Director.haulGoal);
+            // Two survivors: two points required, goal 30 hundreds each.
+            Assert.Equal("3000|2", Room<string>("Hunted.Gen"));
+            Assert.Equal(2, scene.Director.extractionPoints);
+            Assert.Equal(6000, scene.Director.haulGoal);
             Assert.False(scene.StartRoomPoint.gameObject.activeSelf);
-            Assert.All(scene.Points, p => Assert.True(Shown(p.mapInactive[0]) && !Shown(p.mapActive[0])));
+            var door = scene.Truck.GetComponentInChildren<TruckDoor>();
 
-            // The round opens its points; the haul lies in the first point's zone only.
-            foreach (var point in scene.Points) point.StateSet(ExtractionPoint.State.Active);
-            Haul(scene, scene.Points[0].extractionArea.transform.position, 3000);
-            EngineLoop.Steps(40);
+            // The host opens one point at a time; the haul carried into its zone is extracted there.
+            for (int done = 1; done <= 2; done++)
+            {
+                var open = scene.Points.Single(p => p.currentState == ExtractionPoint.State.Active);
+                Assert.True(Shown(open.mapActive[0]) && !Shown(open.mapInactive[0]));
+                Assert.All(scene.Points.Where(p => p.currentState == ExtractionPoint.State.Idle), p => Assert.True(Shown(p.mapInactive[0])));
+                Assert.False(door.open);
+                var haul = Haul(open.extractionArea.transform.position, 3000);
+                EngineLoop.Steps(40);
 
-            Assert.Equal(ExtractionPoint.State.Complete, scene.Points[0].currentState);
-            Assert.All(scene.Points.Skip(1), p => Assert.Equal(ExtractionPoint.State.Active, p.currentState));
-            Assert.Equal(1, scene.Director.extractionPointsCompleted);
-            Assert.True(Shown(scene.Points[0].mapUsed[0]) && !Shown(scene.Points[0].mapActive[0]));
-            Assert.True(Shown(scene.Points[1].mapActive[0]) && !Shown(scene.Points[1].mapInactive[0]));
+                Assert.Equal(ExtractionPoint.State.Complete, open.currentState);
+                Assert.True(Shown(open.mapUsed[0]) && !Shown(open.mapActive[0]));
+                Assert.Equal(done, scene.Director.extractionPointsCompleted);
+                Assert.True(haul == null);
+                Assert.Empty(scene.Director.dollarHaulList);
+            }
+            Assert.True(door.open);
 
             // A client takes the host's published objective.
             PhotonNetwork.IsMasterClient = false;
@@ -212,9 +219,12 @@ namespace Hunted.Tests
             StatsManager.instance.itemDictionary["Item Cart Medium"] = item;
             EngineLoop.Steps(200);
 
+            // The carts stand at the points still waiting, not at the open one.
+            var waiting = scene.Points.Where(p => p.currentState != ExtractionPoint.State.Active).ToList();
             var carts = Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None);
-            Assert.Equal(scene.Points.Count, carts.Length);
-            Assert.All(scene.Points, p => Assert.Contains(carts, c => c.transform.position == p.platform.position + Vector3.up * 0.8f));
+            Assert.Equal(scene.Points.Count - 1, waiting.Count);
+            Assert.Equal(waiting.Count, carts.Length);
+            Assert.All(waiting, p => Assert.Contains(carts, c => c.transform.position == p.platform.position + Vector3.up * 0.8f));
 
             // A bought cart stays out of the truck.
             World.Make<ItemManager>("Item Manager").purchasedItems.Add(item);
@@ -310,7 +320,7 @@ namespace Hunted.Tests
         /// extraction module. As a client the survivor is the local player and the host has
         /// published itself as the killer and a one-point objective.
         /// </summary>
-        private static Scene Round(bool asClient = false, bool hostAvatar = true, int bots = 0)
+        private static Scene Round(bool asClient = false, bool hostAvatar = true, int bots = 0, int survivors = 1)
         {
             _ = Plugin.Instance;
             World.Clear();
@@ -322,6 +332,7 @@ namespace Hunted.Tests
             var scene = new Scene { Director = World.Make<RoundDirector>("Round Director") };
             World.Make<Map>("Map");
             var survivorPlayer = World.RoomPlayer(2, "Survivor");
+            for (int actor = 3; actor <= survivors + 1; actor++) World.RoomPlayer(actor, "Survivor " + actor);
             scene.Host = hostAvatar ? World.Avatar("Host", HostId, !asClient, PhotonNetwork.LocalPlayer) : null;
             scene.Survivor = World.Avatar("Survivor", SurvivorId, asClient, survivorPlayer);
 
@@ -423,15 +434,13 @@ namespace Hunted.Tests
             return floor;
         }
 
-        /// <summary>A valuable of the given worth lying at the position, counted in the round's haul.</summary>
-        private static void Haul(Scene scene, Vector3 position, int dollars)
+        /// <summary>A valuable of the given worth lying at the position.</summary>
+        private static ValuableObject Haul(Vector3 position, int dollars)
         {
             var valuable = World.Make<ValuableObject>("Haul");
             valuable.transform.position = position;
             valuable.dollarValueOriginal = valuable.dollarValueCurrent = dollars;
-            scene.Director.dollarHaulList.Add(valuable.gameObject);
-            scene.Director.currentHaul += dollars;
-            scene.Director.currentHaulMax += dollars;
+            return valuable;
         }
 
         /// <summary>The HUD's extraction goal counter, a text on a UI object.</summary>
