@@ -58,16 +58,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency, SoftDependency }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 }
 
@@ -104,15 +97,7 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -121,7 +106,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
                 throw new ArgumentException("maxValue is below minValue");
@@ -135,8 +120,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigEntryBase.Serialize(MinValue) + " to " + ConfigEntryBase.Serialize(MaxValue);
@@ -198,8 +181,6 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        public event EventHandler SettingChanged;
-
         private T _typedValue;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
@@ -208,7 +189,7 @@ namespace BepInEx.Configuration
             _typedValue = ClampValue(defaultValue);
         }
 
-        // Clamped through the description's acceptable values; a change raises SettingChanged.
+        // Clamped through the description's acceptable values; a change is saved (ConfigFile.SaveOnConfigSet).
         public T Value
         {
             get { return _typedValue; }
@@ -217,7 +198,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(_typedValue, value)) return;
                 _typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 OnSettingChanged();
             }
         }
@@ -240,8 +220,6 @@ namespace BepInEx.Configuration
         // Values read from the file for settings not bound (yet); Bind takes them up.
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
         private bool _reloading;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -366,8 +344,7 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public class ManualLogSource
     {
@@ -389,10 +366,8 @@ namespace BepInEx.Logging
             Logged?.Invoke(level, message);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

@@ -227,16 +227,10 @@ public class EnemySetup : MonoBehaviour
 
 public class EnemyVision : MonoBehaviour
 {
-    public Enemy Enemy;
     public float VisionDistance = 20f;
     // Player view id -> whether this enemy sees that player now.
     public Dictionary<int, bool> VisionTriggered = new Dictionary<int, bool>();
     public Action onVisionTriggered;
-
-    public void Awake()
-    {
-        Enemy = GetComponentInParent<Enemy>();
-    }
 
     public void Start()
     {

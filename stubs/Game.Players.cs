@@ -670,7 +670,7 @@ public class CameraCrawlPosition : MonoBehaviour
 
 public class Aim : MonoBehaviour
 {
-    public enum State { Normal, Grab, Grabbable }
+    public enum State { Normal }
 
     public static Aim instance;
     public State currentState;

@@ -486,8 +486,8 @@ public class ValuableObject : MonoBehaviour
 
 public class ValuableDirector : MonoBehaviour
 {
-    public enum ValuableDebug { Normal, All, None }
-    public enum CosmeticWorldObjectDebug { Normal, All, None }
+    public enum ValuableDebug { Normal, None }
+    public enum CosmeticWorldObjectDebug { None }
 
     public static ValuableDirector instance;
     public ValuableDebug valuableDebug;
@@ -530,7 +530,7 @@ public class ValuableDirector : MonoBehaviour
 
 public class ValuableVolume : MonoBehaviour
 {
-    public enum Type { Tiny, Small, Medium, Big, Wide, Tall, VeryTall }
+    public enum Type { Tiny, Small }
 
     public Type VolumeType;
 
@@ -544,13 +544,6 @@ public class ValuableVolume : MonoBehaviour
 // The "discovered" pop-up over a valuable; nothing to show here.
 public class ValuableDiscover : MonoBehaviour
 {
-    public static ValuableDiscover instance;
-
-    void Awake()
-    {
-        instance = this;
-    }
-
     public void New(PhysGrabObject _target)
     {
     }
@@ -584,7 +577,7 @@ public class Map : MonoBehaviour
         GameObject go = new GameObject("Map Valuable");
         go.transform.parent = transform;
         go.transform.position = _valuable.transform.position;
-        go.AddComponent<MapValuable>().target = _valuable;
+        go.AddComponent<MapValuable>();
     }
 
     public void AddCustom(MapCustom mapCustom, Sprite sprite, Color color)
@@ -625,10 +618,7 @@ public class MapCustomEntity : MonoBehaviour
     public float mapCustomHideTimer;
 }
 
-public class MapValuable : MonoBehaviour
-{
-    public ValuableObject target;
-}
+public class MapValuable : MonoBehaviour { }
 
 // A piece on the map: shown when its children are active.
 public class MapObject : MonoBehaviour
@@ -731,7 +721,7 @@ public class RunManager : MonoBehaviour
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, End }
+    public enum gameState { Load, Main }
 
     public static GameDirector instance;
     public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
@@ -778,13 +768,6 @@ public class StatsManager : MonoBehaviour
 public class PunManager : MonoBehaviour
 {
     public class ItemSpawn { }
-
-    public static PunManager instance;
-
-    void Awake()
-    {
-        instance = this;
-    }
 
     // Fills the truck's item volumes with the purchased items; no item volumes here.
     public void TruckPopulateItemVolumes(List<ItemSpawn> _itemSpawns)
@@ -845,7 +828,7 @@ public class PostProcessing : MonoBehaviour
 
 public class AudioManager : MonoBehaviour
 {
-    public enum AudioType { Default, Normal, Ambience, Music }
+    public enum AudioType { Normal }
 
     public static AudioManager instance;
     public AudioMixerGroup MusicMasterGroup;

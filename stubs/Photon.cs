@@ -40,13 +40,13 @@ namespace Photon.Pun
         }
 
         // Calls the [PunRPC] method of that name on this GameObject's components, here and now. One process:
-        // only the local client exists, so Others (and OthersBuffered) reach nobody.
+        // only the local client exists, so Others reach nobody.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered)
+            if (target == RpcTarget.Others)
                 return;
             parameters = parameters ?? new object[0];
-            var info = new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer, photonView = this };
+            var info = new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer };
             foreach (var component in gameObject.GetComponents<MonoBehaviour>())
             {
                 if (component == null) continue;
@@ -68,13 +68,12 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public Player Sender;
-        public PhotonView photonView;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
 
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others }
 
     public static class PhotonNetwork
     {
@@ -176,7 +175,7 @@ namespace Photon.Pun
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others = 0, All = 1, MasterClient = 2 }
+    public enum ReceiverGroup { Others, All, MasterClient }
 
     public class RaiseEventOptions
     {
@@ -199,8 +198,6 @@ namespace Photon.Realtime
         public int ActorNumber;
         public string NickName;
         public Hashtable CustomProperties = new Hashtable();
-
-        public bool IsLocal => this == Photon.Pun.PhotonNetwork.LocalPlayer;
 
         // Merges: a null value removes the key.
         public bool SetCustomProperties(Hashtable propertiesToSet)

@@ -4,11 +4,11 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Top = 258, Center = 514 }
+    public enum TextAlignmentOptions { Top, Center }
 
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
+    public enum TextWrappingModes { NoWrap, Normal }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
+    public enum TextOverflowModes { Overflow }
 
     public class TMP_FontAsset : Object { }
 
@@ -18,14 +18,13 @@ namespace TMPro
         public TMP_FontAsset font;
         public float fontSize = 36f;
         public float characterSpacing;
-        public TextAlignmentOptions alignment = TextAlignmentOptions.Top;
-        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
-        public TextOverflowModes overflowMode = TextOverflowModes.Overflow;
+        public TextAlignmentOptions alignment;
+        public TextWrappingModes textWrappingMode;
+        public TextOverflowModes overflowMode;
 
         // The older switch for textWrappingMode.
         public bool enableWordWrapping
         {
-            get => textWrappingMode != TextWrappingModes.NoWrap;
             set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         }
     }

@@ -56,15 +56,12 @@ namespace UnityEngine
             keywords = new HashSet<string>(source.keywords);
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
         public bool HasProperty(string name) =>
             (shader != null && shader.properties.Contains(name)) || colors.ContainsKey(name) || floats.ContainsKey(name)
             || ints.ContainsKey(name) || textures.ContainsKey(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
 
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetColor(string name, Color value) => colors[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public void SetFloat(string name, float value) => floats[name] = value;
@@ -85,8 +82,8 @@ namespace UnityEngine
         public bool forceRenderingOff;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
+        public LightProbeUsage lightProbeUsage;
+        public ReflectionProbeUsage reflectionProbeUsage;
 
         // World-space box; a plain renderer is a point at its transform.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -103,7 +100,6 @@ namespace UnityEngine
 
         public Material sharedMaterial
         {
-            get => _materials.Length > 0 ? _materials[0] : null;
             set
             {
                 if (_materials.Length == 0) _materials = new Material[1];
@@ -119,7 +115,6 @@ namespace UnityEngine
                 for (int i = 0; i < _materials.Length; i++) _materials[i] = Own(_materials[i]);
                 return (Material[])_materials.Clone();
             }
-            set => sharedMaterials = value;
         }
 
         public Material material
@@ -129,7 +124,6 @@ namespace UnityEngine
                 if (_materials.Length == 0) return null;
                 return _materials[0] = Own(_materials[0]);
             }
-            set => sharedMaterial = value;
         }
 
         private Material Own(Material shared)
@@ -179,7 +173,6 @@ namespace UnityEngine
 
     public class SpriteRenderer : Renderer
     {
-        public Sprite sprite;
         public Color color = Color.white;
     }
 
@@ -194,7 +187,6 @@ namespace UnityEngine
 
         public int positionCount
         {
-            get => _positions.Length;
             set => Array.Resize(ref _positions, Math.Max(0, value));
         }
 
@@ -219,7 +211,7 @@ namespace UnityEngine
         {
             private readonly ParticleSystem _system;
             internal MainModule(ParticleSystem system) { _system = system; }
-            public MinMaxGradient startColor { get => _system.startColor; set => _system.startColor = value; }
+            public MinMaxGradient startColor { set => _system.startColor = value; }
         }
 
         public struct MinMaxGradient
@@ -232,13 +224,13 @@ namespace UnityEngine
 
     public class ParticleSystemRenderer : Renderer { }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightType { Point }
 
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None, Hard }
 
     public class Light : Behaviour
     {
-        public LightType type = LightType.Point;
+        public LightType type;
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
@@ -269,7 +261,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioType { UNKNOWN = 0, WAV = 20, OGGVORBIS = 14, MPEG = 13 }
+    public enum AudioType { OGGVORBIS }
 
     public class AudioClip : Object
     {
@@ -277,8 +269,6 @@ namespace UnityEngine
         public int channels;
         public int frequency;
         public float[] data = new float[0];
-
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip
@@ -314,8 +304,6 @@ namespace UnityEngine
 
         public void Play() => isPlaying = true;
         public void Stop() { isPlaying = false; time = 0f; }
-        public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = true;
         // A one-shot is fire and forget: it does not change the playing state; it is only counted.
         public int oneShots;
         public AudioClip lastOneShot;
@@ -412,7 +400,7 @@ namespace UnityEngine
         }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {
@@ -513,7 +501,7 @@ namespace UnityEngine
 
     public class Avatar : Object { }
 
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public class Animator : Behaviour
     {
@@ -541,18 +529,18 @@ namespace UnityEngine
         public bool IsName(string name) => _name == name;
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGB24, RGBA32 }
 
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Bilinear }
 
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureWrapMode { Clamp }
 
     public class Texture : Object
     {
         public int width;
         public int height;
-        public FilterMode filterMode = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
+        public FilterMode filterMode;
+        public TextureWrapMode wrapMode;
     }
 
     public class Texture2D : Texture
@@ -689,11 +677,11 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Behaviour
     {
-        public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
+        public RenderMode renderMode;
         public int sortingOrder;
 
         // The outermost canvas among this one and its ancestors.
@@ -716,7 +704,6 @@ namespace UnityEngine
     {
         public float alpha = 1f;
         public bool blocksRaycasts = true;
-        public bool interactable = true;
     }
 
     public class CanvasRenderer : Component { }
@@ -729,19 +716,19 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off, On }
 
-    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum BlendMode { SrcAlpha, OneMinusSrcAlpha }
 
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CullMode { Off, Back }
 
-    public enum CompareFunction { Greater = 5, Always = 8 }
+    public enum CompareFunction { Greater, Always }
 
-    public enum RenderQueue { Overlay = 4000 }
+    public enum RenderQueue { Overlay }
 
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum LightProbeUsage { Off }
 
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off }
 }
 
 namespace UnityEngine.Rendering.PostProcessing
@@ -765,7 +752,7 @@ namespace UnityEngine.Rendering.PostProcessing
         public FloatParameter(float value = 0f) : base(value) { }
     }
 
-    public enum GradingMode { LowDefinitionRange = 0, HighDefinitionRange = 1, External = 2 }
+    public enum GradingMode { HighDefinitionRange }
 
     public class GradingModeParameter : ParameterOverride<GradingMode>
     {
@@ -782,26 +769,13 @@ namespace UnityEngine.Rendering.PostProcessing
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public class UnityEvent
     {
-        private readonly List<UnityAction> _listeners = new List<UnityAction>();
-
         // Listeners set up in the editor, by method name; the stand-in only lists them (there is no target to call).
         public List<string> persistentMethodNames = new List<string>();
 
         public int GetPersistentEventCount() => persistentMethodNames.Count;
         public string GetPersistentMethodName(int index) => persistentMethodNames[index];
-
-        public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
-
-        public void Invoke()
-        {
-            foreach (var call in _listeners.ToArray()) call();
-        }
     }
 }
 
@@ -828,9 +802,9 @@ namespace UnityEngine.UI
 
     public class AspectRatioFitter : MonoBehaviour
     {
-        public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
+        public enum AspectMode { EnvelopeParent }
 
-        public AspectMode aspectMode = AspectMode.None;
+        public AspectMode aspectMode;
         public float aspectRatio = 1f;
     }
 
@@ -844,19 +818,14 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
-    public enum ObstacleAvoidanceType
-    {
-        NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2,
-        GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4
-    }
+    public enum ObstacleAvoidanceType { LowQualityObstacleAvoidance }
 
     public struct NavMeshHit
     {
         public Vector3 position;
         public float distance;
-        public bool hit;
     }
 
     public class NavMeshPath
@@ -879,7 +848,7 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, distance = 0f, hit = true };
+            hit = new NavMeshHit { position = sourcePosition, distance = 0f };
             return true;
         }
 
@@ -892,7 +861,7 @@ namespace UnityEngine.AI
 
         public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, distance = float.PositiveInfinity, hit = false };
+            hit = new NavMeshHit { position = sourcePosition, distance = float.PositiveInfinity };
             return false;
         }
     }
@@ -906,7 +875,7 @@ namespace UnityEngine.AI
         public float radius = 0.5f;
         public float height = 2f;
         public int avoidancePriority = 50;
-        public ObstacleAvoidanceType obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
+        public ObstacleAvoidanceType obstacleAvoidanceType;
         public bool isStopped;
         public bool hasPath;
         public bool pathPending;
@@ -951,11 +920,7 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : YieldInstruction
-    {
-        public UnityWebRequest webRequest;
-        public bool isDone => true;
-    }
+    public class UnityWebRequestAsyncOperation : YieldInstruction { }
 
     public class DownloadHandler
     {
@@ -978,7 +943,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+        public enum Result { InProgress, Success, ConnectionError }
 
         public string url;
         public Result result = Result.InProgress;
@@ -1012,7 +977,7 @@ namespace UnityEngine.Networking
                 result = Result.Success;
                 error = null;
             }
-            return new UnityWebRequestAsyncOperation { webRequest = this };
+            return new UnityWebRequestAsyncOperation();
         }
 
         public void Dispose() { }

@@ -6,15 +6,11 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { None, DontUnloadUnusedAsset, HideAndDontSave }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None }
 
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
+    public enum FindObjectsInactive { Include }
 
     public class Object
     {
@@ -231,12 +227,10 @@ namespace UnityEngine
             foreach (var child in go.transform._children) Register(child.gameObject);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => _transform;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy =>
             !_destroyed && !_isAsset && _activeSelf && (_transform._parent == null || _transform._parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -415,14 +409,12 @@ namespace UnityEngine
         internal override Object NameHolder => (object)_gameObject != null ? _gameObject : (Object)this;
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string tag) => _gameObject.tag == tag;
 
         // Clears per-instance engine state after a MemberwiseClone (Instantiate).
         internal virtual void ResetClone() { }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
@@ -498,11 +490,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this) routine.done = true;
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in EngineLoop.Coroutines)
@@ -526,7 +513,6 @@ namespace UnityEngine
         int _resumeFrame;
         float _resumeTime;
         Coroutine _waitFor;
-        object _waitOperation;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -540,25 +526,14 @@ namespace UnityEngine
             {
                 if (done) return false;
                 if (_waitFor != null && !_waitFor.done) return false;
-                if (_waitOperation != null && !OperationDone(_waitOperation)) return false;
                 return Time.frameCount >= _resumeFrame && Time.time >= _resumeTime;
             }
-        }
-
-        // Anything else yielded (e.g. a web request's operation) is waited on through its isDone.
-        static bool OperationDone(object operation)
-        {
-            var property = operation.GetType().GetProperty("isDone", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            var field = property == null ? operation.GetType().GetField("isDone", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) : null;
-            object value = property != null ? property.GetValue(operation) : field?.GetValue(operation);
-            return !(value is bool b) || b;
         }
 
         // Runs the routine up to its next wait; a yielded IEnumerator runs nested until done.
         internal void Advance()
         {
             _waitFor = null;
-            _waitOperation = null;
             while (!done)
             {
                 if (stack.Count == 0) { done = true; return; }
@@ -574,9 +549,6 @@ namespace UnityEngine
                 if (!moved) { stack.Pop(); continue; }
                 switch (top.Current)
                 {
-                    case null:
-                        _resumeFrame = Time.frameCount + 1;
-                        return;
                     case WaitForSeconds wait:
                         _resumeTime = Time.time + wait.seconds;
                         _resumeFrame = Time.frameCount + 1;
@@ -588,8 +560,8 @@ namespace UnityEngine
                     case IEnumerator nested:
                         stack.Push(nested);
                         continue;
+                    // null, or anything else yielded (a web request's operation is done at once): the next frame.
                     default:
-                        _waitOperation = top.Current;
                         _resumeFrame = Time.frameCount + 1;
                         return;
                 }
@@ -603,8 +575,8 @@ namespace UnityEngine
         public static float deltaTime { get; set; }
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeScale { get; } = 1f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static int frameCount { get; set; }
     }
 
@@ -724,7 +696,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
     }
@@ -737,18 +708,10 @@ namespace UnityEngine
         public static Vector2 one => new Vector2(1f, 1f);
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override bool Equals(object other) => other is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => $"({x:F2}, {y:F2})";
@@ -763,11 +726,8 @@ namespace UnityEngine
         public static Vector2Int left => new Vector2Int(-1, 0);
         public static Vector2Int right => new Vector2Int(1, 0);
         public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
-        public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
-        public static Vector2Int operator *(Vector2Int a, int d) => new Vector2Int(a.x * d, a.y * d);
         public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-        public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
         public bool Equals(Vector2Int other) => this == other;
         public override bool Equals(object other) => other is Vector2Int v && this == v;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -810,7 +770,6 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
@@ -849,7 +808,6 @@ namespace UnityEngine
                 float ez = (float)Math.Atan2(2f * (w * z + x * y), 1f - 2f * (x * x + z * z));
                 return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
             }
-            set => this = Euler(value);
         }
         static float Wrap(float degrees) { degrees %= 360f; return degrees < 0f ? degrees + 360f : degrees; }
 
@@ -946,8 +904,6 @@ namespace UnityEngine
             return v + q.w * t + Vector3.Cross(u, t);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
         public override bool Equals(object other) => other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
         public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
@@ -983,12 +939,10 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-
         // Product of the scales up the parent chain (like Unity, ignoring skew).
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
@@ -1007,7 +961,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -1018,7 +971,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays) => SetParent(parent, worldPositionStays, true);
 
         internal void SetParent(Transform parent, bool worldPositionStays, bool activate)
@@ -1154,12 +1106,7 @@ namespace UnityEngine
             }
         }
 
-        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
         public static Color operator *(Color x, float f) => new Color(x.r * f, x.g * f, x.b * f, x.a * f);
-        public static Color operator *(float f, Color x) => x * f;
-        public static Color operator /(Color x, float f) => new Color(x.r / f, x.g / f, x.b / f, x.a / f);
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
         public override bool Equals(object other) => other is Color c && this == c;
@@ -1183,50 +1130,13 @@ namespace UnityEngine
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        public GradientColorKey[] colorKeys;
+        public GradientAlphaKey[] alphaKeys;
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
-        }
-
-        // Linear blend between the keys around `time`.
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            for (int i = 0; i < colorKeys.Length; i++)
-            {
-                var k = colorKeys[i];
-                if (time <= k.time || i == colorKeys.Length - 1)
-                {
-                    if (i == 0 || time >= k.time) c = k.color;
-                    else
-                    {
-                        var p = colorKeys[i - 1];
-                        c = Color.Lerp(p.color, k.color, (time - p.time) / Math.Max(k.time - p.time, 1e-6f));
-                    }
-                    break;
-                }
-            }
-            float alpha = 1f;
-            for (int i = 0; i < alphaKeys.Length; i++)
-            {
-                var k = alphaKeys[i];
-                if (time <= k.time || i == alphaKeys.Length - 1)
-                {
-                    if (i == 0 || time >= k.time) alpha = k.alpha;
-                    else
-                    {
-                        var p = alphaKeys[i - 1];
-                        alpha = Mathf.Lerp(p.alpha, k.alpha, (time - p.time) / Math.Max(k.time - p.time, 1e-6f));
-                    }
-                    break;
-                }
-            }
-            c.a = alpha;
-            return c;
         }
     }
 
