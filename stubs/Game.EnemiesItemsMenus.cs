@@ -498,12 +498,13 @@ public class HurtCollider : MonoBehaviour
     public float physHitTorque;
     public BreakImpact physImpact;
 
-    // Damages the player, tumbles it when playerTumbleTime is set, and pushes it away from the
-    // collider through the controller the caller owns.
+    // Damages the player (without playerKill, never below 1 health), tumbles it when playerTumbleTime
+    // is set, and pushes it away from the collider through the controller the caller owns.
     public void PlayerHurt(PlayerAvatar _player)
     {
         if (!playerLogic || _player == null) return;
-        if (_player.playerHealth != null && playerDamage > 0) _player.playerHealth.Hurt(playerDamage, false, -1, false);
+        if (_player.playerHealth != null && playerDamage > 0)
+            _player.playerHealth.Hurt(playerKill ? playerDamage : Mathf.Min(playerDamage, _player.playerHealth.health - 1), false, -1, false);
         if (playerTumbleTime > 0f && _player.tumble != null) _player.tumble.TumbleRequest(true, false);
         if (playerHitForce > 0f && _player.photonView != null && _player.photonView.IsMine && PlayerController.instance != null)
             PlayerController.instance.ForceImpulse((_player.transform.position - transform.position).normalized * playerHitForce);

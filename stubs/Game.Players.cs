@@ -791,20 +791,21 @@ public static class SemiFunc
             ? player.PlayerVisionTarget.VisionTransform.position
             : player.transform.position;
 
-    // Enabled players whose eyes are within range. Nothing blocks a ray (no geometry), so the ray check passes.
+    // Enabled players whose eyes are within range; with doRaycastCheck, only those with nothing on layerMask in between.
     public static List<PlayerAvatar> PlayerGetAllPlayerAvatarWithinRange(float range, Vector3 position, bool doRaycastCheck = false, LayerMask layerMask = default)
     {
         var found = new List<PlayerAvatar>();
         foreach (PlayerAvatar player in GameDirector.instance.PlayerList)
-            if (player != null && !player.isDisabled && Vector3.Distance(position, VisionPosition(player)) < range)
+            if (player != null && !player.isDisabled && Vector3.Distance(position, VisionPosition(player)) < range
+                && !(doRaycastCheck && Physics.Linecast(position, VisionPosition(player), layerMask, QueryTriggerInteraction.Ignore)))
                 found.Add(player);
         return found;
     }
 
-    // As above; with no geometry every player in range is in sight.
+    // As above, only those in sight: nothing that blocks vision in between.
     public static List<PlayerAvatar> PlayerGetAllPlayerAvatarWithinRangeAndVision(float range, Vector3 position, PhysGrabObject thisPhysGrabObject = null)
     {
-        return PlayerGetAllPlayerAvatarWithinRange(range, position);
+        return PlayerGetAllPlayerAvatarWithinRange(range, position, true, LayerMaskGetVisionObstruct());
     }
 
     public static PlayerAvatar PlayerGetNearestPlayerAvatarWithinRange(float range, Vector3 position, bool doRaycastCheck = false, LayerMask layerMask = default)

@@ -13,6 +13,8 @@ public class Level : MonoBehaviour
 {
     public List<PrefabRef> StartRooms = new List<PrefabRef>();
     public PrefabRef BlockObject;
+    // The level's ambient light, which the environment director sets each frame.
+    public Color AmbientColor = new Color(0.212f, 0.227f, 0.259f, 1f);
     // The level's room modules (their rooms, level points and lights): one goes on each active tile.
     public List<PrefabRef> Modules = new List<PrefabRef>();
 }
@@ -534,10 +536,19 @@ public class ValuableVolume : MonoBehaviour
 
     public Type VolumeType;
 
-    // The colliders on the given layers inside the volume's box: physics finds nothing here.
+    // The enabled colliders on the given layers whose bounds meet the volume's box (its position and scale).
     public Collider[] OverlapBoxCheck(LayerMask _mask)
     {
-        return new Collider[0];
+        var found = new List<Collider>();
+        var volume = new Bounds(transform.position, transform.lossyScale);
+        foreach (Collider collider in FindObjectsByType<Collider>(FindObjectsSortMode.None))
+        {
+            if (!collider.enabled || (_mask & (1 << collider.gameObject.layer)) == 0) continue;
+            var box = volume;
+            box.Expand(collider.bounds.size);
+            if (box.Contains(collider.bounds.center)) found.Add(collider);
+        }
+        return found.ToArray();
     }
 }
 
@@ -806,8 +817,11 @@ public class EnvironmentDirector : MonoBehaviour
         AmbientLightLogic();
     }
 
+    // The current level's ambient light, set afresh each frame.
     public void AmbientLightLogic()
     {
+        Level level = RunManager.instance != null ? RunManager.instance.levelCurrent : null;
+        if (level != null) RenderSettings.ambientLight = level.AmbientColor;
     }
 
     // No fog or camera far plane here: the overrides are kept as asked.

@@ -422,8 +422,8 @@ namespace UnityEngine
         public Collider collider;
     }
 
-    // No geometry but what a caller puts in Geometry: rays and lines hit only those colliders' bounds;
-    // every other cast and check finds nothing.
+    // No geometry but what a caller puts in Geometry: rays, lines, sphere casts and capsule checks meet
+    // only those colliders' bounds (grown by the radius); RaycastAll finds nothing.
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
@@ -432,19 +432,34 @@ namespace UnityEngine
         public static readonly List<Collider> Geometry = new List<Collider>();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        // The nearest Geometry collider that a sphere of the radius, moved along the ray, first touches.
+        private static bool Cast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
             var ray = direction.normalized;
             foreach (var collider in Geometry)
             {
-                if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy || (layerMask & (1 << collider.gameObject.layer)) == 0
-                    || (collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)) continue;
-                if (Enter(collider.bounds, origin, ray, out var distance, out var normal) && distance <= maxDistance
+                if (!Solid(collider, layerMask, queryTriggerInteraction)) continue;
+                if (Enter(Grown(collider, radius), origin, ray, out var distance, out var normal) && distance <= maxDistance
                     && (hitInfo.collider == null || distance < hitInfo.distance))
-                    hitInfo = new RaycastHit { point = origin + ray * distance, normal = normal, distance = distance, collider = collider };
+                    hitInfo = new RaycastHit { point = origin + ray * distance - normal * radius, normal = normal, distance = distance, collider = collider };
             }
             return hitInfo.collider != null;
+        }
+
+        private static bool Solid(Collider collider, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            collider != null && collider.enabled && collider.gameObject.activeInHierarchy && (layerMask & (1 << collider.gameObject.layer)) != 0
+            && !(collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore);
+
+        private static Bounds Grown(Collider collider, float radius)
+        {
+            var box = collider.bounds;
+            box.Expand(radius * 2f);
+            return box;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
@@ -490,14 +505,23 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        // Whether a Geometry collider's bounds, grown by the radius, meet the line from start to end.
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default;
+            foreach (var collider in Geometry)
+            {
+                if (!Solid(collider, layerMask, queryTriggerInteraction)) continue;
+                var box = Grown(collider, radius);
+                if (box.Contains(start) || box.Contains(end)
+                    || (Enter(box, start, (end - start).normalized, out var distance, out _) && distance <= (end - start).magnitude))
+                    return true;
+            }
             return false;
         }
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
 
         // The pairs told to ignore each other, both ways round.
         public static readonly HashSet<(Collider, Collider)> IgnoredPairs = new HashSet<(Collider, Collider)>();
