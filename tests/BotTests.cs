@@ -192,16 +192,20 @@ namespace Hunted.Tests
         [Fact]
         public void BotHidesInTheGamesHidingPlaceWhenItHearsTheKillerComingUnseen()
         {
-            // A floor, the game's hide trigger over it 4 m behind the bot, a wall in front, the
-            // killer 16 m off behind the wall.
+            // A floor, the game's hide trigger over it 4 m behind the bot, a nearer one 1.5 m behind
+            // with a post where a hider would lie, a wall in front, the killer 16 m off behind the wall.
             var killer = Round(1, out _, () =>
             {
                 Solid(new Vector3(0f, -0.5f, 0f), new Vector3(60f, 1f, 60f));
                 Solid(new Vector3(0f, 1.5f, 5f), new Vector3(6f, 3f, 0.3f));
-                var trigger = new GameObject("Hide Trigger") { layer = LayerMask.NameToLayer("HideTriggers") }.AddComponent<BoxCollider>();
-                trigger.isTrigger = true;
-                trigger.transform.position = new Vector3(0f, 0.4f, -4f);
-                trigger.size = new Vector3(1.5f, 0.8f, 1.5f);
+                foreach (var z in new[] { -4f, -1.5f })
+                {
+                    var trigger = new GameObject("Hide Trigger") { layer = LayerMask.NameToLayer("HideTriggers") }.AddComponent<BoxCollider>();
+                    trigger.isTrigger = true;
+                    trigger.transform.position = new Vector3(0f, 0.4f, z);
+                    trigger.size = new Vector3(1.5f, 0.8f, 1.5f);
+                }
+                Solid(new Vector3(0.2f, 0.5f, -1.5f), new Vector3(0.2f, 1f, 0.2f));
                 return KillerEyes(new Vector3(0f, 1.5f, 16f), Vector3.back);
             });
             var bot = Bots().Single();

@@ -164,12 +164,11 @@ namespace Hunted.Tests
 
         // ---- helpers ----
 
-        /// <summary>A multiplayer game with <paramref name="players"/> players in the room, in grey ambient light.</summary>
+        /// <summary>A multiplayer game with <paramref name="players"/> players in the room.</summary>
         private static void Room(int players)
         {
             _ = Plugin.Instance;
             _logStart = Plugin.Log.Count;
-            RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f);
             World.Clear();
             World.Game();
             World.Make<EnvironmentDirector>("Environment Director");
@@ -216,11 +215,11 @@ namespace Hunted.Tests
             return new Vector3(float.Parse(parts[0], CultureInfo.InvariantCulture), 0f, float.Parse(parts[1], CultureInfo.InvariantCulture));
         }
 
-        /// <summary>The ambient light (grey at the start) has taken the killer kind's hue.</summary>
+        /// <summary>The ambient light is the level's, washed once in the killer kind's colour.</summary>
         private static bool AmbientInKillerColour()
         {
-            Color c = RenderSettings.ambientLight, k = KillerKinds.Colour;
-            return Vector3.Dot(new Vector3(c.r, c.g, c.b).normalized, new Vector3(k.r, k.g, k.b).normalized) > 0.98f;
+            Color c = RenderSettings.ambientLight, k = KillerKinds.Tinted(RunManager.instance.levelCurrent.AmbientColor, 1.5f, 0.07f);
+            return Mathf.Max(Mathf.Abs(c.r - k.r), Mathf.Abs(c.g - k.g), Mathf.Abs(c.b - k.b)) < 0.001f;
         }
 
         private static int Tiles(Vector3 a, Vector3 b) =>

@@ -233,7 +233,8 @@ namespace Hunted.Tests
             var slot = new GameObject("Small Volume");
             slot.transform.position = new Vector3(centre[0], 0f, centre[1]);
             slot.AddComponent<ValuableVolume>().VolumeType = ValuableVolume.Type.Small;
-            var valuable = new GameObject("Valuable");
+            var valuable = new GameObject("Valuable") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            valuable.AddComponent<BoxCollider>();
             valuable.AddComponent<ValuableObject>().dollarValueOriginal = 100f;
             EngineLoop.MakePrefab(valuable);
             PhotonNetwork.Prefabs["Valuables/Valuable"] = valuable;
@@ -247,8 +248,14 @@ namespace Hunted.Tests
             Assert.Single(spawned);
             Assert.Equal(300f, spawned[0].dollarValueCurrent);
 
-            scene.Host.transform.position = scene.Survivor.transform.position = slot.transform.position + Vector3.right * 40f;
+            // Carried off the slot, with the players still next to it.
+            spawned[0].transform.position += Vector3.forward * 3f;
             EngineLoop.Steps(100, 1f);
+            Assert.Single(Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None));
+
+            // Away from the players, one more spawns and then holds the slot.
+            scene.Host.transform.position = scene.Survivor.transform.position = slot.transform.position + Vector3.right * 40f;
+            EngineLoop.Steps(200, 1f);
             Assert.Equal(2, Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Length);
         }
 
