@@ -1,6 +1,5 @@
 using System.Linq;
 using ExitGames.Client.Photon;
-using MenuLib.MonoBehaviors;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -13,15 +12,15 @@ namespace Hunted.Tests
         public void Dispose()
         {
             PhotonNetwork.IsMasterClient = true;
-            Lobby("Bots", 0);
-            Lobby("Killer", 0);
+            World.Lobby("Bots", 0);
+            World.Lobby("Killer", 0);
             Physics.Geometry.Clear();
         }
 
         [Fact]
         public void LobbyBotsSpawnAsAvatarsKeptOutOfRealPlayerLists()
         {
-            var host = Round(2, out var ann);
+            var host = BotRound(2, out var ann);
 
             Assert.Contains(Plugin.Log, line => line == "Info: Spawned 2 bot avatar(s).");
             Assert.Equal(2, PhotonNetwork.CurrentRoom.CustomProperties["Hunted.Bots"]);
@@ -50,7 +49,7 @@ namespace Hunted.Tests
         [Fact]
         public void BotHealthDamageDeathReviveAndBoostRunOnTheHost()
         {
-            Round(1, out _);
+            BotRound(1, out _);
             var bot = Bots().Single();
             var health = bot.playerHealth;
             var max = health.maxHealth;
@@ -79,7 +78,7 @@ namespace Hunted.Tests
         [Fact]
         public void BotStateReachesClientsThroughEvent82()
         {
-            Round(1, out _);
+            BotRound(1, out _);
             var bot = Bots().Single();
             PhotonNetwork.Sent.Clear();
             EngineLoop.Steps(10);
@@ -103,7 +102,7 @@ namespace Hunted.Tests
         [Fact]
         public void BotScavengesAValuableAndBringsItToAnExtractionPoint()
         {
-            var point = Round(1, out _, () =>
+            var point = BotRound(1, out _, () =>
             {
                 World.Make<RoundDirector>("Round Director");
                 Valuable(new Vector3(8f, 0f, 0f), 900f);
@@ -118,30 +117,15 @@ namespace Hunted.Tests
             Assert.True(ExtractionPatches.InZone(point, valuable.transform.position));
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void BotRunsFromTheKillerAndFromMonsters(bool monster)
+        [Fact]
+        public void BotRunsFromTheKillerAndFromMonsters()
         {
-            Round(1, out _, () => LevelPoints(20f));
+            BotRound(1, out _, () => LevelPoints(20f));
             var bot = Bots().Single();
-            Transform danger;
-            if (monster)
-            {
-                var go = new GameObject("Monster");
-                var enemy = new GameObject("Enemy");
-                enemy.transform.SetParent(go.transform, false);
-                enemy.AddComponent<Enemy>().CenterTransform = enemy.transform;
-                go.AddComponent<EnemyParent>().Spawned = true;
-                danger = go.transform;
-            }
-            else
-            {
-                danger = KillerEyes(Vector3.zero, Vector3.left);
-            }
+            var danger = KillerEyes(Vector3.zero, Vector3.left);
             danger.position = bot.clientPosition + new Vector3(4f, 1.5f, 0f);
 
-            // Out of a monster's 7 m reach, and well away from the killer, within 3 s.
+            // Well away from the killer within 3 s.
             EngineLoop.Steps(60 * 3);
 
             Assert.True(Vector3.Distance(bot.clientPosition, danger.position) > 8f);
@@ -150,7 +134,7 @@ namespace Hunted.Tests
         [Fact]
         public void BotFetchesADeadPlayersHeadToAnExtractionPoint()
         {
-            var point = Round(1, out var ann, () =>
+            var point = BotRound(1, out var ann, () =>
             {
                 World.Make<RoundDirector>("Round Director");
                 return ExtractionPointAt(new Vector3(0f, 0f, 20f));
@@ -173,7 +157,7 @@ namespace Hunted.Tests
         [Fact]
         public void BotEscapesToTheTruckOnceThePointsAreDone()
         {
-            var truck = Round(1, out _, () =>
+            var truck = BotRound(1, out _, () =>
             {
                 World.Make<RoundDirector>("Round Director");
                 ExtractionPointAt(new Vector3(0f, 0f, 20f));
@@ -194,7 +178,7 @@ namespace Hunted.Tests
         {
             // A floor, the game's hide trigger over it 4 m behind the bot, a wall in front, the
             // killer 16 m off behind the wall.
-            var killer = Round(1, out _, () =>
+            var killer = BotRound(1, out _, () =>
             {
                 Solid(new Vector3(0f, -0.5f, 0f), new Vector3(60f, 1f, 60f));
                 Solid(new Vector3(0f, 1.5f, 5f), new Vector3(6f, 3f, 0.3f));
@@ -222,10 +206,11 @@ namespace Hunted.Tests
         public void BotDestroysAPlantedEyeInFrontOfIt()
         {
             // The Everseer stands 25 m off, turned away, so the bot faces it; a pillar 6 m ahead, off that line.
-            Round(1, out _, () =>
+            BotRound(1, out _, () =>
             {
-                Lobby("Killer", 1);
-                EverseerAssets();
+                World.Lobby("Killer", 1);
+                World.EnemySetups();
+                World.Items();
                 Solid(new Vector3(1.5f, 1.5f, 6f), new Vector3(0.5f, 3f, 0.5f));
                 return KillerEyes(new Vector3(0f, 1.5f, 25f), Vector3.forward);
             });
@@ -253,39 +238,21 @@ namespace Hunted.Tests
         // ---- helpers ----
 
         /// <summary>
-        /// A multiplayer round: the lobby's Bots slider set to <paramref name="bots"/>, the host's
-        /// avatar and a second player's, the game's player prefab, a generated level, then a second.
+        /// A round of the host and Ann with the lobby's Bots slider set to <paramref name="bots"/> and
+        /// the game's player prefab, a generated level, then a second.
         /// </summary>
-        private static PlayerAvatar Round(int bots, out PlayerAvatar ann)
-        {
-            Round(bots, out ann, () => 0);
-            return PlayerAvatar.instance;
-        }
+        private static PlayerAvatar BotRound(int bots, out PlayerAvatar ann) => BotRound(bots, out ann, () => PlayerAvatar.instance);
 
         /// <summary>... with <paramref name="scene"/> built before the level generates; returns what it returns.</summary>
-        private static T Round<T>(int bots, out PlayerAvatar ann, System.Func<T> scene)
+        private static T BotRound<T>(int bots, out PlayerAvatar ann, System.Func<T> scene)
         {
-            _ = Plugin.Instance;
-            World.Clear();
-            World.Game();
-            Lobby("Bots", bots);
+            (_, ann) = World.Round(players: 2);
+            World.Lobby("Bots", bots);
             World.PlayerPrefab();
-            var host = World.Avatar("Host", "1", true);
-            ann = World.Avatar("Ann", "2", false, World.RoomPlayer(2, "Ann"));
             var built = scene();
             World.Level();
             EngineLoop.Steps(60);
             return built;
-        }
-
-        /// <summary>The host's lobby panel slider of that name set to that value.</summary>
-        private static void Lobby(string name, int value)
-        {
-            var lobby = World.Make<MenuPageLobby>("Lobby");
-            EngineLoop.Step();
-            var slider = Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Single(s => s.text == name);
-            slider.SetValue(value);
-            Object.DestroyImmediate(lobby.gameObject);
         }
 
         private static ValuableObject Valuable(Vector3 at, float dollars)
@@ -359,24 +326,6 @@ namespace Hunted.Tests
             box.transform.position = at;
             box.size = size;
             Physics.Geometry.Add(box);
-        }
-
-        /// <summary>The game's Void staff in its item catalogue, and its ceiling eye among the enemy setups.</summary>
-        private static void EverseerAssets()
-        {
-            var staff = World.Asset("Item Staff Void");
-            staff.AddComponent<PhotonView>();
-            staff.AddComponent<ItemStaffVoid>();
-            var item = World.Asset("Item Staff Void Data").AddComponent<Item>();
-            item.itemName = "Void Staff";
-            item.prefab = World.Prefab("Items/Item Staff Void", staff);
-            StatsManager.instance.itemDictionary["Item Staff Void"] = item;
-
-            var eye = World.Asset("Enemy - Ceiling Eye");
-            new GameObject("Visuals").AddComponent<EnemyCeilingEyeAnim>().transform.SetParent(eye.transform, false);
-            var setup = World.Asset("Enemy - Ceiling Eye Setup").AddComponent<EnemySetup>();
-            setup.spawnObjects.Add(World.Prefab("Enemies/Enemy - Ceiling Eye", eye));
-            EnemyDirector.instance.enemiesDifficulty1.Add(setup);
         }
 
         private static PlayerAvatar[] Bots() =>

@@ -1,7 +1,6 @@
 // The killer's body, limits, sword, vision, look, map, rescue and inventory, from the plug-in's start.
 using System.Linq;
 using ExitGames.Client.Photon;
-using MenuLib.MonoBehaviors;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
@@ -18,12 +17,9 @@ namespace Hunted.Tests
         /// <summary>A fresh multiplayer game whose lobby picked this kind of killer.</summary>
         private static void Game(KillerKind kind = KillerKind.Skelespawn)
         {
-            _ = Plugin.Instance;
             World.Clear();
             World.Game();
-            World.Make<MenuPageLobby>("Lobby");
-            EngineLoop.Step();
-            Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Last(s => s.text == "Killer").SetValue((int)kind);
+            World.Lobby("Killer", (int)kind);
         }
 
         private static PlayerAvatar Remote(string name, string steamId, int actor) =>
@@ -34,13 +30,6 @@ namespace Hunted.Tests
         {
             PhotonNetwork.IsMasterClient = false;
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "Hunted.Killer", killer.steamID } });
-        }
-
-        private static T Part<T>(Component owner, string name) where T : Component
-        {
-            var part = new GameObject(name);
-            part.transform.SetParent(owner.transform, false);
-            return part.AddComponent<T>();
         }
 
         private static Sound Footsteps() => new Sound { Sounds = new[] { AudioClip.Create("step", 10, 1, 10, false) } };
@@ -56,7 +45,7 @@ namespace Hunted.Tests
             sword.AddComponent<ItemBattery>();
             sword.AddComponent<ItemAttributes>().icon = new Sprite();
             var melee = sword.AddComponent<ItemMelee>();
-            melee.hurtCollider = Part<HurtCollider>(melee, "Hurt Collider");
+            melee.hurtCollider = World.Part<HurtCollider>(melee, "Hurt Collider");
             melee.hurtCollider.playerKill = true;
             var item = World.Make<Item>("Sword");
             item.itemName = "Sword";
@@ -75,10 +64,10 @@ namespace Hunted.Tests
             var ui = World.Make<InventoryUI>("Inventory UI");
             for (int i = 0; i < count; i++)
             {
-                var spot = Part<InventorySpot>(ui, "Spot " + i);
+                var spot = World.Part<InventorySpot>(ui, "Spot " + i);
                 spot.inventorySpotIndex = i;
-                spot.inventoryIcon = Part<Image>(spot, "Icon");
-                spot.batteryVisualLogic = Part<BatteryVisualLogic>(spot, "Battery");
+                spot.inventoryIcon = World.Part<Image>(spot, "Icon");
+                spot.batteryVisualLogic = World.Part<BatteryVisualLogic>(spot, "Battery");
             }
             return ui;
         }
@@ -126,13 +115,13 @@ namespace Hunted.Tests
         {
             Game();
             var ui = World.Make<InventoryUI>("Inventory UI");
-            for (int i = 0; i < 3; i++) Part<InventorySpot>(ui, "Spot " + i).inventorySpotIndex = i;
+            for (int i = 0; i < 3; i++) World.Part<InventorySpot>(ui, "Spot " + i).inventorySpotIndex = i;
             var survivor = World.Avatar("Survivor", "2626s", true);
             var killer = Remote("Killer", "2626k", 2);
             killer.footstepSound = Footsteps();
-            killer.localCamera = Part<PlayerLocalCamera>(killer, "Camera");
-            var eyes = killer.playerAvatarVisuals.playerEyes = Part<PlayerEyes>(killer.playerAvatarVisuals, "Eyes");
-            eyes.eyeLeft = Part<MeshRenderer>(eyes, "Eye").transform;
+            killer.localCamera = World.Part<PlayerLocalCamera>(killer, "Camera");
+            var eyes = killer.playerAvatarVisuals.playerEyes = World.Part<PlayerEyes>(killer.playerAvatarVisuals, "Eyes");
+            eyes.eyeLeft = World.Part<MeshRenderer>(eyes, "Eye").transform;
             ClientOf(killer);
             World.Level();
             EngineLoop.Steps(90);
@@ -179,7 +168,7 @@ namespace Hunted.Tests
             Assert.Equal(pace * HuntedConfig.SkelespawnWalkSpeed.Value, Vector3.Distance(from, killer.transform.position), 0.1f);
             Assert.Equal(pace, controller.MoveSpeed);
 
-            PhysGrabObject Thing(Component under) => Part<PhysGrabObject>(under, "Thing");
+            PhysGrabObject Thing(Component under) => World.Part<PhysGrabObject>(under, "Thing");
             var valuable = World.Make<ValuableObject>("Valuable").gameObject.AddComponent<PhysGrabObject>();
             var blocked = new[] { valuable, Thing(World.Make<PhysGrabCart>("Cart")), Thing(World.Make<EnemyRigidbody>("Monster")), Thing(survivor.playerDeathHead) };
             var grabber = killer.GetComponent<PhysGrabber>();
@@ -250,11 +239,11 @@ namespace Hunted.Tests
             Game();
             var camera = MainCamera();
             var killer = World.Avatar("Killer", "29k", true);
-            var flashlight = Part<FlashlightController>(killer, "Flashlight");
+            var flashlight = World.Part<FlashlightController>(killer, "Flashlight");
             flashlight.PlayerAvatar = killer;
             var seen = Remote("Seen", "29a", 2);
             var unseen = Remote("Unseen", "29b", 3);
-            Renderer Body(PlayerAvatar player) => Part<MeshRenderer>(player.playerAvatarVisuals, "Body");
+            Renderer Body(PlayerAvatar player) => World.Part<MeshRenderer>(player.playerAvatarVisuals, "Body");
             TextMeshProUGUI Label<T>(PlayerAvatar player) where T : Component
             {
                 var label = World.Make<T>(typeof(T).Name + " " + player.playerName);
@@ -315,9 +304,9 @@ namespace Hunted.Tests
             var health = World.Make<HealthUI>("Health UI");
             var energy = World.Make<EnergyUI>("Energy UI");
             var killer = World.Avatar("Killer", "30k", true);
-            killer.localCamera = Part<PlayerLocalCamera>(killer, "Camera");
-            var eyes = killer.playerAvatarVisuals.playerEyes = Part<PlayerEyes>(killer.playerAvatarVisuals, "Eyes");
-            var eye = Part<MeshRenderer>(eyes, "Eye");
+            killer.localCamera = World.Part<PlayerLocalCamera>(killer, "Camera");
+            var eyes = killer.playerAvatarVisuals.playerEyes = World.Part<PlayerEyes>(killer.playerAvatarVisuals, "Eyes");
+            var eye = World.Part<MeshRenderer>(eyes, "Eye");
             eyes.eyeLeft = eye.transform;
             var material = new Material(Shader.Find("Standard"));
             material.colors["_EmissionColor"] = Color.black;

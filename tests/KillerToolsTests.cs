@@ -1,12 +1,9 @@
 // Job 33 (the Skelespawn's bomber heads) and job 34 (the Everseer's mask, laser, staff and planted eyes).
 using System;
 using System.Linq;
-using System.Reflection;
 using ExitGames.Client.Photon;
-using MenuLib.MonoBehaviors;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.UI;
 using Xunit;
 
@@ -20,13 +17,13 @@ namespace Hunted.Tests
         {
             World.Clear();
             Physics.Geometry.Clear();
-            PickKind(Skelespawn);
+            World.Lobby("Killer", Skelespawn);
         }
 
         [Fact]
         public void BomberHeadIsTakenOutDroppedSentAtTheNearestSurvivorAndExplodes()
         {
-            var (_, survivor) = Round(Skelespawn);
+            var (_, survivor) = KillerRound(Skelespawn);
 
             Slot(1).HandleInput();
             EngineLoop.Steps(10);
@@ -57,7 +54,7 @@ namespace Hunted.Tests
         [Fact]
         public void BomberUsesRunOutAndRechargeAndALostHeadDestroysItselfAfterItsTime()
         {
-            var (_, survivor) = Round(Skelespawn);
+            var (_, survivor) = KillerRound(Skelespawn);
             var game = PhotonNetwork.InstantiateRoomObject("Enemies/Enemy - Bang", new Vector3(0f, 0f, -30f), Quaternion.identity);
             for (int i = 0; i < 4; i++)
             {
@@ -88,7 +85,7 @@ namespace Hunted.Tests
         [Fact]
         public void BomberUsesRechargeTwiceAsFastInTheKillerRoom()
         {
-            var (killer, _) = Round(Skelespawn, rooms: true);
+            var (killer, _) = KillerRound(Skelespawn, rooms: true);
             killer.transform.position = KillerRoom.KillerSpawn.Value;
             for (int i = 0; i < 3; i++)
             {
@@ -107,7 +104,7 @@ namespace Hunted.Tests
         [Fact]
         public void EverseerMaskChargesTheLaserAndItsShotHurtsSurvivorsButNeverTheKiller()
         {
-            var (killer, survivor) = Round(Everseer);
+            var (killer, survivor) = KillerRound(Everseer);
             PhotonNetwork.Sent.Clear();
             Slot(0).HandleInput();
             EngineLoop.Steps(5);
@@ -141,7 +138,7 @@ namespace Hunted.Tests
         [Fact]
         public void EverseerStaffIsSpawnedAndItsShotPlantsAnEyeThatRevealsTheNearestSurvivor()
         {
-            var (killer, survivor) = Round(Everseer);
+            var (killer, survivor) = KillerRound(Everseer);
             EngineLoop.Steps(120);
             var staff = UnityEngine.Object.FindObjectsByType<ItemStaffVoid>(FindObjectsSortMode.None).Single();
             Assert.Equal("Staff of Seeing", staff.GetComponent<ItemAttributes>().itemName);
@@ -181,7 +178,12 @@ namespace Hunted.Tests
             Receive(83, new object[] { true });
             Receive(80, new object[] { 3 }); // the laser is ready
             EngineLoop.Steps(2);
-            Assert.Equal(new Color(0.65f, 0.15f, 1f), killer.playerHealth.materialSpecialColor);
+            var purple = new Color(0.65f, 0.15f, 1f);
+            Assert.Equal(purple, killer.playerHealth.materialSpecialColor);
+            // A ready laser flashes his body every 0.15 s (a laser that is off, every 0.4 s).
+            killer.playerHealth.materialSpecialColor = Color.clear;
+            EngineLoop.Steps(12);
+            Assert.Equal(purple, killer.playerHealth.materialSpecialColor);
         }
 
         [Fact]
@@ -222,22 +224,15 @@ namespace Hunted.Tests
             PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, CustomData = data, Sender = 1 });
 
         /// <summary>
-        /// A client's game: the local survivor 'Sam' looking ahead from the origin, the host 'Host'
+        /// A client's game: the local survivor 'Ann' looking ahead from the origin, the host 'Host'
         /// published as an Everseer killer.
         /// </summary>
         private static PlayerAvatar ClientRound()
         {
-            _ = Plugin.Instance;
-            World.Clear();
-            World.Game();
-            EnemySetups();
-            Items();
-            PhotonNetwork.IsMasterClient = false;
-            var host = PhotonNetwork.LocalPlayer;
-            PhotonNetwork.LocalPlayer = World.RoomPlayer(2, "Sam");
+            var (_, survivor) = World.Round(players: 2, client: true);
+            World.EnemySetups();
+            World.Items();
             PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "Hunted.Killer", "1" }, { "Hunted.KillerKind", Everseer } });
-            World.Avatar("Host", "1", false, host);
-            var survivor = World.Avatar("Sam", "2", true);
             var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             World.Make<CameraUtils>("Camera Utils").MainCamera = camera;
             World.Level();
@@ -246,7 +241,6 @@ namespace Hunted.Tests
             camera.transform.position = Vector3.up * 1.5f;
             return survivor;
         }
-
 
         private static void Press(InputKey key)
         {
@@ -258,20 +252,16 @@ namespace Hunted.Tests
         private static int Steps(float seconds) => Mathf.CeilToInt(seconds * 60f) + 2;
 
         /// <summary>
-        /// A generated level with the host as the killer of that kind, a survivor 'Sam' whose blows
-        /// land on his own game (his view counts as ours), the camera at the killer's eyes and the inventory;
+        /// A generated level with the host as the killer of that kind, the survivor Ann whose blows
+        /// land on her own game (her view counts as ours), the camera at the killer's eyes and the inventory;
         /// with <paramref name="rooms"/> the level has rooms and a killer room.
         /// </summary>
-        private static (PlayerAvatar killer, PlayerAvatar survivor) Round(int kind, bool rooms = false)
+        private static (PlayerAvatar killer, PlayerAvatar survivor) KillerRound(int kind, bool rooms = false)
         {
-            _ = Plugin.Instance;
-            World.Clear();
-            World.Game();
-            PickKind(kind);
-            EnemySetups();
-            Items();
-            var killer = World.Avatar("Host", "1", true);
-            var survivor = World.Avatar("Sam", "2", false, World.RoomPlayer(2, "Sam"));
+            var (killer, survivor) = World.Round(players: 2);
+            World.Lobby("Killer", kind);
+            World.EnemySetups();
+            World.Items();
             survivor.photonView.IsMine = true;
             var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             camera.transform.SetParent(killer.transform, false);
@@ -280,11 +270,7 @@ namespace Hunted.Tests
             World.Make<CameraUtils>("Camera Utils").MainCamera = camera;
             var inventory = World.Make<Inventory>("Inventory");
             for (int i = 0; i < 3; i++)
-            {
-                var spot = new GameObject("Spot " + i).AddComponent<InventorySpot>();
-                spot.transform.SetParent(inventory.transform, false);
-                spot.inventorySpotIndex = i;
-            }
+                World.Part<InventorySpot>(inventory, "Spot " + i).inventorySpotIndex = i;
             World.Make<Map>("Map").CustomObject = new GameObject("Map Custom");
             World.Level(rooms: rooms);
             EngineLoop.Steps(30);
@@ -294,118 +280,9 @@ namespace Hunted.Tests
             return (killer, survivor);
         }
 
-        /// <summary>The host's lobby pick, through the lobby panel's Killer slider.</summary>
-        private static void PickKind(int kind)
-        {
-            var lobby = World.Make<MenuPageLobby>("Lobby");
-            EngineLoop.Step();
-            var slider = UnityEngine.Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Single(s => s.text == "Killer");
-            slider.SetValue(kind);
-            UnityEngine.Object.DestroyImmediate(lobby.gameObject);
-        }
-
         private static InventorySpot Slot(int index) => Inventory.instance.GetSpotByIndex(index);
 
         private static EnemyBang[] Heads() =>
             UnityEngine.Object.FindObjectsByType<EnemyBang>(FindObjectsSortMode.None).Where(b => b.GetComponent<BangerTag>() != null).ToArray();
-
-        /// <summary>The game's level-1 enemy setups the tools come from: the bang group and the ceiling eye.</summary>
-        private static void EnemySetups()
-        {
-            var director = EnemyDirector.instance;
-            var bangs = Setup("Enemy - Bang");
-            bangs.spawnObjects.Add(World.Prefab("Enemies/Enemy - Bang Director", BangDirector()));
-            bangs.spawnObjects.Add(World.Prefab("Enemies/Enemy - Bang", Bang()));
-            director.enemiesDifficulty1.Add(bangs);
-            var eye = Setup("Enemy - Ceiling Eye");
-            eye.spawnObjects.Add(World.Prefab("Enemies/Enemy - Ceiling Eye", CeilingEye()));
-            director.enemiesDifficulty1.Add(eye);
-        }
-
-        /// <summary>
-        /// The game's item catalogue: the cart laser and the void staff. The plug-in looks for the lasers
-        /// (and the ceiling eye) once per game; every round here is a fresh game with its own catalogue.
-        /// </summary>
-        private static void Items()
-        {
-            foreach (var (type, field) in new[] { (typeof(global::Hunted.Everseer), "_searched"), (typeof(PlantedEyes), "_visualSearched") })
-                type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            var stats = StatsManager.instance;
-            var cart = World.Asset("Item Cart Laser");
-            var laser = Part(cart, "Semi Laser").AddComponent<SemiLaser>();
-            laser.gameObject.AddComponent<LineRenderer>().positionCount = 2;
-            laser.hurtCollider = Part(laser.gameObject, "Hurt Collider").AddComponent<HurtCollider>();
-            cart.AddComponent<ItemCartLaser>().semiLaser = laser;
-            stats.itemDictionary["Item Cart Laser"] = Item("Items/Item Cart Laser", cart);
-            var staff = World.Asset("Item Staff Void");
-            staff.AddComponent<PhotonView>();
-            staff.AddComponent<PhysGrabObject>();
-            staff.AddComponent<ItemEquippable>();
-            staff.AddComponent<ItemBattery>();
-            staff.AddComponent<ItemAttributes>().itemName = "Void Staff";
-            staff.AddComponent<ItemStaffVoid>();
-            stats.itemDictionary["Item Staff Void"] = Item("Items/Item Staff Void", staff);
-        }
-
-        private static Item Item(string path, GameObject prefab)
-        {
-            var item = World.Asset(prefab.name + " Data").AddComponent<Item>();
-            item.itemName = prefab.name;
-            item.prefab = World.Prefab(path, prefab);
-            return item;
-        }
-
-        private static EnemySetup Setup(string name)
-        {
-            var setup = World.Asset(name).AddComponent<EnemySetup>();
-            EngineLoop.MakePrefab(setup.gameObject);
-            return setup;
-        }
-
-        private static GameObject BangDirector()
-        {
-            var go = World.Asset("Enemy - Bang Director");
-            go.AddComponent<PhotonView>();
-            go.AddComponent<EnemyBangDirector>();
-            return go;
-        }
-
-        private static GameObject Bang()
-        {
-            var go = World.Asset("Enemy - Bang");
-            go.AddComponent<EnemyParent>();
-            var body = Part(go, "Enable");
-            body.AddComponent<PhotonView>();
-            body.AddComponent<NavMeshAgent>();
-            body.AddComponent<EnemyNavMeshAgent>();
-            body.AddComponent<Enemy>();
-            body.AddComponent<EnemyBang>();
-            body.AddComponent<ParticleScriptExplosion>();
-            var rb = Part(body, "Rigidbody");
-            rb.AddComponent<Rigidbody>();
-            rb.AddComponent<PhysGrabObject>();
-            rb.AddComponent<EnemyRigidbody>();
-            return go;
-        }
-
-        private static GameObject CeilingEye()
-        {
-            var go = World.Asset("Enemy - Ceiling Eye");
-            go.AddComponent<EnemyParent>();
-            var visual = Part(go, "Visuals");
-            visual.AddComponent<Animator>();
-            visual.AddComponent<EnemyCeilingEyeAnim>();
-            var look = Part(Part(Part(Part(visual, "Main Animation"), "Eye Offset"), "Eye Shake"), "Eye LookAt");
-            Part(look, "Eye").AddComponent<MeshRenderer>();
-            Part(visual.transform.Find("Main Animation/Eye Offset").gameObject, "temp_beam");
-            return go;
-        }
-
-        private static GameObject Part(GameObject parent, string name)
-        {
-            var part = new GameObject(name);
-            part.transform.SetParent(parent.transform, false);
-            return part;
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using Photon.Pun;
 using UnityEngine;
@@ -10,11 +9,16 @@ namespace Hunted.Tests
     {
         private const float Tile = 15f; // LevelGenerator.ModuleWidth * TileSize
 
+        private readonly int _logStart = Plugin.Log.Count;
+
+        // Every test starts in grey ambient light.
+        public LevelTests() => RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f);
+
         [Fact]
         public void MapGridSizesTheLevelForTheSurvivors()
         {
             // Five players: four survivors, so 4 + 0 extra required + 2 extra spawned extraction rooms.
-            Round(players: 5);
+            World.Round(players: 5);
             var generator = Level();
 
             Assert.Equal(5, generator.LevelWidth); // 3 columns and a side column either side
@@ -30,7 +34,7 @@ namespace Hunted.Tests
         [Fact]
         public void SecondTruckStandsBeyondTheFarRowWithAnOpenDoorway()
         {
-            Round();
+            World.Round();
             var generator = Level();
 
             var trucks = Object.FindObjectsByType<StartRoom>(FindObjectsSortMode.None).OrderBy(r => r.transform.position.z).ToList();
@@ -51,11 +55,11 @@ namespace Hunted.Tests
         [Fact]
         public void KillerRoomIsPickedPublishedAndMarkedForTheKiller()
         {
-            var host = Round();
+            var (host, _) = World.Round();
             var generator = Level();
             EngineLoop.Steps(60);
 
-            var centre = Published();
+            var centre = World.KillerRoomCentre();
             var cell = new Vector2Int(Mathf.RoundToInt(centre.x / Tile) + 2, Mathf.RoundToInt((centre.z - Tile / 2f) / Tile));
             Assert.Contains(cell, new[] { new Vector2Int(2, 1), new Vector2Int(2, 2) });
             var room = generator.LevelGrid[cell.x, cell.y].module;
@@ -82,14 +86,10 @@ namespace Hunted.Tests
         [Fact]
         public void ClientTakesTheHostsKillerRoom()
         {
-            Room(players: 2);
-            PhotonNetwork.IsMasterClient = false;
-            PhotonNetwork.LocalPlayer = PhotonNetwork.CurrentRoom.Players[2];
-            World.Avatar("Host", "1", false, PhotonNetwork.CurrentRoom.Players[1]);
-            var ann = World.Avatar("Ann", "2", true);
+            var (_, ann) = World.Round(players: 2, client: true);
             // The host's choices, as they reach the client in the room properties.
             PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { "Hunted.Killer", "1" }, { "Hunted.KillerRoom", "0|37.5" } });
-            World.Level(rooms: true);
+            Level();
             // The host's room objects arrive: the killer room and the room north of it.
             var room = Object.Instantiate(PhotonNetwork.Prefabs["Level/Room"], new Vector3(0f, 0f, 37.5f), Quaternion.identity);
             var next = Object.Instantiate(PhotonNetwork.Prefabs["Level/Room"], new Vector3(0f, 0f, 52.5f), Quaternion.identity);
@@ -108,11 +108,9 @@ namespace Hunted.Tests
         [Fact]
         public void SurvivorsInTheKillerRoomCannotHideAndCallTheMonsters()
         {
-            Round(players: 2);
-            var ann = World.Avatar("Ann", "2", false, PhotonNetwork.CurrentRoom.Players[2]);
-            ann.photonView.ViewID = 902;
+            var (_, ann) = World.Round(players: 2);
             Level();
-            var centre = Published();
+            var centre = World.KillerRoomCentre();
             var monster = Monster(centre + new Vector3(0f, 0f, -15f));
             ann.SetState(true, false, false, false, false);
 
@@ -133,10 +131,9 @@ namespace Hunted.Tests
         [Fact]
         public void KillerSpawnsInTheKillerRoomAndSurvivorsAwayFromIt()
         {
-            var host = Round(players: 2);
-            var ann = World.Avatar("Ann", "2", false, PhotonNetwork.CurrentRoom.Players[2]);
+            var (host, ann) = World.Round(players: 2);
             var generator = Level();
-            var centre = Published();
+            var centre = World.KillerRoomCentre();
 
             Assert.Equal("1", KillerRole.KillerSteamId);
             Assert.Equal(0, Tiles(host.transform.position, centre));
@@ -148,7 +145,7 @@ namespace Hunted.Tests
         [Fact]
         public void MapDumpLogsTheGridEightSecondsAfterGeneration()
         {
-            Round();
+            World.Round();
             Level();
             EngineLoop.Steps(28, 0.25f);
             Assert.DoesNotContain(Log, line => line.StartsWith("Debug: \nLevel layout"));
@@ -164,33 +161,15 @@ namespace Hunted.Tests
 
         // ---- helpers ----
 
-        /// <summary>A multiplayer game with <paramref name="players"/> players in the room, in grey ambient light.</summary>
-        private static void Room(int players)
-        {
-            _ = Plugin.Instance;
-            _logStart = Plugin.Log.Count;
-            RenderSettings.ambientLight = new Color(0.2f, 0.2f, 0.2f);
-            World.Clear();
-            World.Game();
-            World.Make<EnvironmentDirector>("Environment Director");
-            for (var actor = 2; actor <= players; actor++) World.RoomPlayer(actor, "Player " + actor);
-        }
-
-        /// <summary><see cref="Room"/> with the host's avatar.</summary>
-        private static PlayerAvatar Round(int players = 1)
-        {
-            Room(players);
-            var host = World.Avatar("Host", "1", true);
-            host.photonView.ViewID = 901;
-            return host;
-        }
-
-        private static int _logStart;
-
         /// <summary>The log lines of this test.</summary>
-        private static System.Collections.Generic.IEnumerable<string> Log => Plugin.Log.Skip(_logStart);
+        private System.Collections.Generic.IEnumerable<string> Log => Plugin.Log.Skip(_logStart);
 
-        private static LevelGenerator Level() => World.Level(rooms: true);
+        /// <summary>The level with the prefabs of <see cref="World.Rooms"/>, under the game's environment director.</summary>
+        private static LevelGenerator Level()
+        {
+            World.Make<EnvironmentDirector>("Environment Director");
+            return World.Level(rooms: true);
+        }
 
         /// <summary>A spawned monster that sees 20 m and investigates when called.</summary>
         private static EnemyParent Monster(Vector3 position)
@@ -207,13 +186,6 @@ namespace Hunted.Tests
             go.SetActive(true);
             parent.Spawned = true;
             return parent;
-        }
-
-        /// <summary>The killer room's centre as the host published it.</summary>
-        private static Vector3 Published()
-        {
-            var parts = ((string)PhotonNetwork.CurrentRoom.CustomProperties["Hunted.KillerRoom"]).Split('|');
-            return new Vector3(float.Parse(parts[0], CultureInfo.InvariantCulture), 0f, float.Parse(parts[1], CultureInfo.InvariantCulture));
         }
 
         /// <summary>The ambient light (grey at the start) has taken the killer kind's hue.</summary>

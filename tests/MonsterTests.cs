@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Photon.Pun;
 using UnityEngine;
@@ -14,7 +13,7 @@ namespace Hunted.Tests
         [Fact]
         public void MonstersComeFromTheTopTiersStartInTheKillerRoomAndStay()
         {
-            Round();
+            World.Round();
             var director = EnemyDirector.instance;
             EnemySetup a = Setup("A"), b = Setup("B"), c = Setup("C", "C head");
             director.enemiesDifficulty1.Add(Setup("Weak"));
@@ -30,7 +29,7 @@ namespace Hunted.Tests
             // One monster per entry, each started in the killer room.
             var monsters = Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None);
             Assert.Equal(4, monsters.Length);
-            var room = KillerRoomCentre();
+            var room = World.KillerRoomCentre();
             Assert.All(monsters, m => Assert.True(m.Spawned && m.firstSpawnPointUsed && InRoom(m.Enemy.transform.position, room)));
 
             // 400 s later (the game's own stay is 300 s) they are all still out.
@@ -42,9 +41,7 @@ namespace Hunted.Tests
         [Fact]
         public void EnemiesLeaveTheKillerOut()
         {
-            var host = Round(players: 2);
-            var ann = World.Avatar("Ann", "2", false, PhotonNetwork.CurrentRoom.Players[2]);
-            ann.photonView.ViewID = 902;
+            var (host, ann) = World.Round(players: 2);
             Level();
             ann.Spawn(new Vector3(30f, 0f, 30f), Quaternion.identity);
             Assert.Equal("1", KillerRole.KillerSteamId);
@@ -65,9 +62,7 @@ namespace Hunted.Tests
         [Fact]
         public void EnemyTablesListEveryPlayerWithTheKiller()
         {
-            Round(players: 2);
-            var ann = World.Avatar("Ann", "2", false, PhotonNetwork.CurrentRoom.Players[2]);
-            ann.photonView.ViewID = 902;
+            World.Round(players: 2);
             Level();
             var enemy = Monster(new Vector3(30f, 0f, 30f)).GetComponentInChildren<Enemy>();
 
@@ -80,8 +75,7 @@ namespace Hunted.Tests
         [Fact]
         public void EndingSplitsMonstersBetweenTrucksAndTeleportsLandInTheKillerRoom()
         {
-            Round(players: 2);
-            var ann = World.Avatar("Ann", "2", false, PhotonNetwork.CurrentRoom.Players[2]);
+            var (_, ann) = World.Round(players: 2);
             var director = EnemyDirector.instance;
             director.enemiesDifficulty3.AddRange(new[] { Setup("A"), Setup("B") });
             director.enemiesDifficulty2.AddRange(new[] { Setup("C"), Setup("D") });
@@ -92,7 +86,7 @@ namespace Hunted.Tests
             Assert.Equal(4, monsters.Length);
 
             // Ann stands in the killer room: the game would teleport 10 m away from her, out of it.
-            var room = KillerRoomCentre();
+            var room = World.KillerRoomCentre();
             ann.Spawn(room, Quaternion.identity);
             var enemy = monsters[0].Enemy;
             var point = enemy.TeleportToPoint(10f);
@@ -116,8 +110,7 @@ namespace Hunted.Tests
         [Fact]
         public void MuseumBotIgnoresTheKiller()
         {
-            var host = Round(players: 2);
-            var ann = World.Avatar("Ann", "2", false, PhotonNetwork.CurrentRoom.Players[2]);
+            var (host, ann) = World.Round(players: 2);
             Level();
             var bot = World.Make<MuseumMegaSemiBot>("Museum Bot");
             bot.activationBox = bot.gameObject.AddComponent<BoxCollider>();
@@ -133,18 +126,6 @@ namespace Hunted.Tests
 
         // ---- helpers ----
 
-        /// <summary>A multiplayer round with the host (view 901) and <paramref name="players"/> players in the room.</summary>
-        private static PlayerAvatar Round(int players = 1)
-        {
-            _ = Plugin.Instance;
-            World.Clear();
-            World.Game();
-            for (var actor = 2; actor <= players; actor++) World.RoomPlayer(actor, "Player " + actor);
-            var host = World.Avatar("Host", "1", true);
-            host.photonView.ViewID = 901;
-            return host;
-        }
-
         /// <summary>
         /// Generates the run's level from a truck (a truck point and one in front of it) and a room
         /// module with four level points.
@@ -155,17 +136,17 @@ namespace Hunted.Tests
             var truck = new GameObject("Start Room");
             truck.AddComponent<StartRoom>();
             truck.AddComponent<Module>().StartRoom = true;
-            var volume = Part<RoomVolume>(truck, "Truck Volume", new Vector3(0f, 0f, -5f));
+            var volume = World.Part<RoomVolume>(truck, "Truck Volume", new Vector3(0f, 0f, -5f));
             volume.Truck = true;
-            var inside = Part<LevelPoint>(truck, "Truck Point", new Vector3(0f, 0f, -5f));
+            var inside = World.Part<LevelPoint>(truck, "Truck Point", new Vector3(0f, 0f, -5f));
             inside.Truck = inside.inStartRoom = true;
             inside.Room = volume;
-            Part<LevelPoint>(truck, "Truck Front", new Vector3(0f, 0f, -2f)).inStartRoom = true;
+            World.Part<LevelPoint>(truck, "Truck Front", new Vector3(0f, 0f, -2f)).inStartRoom = true;
             level.StartRooms.Add(World.Prefab("Level/" + truck.name, truck));
             var room = new GameObject("Room");
             room.AddComponent<Module>();
             foreach (var spot in new[] { new Vector3(-4f, 0f, -4f), new Vector3(4f, 0f, 4f), new Vector3(4f, 0f, -4f), new Vector3(-4f, 0f, 4f) })
-                Part<LevelPoint>(room, "Level Point", spot);
+                World.Part<LevelPoint>(room, "Level Point", spot);
             level.Modules.Add(World.Prefab("Level/" + room.name, room));
             RunManager.instance.levels.Add(level);
             RunManager.instance.levelCurrent = level;
@@ -196,7 +177,7 @@ namespace Hunted.Tests
             go.transform.position = position;
             go.AddComponent<PhotonView>();
             var parent = go.AddComponent<EnemyParent>();
-            var enemy = Part<Enemy>(go, "Enemy", Vector3.zero);
+            var enemy = World.Part<Enemy>(go, "Enemy");
             enemy.gameObject.AddComponent<EnemyVision>();
             enemy.gameObject.AddComponent<EnemyOnScreen>();
             enemy.gameObject.AddComponent<EnemyStateInvestigate>();
@@ -206,21 +187,6 @@ namespace Hunted.Tests
             parent.SetupDone = parent.Spawned = active;
             parent.SpawnedTimer = 300f;
             return parent;
-        }
-
-        private static T Part<T>(GameObject parent, string name, Vector3 position) where T : Component
-        {
-            var part = new GameObject(name);
-            part.transform.SetParent(parent.transform, false);
-            part.transform.localPosition = position;
-            return part.AddComponent<T>();
-        }
-
-        /// <summary>The killer room's centre as the host published it.</summary>
-        private static Vector3 KillerRoomCentre()
-        {
-            var parts = ((string)PhotonNetwork.CurrentRoom.CustomProperties["Hunted.KillerRoom"]).Split('|');
-            return new Vector3(float.Parse(parts[0], CultureInfo.InvariantCulture), 0f, float.Parse(parts[1], CultureInfo.InvariantCulture));
         }
 
         private static bool InRoom(Vector3 position, Vector3 centre) =>

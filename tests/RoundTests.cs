@@ -117,18 +117,14 @@ namespace Hunted.Tests
             EngineLoop.Steps(2);
             survivor.playerHealth.Hurt(30, false);
             Assert.Equal(70, survivor.playerHealth.health);
-        }
 
-        [Fact]
-        public void Trucks_KillerIsMovedOutOfTheTruck()
-        {
-            var scene = Round();
-            EngineLoop.Steps(40);
-            scene.Host.transform.position = scene.Truck.transform.position;
+            // Once the host makes this player the killer, the truck is out of bounds for him.
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "Hunted.Killer", SurvivorId } });
+            survivor.transform.position = scene.Truck.transform.position;
             EngineLoop.Steps(30);
 
-            Assert.False(scene.Host.RoomVolumeCheck.inTruck);
-            Assert.True(Vector3.Distance(scene.Host.transform.position, scene.Truck.transform.position) > 3f);
+            Assert.False(survivor.RoomVolumeCheck.inTruck);
+            Assert.True(Vector3.Distance(survivor.transform.position, scene.Truck.transform.position) > 3f);
             Assert.Contains(Plugin.Log, line => line == "Info: Killer tried to enter the truck and was moved out.");
         }
 
@@ -143,10 +139,18 @@ namespace Hunted.Tests
             EngineLoop.Steps(70, 1f);
 
             // After the start delay the clock runs: 12 minutes less the seconds since.
-            var left = Room<double>("Hunted.Deadline") - PhotonNetwork.Time;
+            var deadline = Room<double>("Hunted.Deadline");
+            var left = deadline - PhotonNetwork.Time;
             Assert.InRange(left, 700, 720);
             var clock = GameObject.Find("Hunted Round Clock").GetComponent<TextMeshProUGUI>();
             Assert.Equal($"{Mathf.CeilToInt((float)left) / 60}:{Mathf.CeilToInt((float)left) % 60:00}", clock.text);
+
+            // The clock turns red in the last minute.
+            while (deadline - PhotonNetwork.Time > 61) EngineLoop.Step(1f);
+            Assert.DoesNotContain("color", clock.text);
+            EngineLoop.Steps(10, 1f);
+            Assert.StartsWith("<color=#FF2A20>0:5", clock.text);
+            Assert.Null(Room<string>("Hunted.Result"));
 
             scene.Survivor.PlayerDeath(-1);
             EngineLoop.Steps(14, 1f);
@@ -159,41 +163,22 @@ namespace Hunted.Tests
             Assert.Same(arena, RunManager.instance.levelCurrent);
             // Out of the level the killer is cleared; the next level starts without a result.
             Assert.Null(Room<string>("Hunted.Killer"));
-            Round();
+            scene = Round();
             EngineLoop.Steps(2);
             Assert.Null(Room<string>("Hunted.Result"));
-        }
 
-        [Fact]
-        public void RoundEnd_SurvivorsEscapeOnlyInAnOpenTruck()
-        {
-            var scene = Round();
+            // There the survivors escape only in an open truck.
             EngineLoop.Steps(70, 1f);
             scene.Survivor.transform.position = scene.Truck.transform.position;
             EngineLoop.Steps(20, 1f);
             Assert.Null(Room<string>("Hunted.Result"));
-
             scene.Director.extractionPointsCompleted = 1;
             EngineLoop.Steps(20, 1f);
             Assert.Equal("THE SURVIVORS ESCAPED", Room<string>("Hunted.Result"));
-        }
 
-        [Fact]
-        public void RoundEnd_ClockTurnsRedInTheLastMinuteThenTimeIsUp()
-        {
-            var scene = Round();
-            GoalUi();
-            EngineLoop.Steps(70, 1f);
-            var deadline = Room<double>("Hunted.Deadline");
-            while (deadline - PhotonNetwork.Time > 61) EngineLoop.Step(1f);
-            var clock = GameObject.Find("Hunted Round Clock").GetComponent<TextMeshProUGUI>();
-            Assert.DoesNotContain("color", clock.text);
-
-            EngineLoop.Steps(10, 1f);
-            Assert.StartsWith("<color=#FF2A20>0:5", clock.text);
-            Assert.Null(Room<string>("Hunted.Result"));
-
-            EngineLoop.Steps(60, 1f);
+            // In the level after, the time runs out: the start delay, the 12 minutes and a few seconds.
+            scene = Round();
+            EngineLoop.Steps(70 + 12 * 60 + 10, 1f);
             Assert.Equal("TIME IS UP - THE KILLER WINS", Room<string>("Hunted.Result"));
             Assert.True(scene.Survivor.deadSet);
         }
@@ -334,7 +319,7 @@ namespace Hunted.Tests
             for (int i = 0; i < 600 && generator.State < LevelGenerator.LevelState.ConnectObjects; i++) EngineLoop.Step();
             foreach (var module in Object.FindObjectsByType<Module>(FindObjectsSortMode.None).Where(m => !m.StartRoom))
             {
-                Part(module.gameObject, "Level Point", Vector3.zero).AddComponent<LevelPoint>();
+                World.Part<LevelPoint>(module, "Level Point");
                 if (module.type == Module.Type.Extraction) scene.Points.Add(ExtractionPointIn(module));
             }
             scene.Points.Sort((a, b) => a.transform.position.z.CompareTo(b.transform.position.z));
@@ -363,11 +348,11 @@ namespace Hunted.Tests
             var module = room.AddComponent<Module>();
             module.StartRoom = true;
             Truck(room, new Vector3(0f, 0f, -4f)).Module = module;
-            var hall = Part(room, "Hall", new Vector3(0f, 0f, -12f));
+            var hall = World.Part(room, "Hall", new Vector3(0f, 0f, -12f));
             hall.AddComponent<RoomVolume>().Module = module;
             hall.AddComponent<BoxCollider>().size = new Vector3(6f, 4f, 6f);
-            Part(hall, "Level Point", Vector3.zero).AddComponent<LevelPoint>().inStartRoom = true;
-            Part(hall, "Extraction Point", Vector3.zero).AddComponent<ExtractionPoint>();
+            World.Part<LevelPoint>(hall, "Level Point").inStartRoom = true;
+            World.Part<ExtractionPoint>(hall, "Extraction Point");
             EngineLoop.MakePrefab(room);
             PhotonNetwork.Prefabs["Start Rooms/Start Room"] = room;
             return new PrefabRef { Prefab = room, ResourcePath = "Start Rooms/Start Room" };
@@ -376,18 +361,18 @@ namespace Hunted.Tests
         /// <summary>A truck: its room volume, door, screen, healer, charger, safety spawn and truck level point.</summary>
         private static RoomVolume Truck(GameObject parent, Vector3 position)
         {
-            var truck = Part(parent, "Truck", position);
+            var truck = World.Part(parent, "Truck", position);
             var volume = truck.AddComponent<RoomVolume>();
             volume.Truck = true;
             var box = truck.AddComponent<BoxCollider>();
             box.center = Vector3.up;
             box.size = new Vector3(4f, 3f, 6f);
-            Part(truck, "Door", new Vector3(0f, 0f, 3f)).AddComponent<TruckDoor>();
-            Part(truck, "Screen", Vector3.up).AddComponent<TruckScreenText>();
-            Part(truck, "Healer", Vector3.up).AddComponent<TruckHealer>();
-            Part(truck, "Charging Station", Vector3.up).AddComponent<ChargingStation>();
-            Part(truck, "Safety Spawn", Vector3.zero).AddComponent<TruckSafetySpawnPoint>();
-            var point = Part(truck, "Truck Point", Vector3.zero).AddComponent<LevelPoint>();
+            World.Part<TruckDoor>(truck, "Door", new Vector3(0f, 0f, 3f));
+            World.Part<TruckScreenText>(truck, "Screen", Vector3.up);
+            World.Part<TruckHealer>(truck, "Healer", Vector3.up);
+            World.Part<ChargingStation>(truck, "Charging Station", Vector3.up);
+            World.Part<TruckSafetySpawnPoint>(truck, "Safety Spawn");
+            var point = World.Part<LevelPoint>(truck, "Truck Point");
             point.Truck = true;
             point.inStartRoom = true;
             point.Room = volume;
@@ -397,17 +382,17 @@ namespace Hunted.Tests
         /// <summary>An extraction point as an extraction module holds it: zone, platform, area and map pieces.</summary>
         private static ExtractionPoint ExtractionPointIn(Module module)
         {
-            var go = Part(module.gameObject, "Extraction Point", new Vector3(0f, 0f, 3f));
+            var go = World.Part(module.gameObject, "Extraction Point", new Vector3(0f, 0f, 3f));
             var point = go.AddComponent<ExtractionPoint>();
-            point.roomVolume = Part(go, "Room Volume", Vector3.zero);
+            point.roomVolume = World.Part(go, "Room Volume");
             var volume = point.roomVolume.AddComponent<RoomVolume>();
             volume.Extraction = true;
             volume.Module = module;
             var zone = point.roomVolume.AddComponent<BoxCollider>();
             zone.center = Vector3.up;
             zone.size = new Vector3(4f, 2f, 4f);
-            point.platform = Part(go, "Platform", Vector3.zero).transform;
-            point.extractionArea = Part(go, "Extraction Area", Vector3.up * 0.5f);
+            point.platform = World.Part(go, "Platform").transform;
+            point.extractionArea = World.Part(go, "Extraction Area", Vector3.up * 0.5f);
             point.mapInactive = new[] { MapFloor(go, "Inactive", true) };
             point.mapActive = new[] { MapFloor(go, "Active", false) };
             point.mapUsed = new[] { MapFloor(go, "Used", false) };
@@ -416,10 +401,10 @@ namespace Hunted.Tests
 
         private static DirtFinderMapFloor MapFloor(GameObject point, string name, bool shown)
         {
-            var floor = Part(point, "Map Floor " + name, Vector3.zero).AddComponent<DirtFinderMapFloor>();
-            var piece = Part(Map.Instance.gameObject, "Map Piece " + name, point.transform.position);
+            var floor = World.Part<DirtFinderMapFloor>(point, "Map Floor " + name);
+            var piece = World.Part(Map.Instance.gameObject, "Map Piece " + name, point.transform.position);
             floor.MapObject = piece.AddComponent<MapObject>();
-            Part(piece, "Graphic", Vector3.zero).SetActive(shown);
+            World.Part(piece, "Graphic").SetActive(shown);
             return floor;
         }
 
@@ -443,14 +428,6 @@ namespace Hunted.Tests
         }
 
         private static bool Shown(DirtFinderMapFloor floor) => floor.MapObject.transform.GetChild(0).gameObject.activeSelf;
-
-        private static GameObject Part(GameObject parent, string name, Vector3 localPosition)
-        {
-            var part = new GameObject(name);
-            part.transform.SetParent(parent.transform, false);
-            part.transform.localPosition = localPosition;
-            return part;
-        }
 
         private static T Room<T>(string key) =>
             PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(key, out var value) && value is T typed ? typed : default;

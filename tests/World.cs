@@ -1,9 +1,13 @@
-// Builds the game's scene on the stand-ins for a test: players, a run, a generated level.
+// Builds the game's scene on the stand-ins for a test: players, a run, a generated level, the game's prefabs.
+using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using ExitGames.Client.Photon;
+using MenuLib.MonoBehaviors;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace Hunted.Tests
 {
@@ -94,6 +98,46 @@ namespace Hunted.Tests
             return avatar;
         }
 
+        /// <summary>
+        /// A multiplayer game with <paramref name="players"/> players in the room, the host's avatar
+        /// ('Host', view 901) and, with two players or more, player 2's ('Ann', view 902). The game is
+        /// the host's, or with <paramref name="client"/> Ann's.
+        /// </summary>
+        internal static (PlayerAvatar host, PlayerAvatar ann) Round(int players = 1, bool client = false)
+        {
+            Clear();
+            Game();
+            var hostPlayer = PhotonNetwork.LocalPlayer;
+            for (var actor = 2; actor <= players; actor++) RoomPlayer(actor, "Player " + actor);
+            if (client)
+            {
+                PhotonNetwork.IsMasterClient = false;
+                PhotonNetwork.LocalPlayer = PhotonNetwork.CurrentRoom.Players[2];
+            }
+            var host = Avatar("Host", "1", !client, hostPlayer);
+            host.photonView.ViewID = 901;
+            if (players < 2) return (host, null);
+            var ann = Avatar("Ann", "2", client, PhotonNetwork.CurrentRoom.Players[2]);
+            ann.photonView.ViewID = 902;
+            return (host, ann);
+        }
+
+        /// <summary>The host's lobby panel slider of that name set to that value.</summary>
+        internal static void Lobby(string slider, int value)
+        {
+            var lobby = Make<MenuPageLobby>("Lobby");
+            EngineLoop.Step();
+            Object.FindObjectsByType<REPOSlider>(FindObjectsSortMode.None).Single(s => s.text == slider).SetValue(value);
+            Object.DestroyImmediate(lobby.gameObject);
+        }
+
+        /// <summary>The killer room's centre as the host published it.</summary>
+        internal static Vector3 KillerRoomCentre()
+        {
+            var parts = ((string)PhotonNetwork.CurrentRoom.CustomProperties["Hunted.KillerRoom"]).Split('|');
+            return new Vector3(float.Parse(parts[0], CultureInfo.InvariantCulture), 0f, float.Parse(parts[1], CultureInfo.InvariantCulture));
+        }
+
         /// <summary>The game's player prefab, registered with Photon under its name.</summary>
         internal static void PlayerPrefab()
         {
@@ -101,13 +145,6 @@ namespace Hunted.Tests
             GameDirector.instance.PlayerList.Remove(avatar);
             PhotonNetwork.Prefabs[avatar.gameObject.name] = EngineLoop.MakePrefab(avatar.gameObject);
             Make<NetworkManager>("Network Manager").playerAvatarPrefab = avatar.gameObject;
-        }
-
-        private static T Part<T>(GameObject parent, string name) where T : Component
-        {
-            var part = new GameObject(name);
-            part.transform.SetParent(parent.transform, false);
-            return part.AddComponent<T>();
         }
 
         /// <summary>
@@ -150,7 +187,7 @@ namespace Hunted.Tests
 
             var room = new GameObject("Room");
             var module = room.AddComponent<Module>();
-            var volume = Part<RoomVolume>(room, "Room Volume", Vector3.zero);
+            var volume = Part<RoomVolume>(room, "Room Volume");
             volume.Module = module;
             volume.gameObject.AddComponent<BoxCollider>().size = new Vector3(15f, 6f, 15f);
             foreach (var spot in new[] { new Vector3(-4f, 0f, -4f), new Vector3(4f, 0f, 4f), new Vector3(4f, 0f, -4f) })
@@ -159,12 +196,104 @@ namespace Hunted.Tests
             var prop = lamp.gameObject.AddComponent<PropLight>();
             prop.lightComponent = lamp;
             prop.originalIntensity = lamp.intensity;
-            var floor = Part<DirtFinderMapFloor>(room, "Map Floor", Vector3.zero);
-            floor.MapObject = Part<MapObject>(floor.gameObject, "Map Object", Vector3.zero);
-            Part<SpriteRenderer>(floor.MapObject.gameObject, "Sprite", Vector3.zero);
+            var floor = Part<DirtFinderMapFloor>(room, "Map Floor");
+            floor.MapObject = Part<MapObject>(floor, "Map Object");
+            Part<SpriteRenderer>(floor.MapObject, "Sprite");
             level.Modules.Add(Prefab("Level/" + room.name, room));
 
             level.BlockObject = new PrefabRef { ResourcePath = "Level/Wall Plug" };
+        }
+
+        /// <summary>The game's level-1 enemy setups the killers' tools come from: the bang group and the ceiling eye.</summary>
+        internal static void EnemySetups()
+        {
+            var director = EnemyDirector.instance;
+            var bangs = Setup("Enemy - Bang");
+            bangs.spawnObjects.Add(Prefab("Enemies/Enemy - Bang Director", BangDirector()));
+            bangs.spawnObjects.Add(Prefab("Enemies/Enemy - Bang", Bang()));
+            director.enemiesDifficulty1.Add(bangs);
+            var eye = Setup("Enemy - Ceiling Eye");
+            eye.spawnObjects.Add(Prefab("Enemies/Enemy - Ceiling Eye", CeilingEye()));
+            director.enemiesDifficulty1.Add(eye);
+        }
+
+        /// <summary>
+        /// The game's item catalogue: the cart laser and the void staff. The plug-in looks for the lasers
+        /// (and the ceiling eye) once per game; every round here is a fresh game with its own catalogue.
+        /// </summary>
+        internal static void Items()
+        {
+            foreach (var (type, field) in new[] { (typeof(global::Hunted.Everseer), "_searched"), (typeof(PlantedEyes), "_visualSearched") })
+                type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            var stats = StatsManager.instance;
+            var cart = Asset("Item Cart Laser");
+            var laser = Part<SemiLaser>(cart, "Semi Laser");
+            laser.gameObject.AddComponent<LineRenderer>().positionCount = 2;
+            laser.hurtCollider = Part<HurtCollider>(laser, "Hurt Collider");
+            cart.AddComponent<ItemCartLaser>().semiLaser = laser;
+            stats.itemDictionary["Item Cart Laser"] = Item("Items/Item Cart Laser", cart);
+            var staff = Asset("Item Staff Void");
+            staff.AddComponent<PhotonView>();
+            staff.AddComponent<PhysGrabObject>();
+            staff.AddComponent<ItemEquippable>();
+            staff.AddComponent<ItemBattery>();
+            staff.AddComponent<ItemAttributes>().itemName = "Void Staff";
+            staff.AddComponent<ItemStaffVoid>();
+            stats.itemDictionary["Item Staff Void"] = Item("Items/Item Staff Void", staff);
+        }
+
+        private static Item Item(string path, GameObject prefab)
+        {
+            var item = Asset(prefab.name + " Data").AddComponent<Item>();
+            item.itemName = prefab.name;
+            item.prefab = Prefab(path, prefab);
+            return item;
+        }
+
+        private static EnemySetup Setup(string name)
+        {
+            var setup = Asset(name).AddComponent<EnemySetup>();
+            EngineLoop.MakePrefab(setup.gameObject);
+            return setup;
+        }
+
+        private static GameObject BangDirector()
+        {
+            var go = Asset("Enemy - Bang Director");
+            go.AddComponent<PhotonView>();
+            go.AddComponent<EnemyBangDirector>();
+            return go;
+        }
+
+        private static GameObject Bang()
+        {
+            var go = Asset("Enemy - Bang");
+            go.AddComponent<EnemyParent>();
+            var body = Part(go, "Enable");
+            body.AddComponent<PhotonView>();
+            body.AddComponent<NavMeshAgent>();
+            body.AddComponent<EnemyNavMeshAgent>();
+            body.AddComponent<Enemy>();
+            body.AddComponent<EnemyBang>();
+            body.AddComponent<ParticleScriptExplosion>();
+            var rb = Part(body, "Rigidbody");
+            rb.AddComponent<Rigidbody>();
+            rb.AddComponent<PhysGrabObject>();
+            rb.AddComponent<EnemyRigidbody>();
+            return go;
+        }
+
+        private static GameObject CeilingEye()
+        {
+            var go = Asset("Enemy - Ceiling Eye");
+            go.AddComponent<EnemyParent>();
+            var visual = Part(go, "Visuals");
+            visual.AddComponent<Animator>();
+            visual.AddComponent<EnemyCeilingEyeAnim>();
+            var offset = Part(Part(visual, "Main Animation"), "Eye Offset");
+            Part<MeshRenderer>(Part(Part(offset, "Eye Shake"), "Eye LookAt"), "Eye");
+            Part(offset, "temp_beam");
+            return go;
         }
 
         /// <summary>An object made switched off, so it wakes only once it is a prefab or in place.</summary>
@@ -186,11 +315,18 @@ namespace Hunted.Tests
             return new PrefabRef { Prefab = go, ResourcePath = path };
         }
 
-        private static T Part<T>(GameObject parent, string name, Vector3 position) where T : Component
+        /// <summary>A child object of <paramref name="parent"/>, at that local position.</summary>
+        internal static GameObject Part(GameObject parent, string name, Vector3 position = default)
         {
-            var part = Part<T>(parent, name);
+            var part = new GameObject(name);
+            part.transform.SetParent(parent.transform, false);
             part.transform.localPosition = position;
             return part;
         }
+
+        internal static T Part<T>(GameObject parent, string name, Vector3 position = default) where T : Component =>
+            Part(parent, name, position).AddComponent<T>();
+
+        internal static T Part<T>(Component owner, string name) where T : Component => Part<T>(owner.gameObject, name);
     }
 }
