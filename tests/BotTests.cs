@@ -105,8 +105,8 @@ namespace Hunted.Tests
             var point = BotRound(1, out _, () =>
             {
                 World.Make<RoundDirector>("Round Director");
-                Valuable(new Vector3(8f, 0f, 0f), 1500f);
-                Valuable(new Vector3(-8f, 0f, 0f), 1500f);
+                World.Valuable(new Vector3(8f, 0f, 0f), 1500f);
+                World.Valuable(new Vector3(-8f, 0f, 0f), 1500f);
                 return ExtractionPointAt(new Vector3(0f, 0f, 20f));
             });
             var valuables = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
@@ -258,20 +258,6 @@ namespace Hunted.Tests
             World.Level();
             EngineLoop.Steps(60);
             return built;
-        }
-
-        private static ValuableObject Valuable(Vector3 at, float dollars)
-        {
-            var go = new GameObject("Valuable");
-            go.transform.position = at;
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<BoxCollider>();
-            var valuable = go.AddComponent<ValuableObject>();
-            valuable.physGrabObject = go.AddComponent<PhysGrabObject>();
-            valuable.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
-            valuable.dollarValueOriginal = dollars;
-            valuable.DollarValueSetLogic();
-            return valuable;
         }
 
         /// <summary>An extraction point with its area and its room volume, a 4 m box.</summary>

@@ -65,7 +65,7 @@ namespace Hunted.Tests
                 Assert.True(Shown(open.mapActive[0]) && !Shown(open.mapInactive[0]));
                 Assert.All(scene.Points.Where(p => p.currentState == ExtractionPoint.State.Idle), p => Assert.True(Shown(p.mapInactive[0])));
                 Assert.False(door.open);
-                var haul = Haul(open.extractionArea.transform.position, 3000);
+                var haul = World.Valuable(open.extractionArea.transform.position, 3000);
                 EngineLoop.Steps(40);
 
                 Assert.Equal(ExtractionPoint.State.Complete, open.currentState);
@@ -424,15 +424,6 @@ namespace Hunted.Tests
             floor.MapObject = piece.AddComponent<MapObject>();
             World.Part(piece, "Graphic").SetActive(shown);
             return floor;
-        }
-
-        /// <summary>A valuable of the given worth lying at the position.</summary>
-        private static ValuableObject Haul(Vector3 position, int dollars)
-        {
-            var valuable = World.Make<ValuableObject>("Haul");
-            valuable.transform.position = position;
-            valuable.dollarValueOriginal = valuable.dollarValueCurrent = dollars;
-            return valuable;
         }
 
         /// <summary>The HUD's extraction goal counter, a text on a UI object.</summary>

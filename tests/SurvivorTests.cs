@@ -114,9 +114,7 @@ namespace Hunted.Tests
             EngineLoop.Steps(31);  // out of a level first: the last level's killer is cleared
             RoomsLevel();
             EngineLoop.Steps(30);
-            var centre = ((string)PhotonNetwork.CurrentRoom.CustomProperties["Hunted.KillerRoom"]).Split('|')
-                .Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            var inRoom = new Vector3(centre[0], 0f, centre[1]);
+            var inRoom = World.KillerRoomCentre();
             var outside = inRoom + new Vector3(3 * LevelGenerator.ModuleWidth * LevelGenerator.TileSize, 0f, 0f);
             survivor.transform.position = outside;
             EngineLoop.Steps(30);

@@ -296,6 +296,21 @@ namespace Hunted.Tests
             return go;
         }
 
+        /// <summary>A valuable of that worth lying at that position, with the parts a player or bot carries.</summary>
+        internal static ValuableObject Valuable(Vector3 at, float dollars)
+        {
+            var go = new GameObject("Valuable");
+            go.transform.position = at;
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<BoxCollider>();
+            var valuable = go.AddComponent<ValuableObject>();
+            valuable.physGrabObject = go.AddComponent<PhysGrabObject>();
+            valuable.roomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+            valuable.dollarValueOriginal = dollars;
+            valuable.DollarValueSetLogic();
+            return valuable;
+        }
+
         /// <summary>An object made switched off, so it wakes only once it is a prefab or in place.</summary>
         internal static GameObject Asset(string name)
         {
