@@ -119,17 +119,35 @@ namespace Hunted.Tests
             Assert.Equal(ExtractionPoint.State.Complete, point.currentState);
         }
 
-        [Fact]
-        public void BotRunsFromTheKillerAndFromMonsters()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BotRunsFromTheKillerAndFromMonsters(bool monster)
         {
             BotRound(1, out _, () => LevelPoints(20f));
             var bot = Bots().Single();
-            var danger = KillerEyes(Vector3.zero, Vector3.left);
+            Transform danger;
+            if (monster)
+            {
+                var go = new GameObject("Monster");
+                World.Part<Enemy>(go, "Enemy");
+                var parent = go.AddComponent<EnemyParent>();
+                parent.SetupDone = parent.Spawned = true;
+                parent.SpawnedTimer = 300f;
+                danger = go.transform;
+            }
+            else
+            {
+                danger = KillerEyes(Vector3.zero, Vector3.left);
+            }
             danger.position = bot.clientPosition + new Vector3(4f, 1.5f, 0f);
+            var logged = Plugin.Log.Count;
 
-            // Well away from the killer within 3 s.
+            // It runs, out of a monster's 7 m reach, and well away from the killer, within 3 s.
             EngineLoop.Steps(60 * 3);
 
+            Assert.Contains(Plugin.Log.Skip(logged), line => line == (monster
+                ? "Debug: Bot 1 runs from a bomber head or monster." : "Debug: Bot 1 was spotted and runs."));
             Assert.True(Vector3.Distance(bot.clientPosition, danger.position) > 8f);
         }
 
