@@ -129,12 +129,7 @@ namespace Hunted.Tests
             Transform danger;
             if (monster)
             {
-                var go = new GameObject("Monster");
-                World.Part<Enemy>(go, "Enemy");
-                var parent = go.AddComponent<EnemyParent>();
-                parent.SetupDone = parent.Spawned = true;
-                parent.SpawnedTimer = 300f;
-                danger = go.transform;
+                danger = World.Monster(Vector3.zero).transform;
             }
             else
             {

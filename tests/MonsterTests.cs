@@ -47,7 +47,7 @@ namespace Hunted.Tests
             Assert.Equal("1", KillerRole.KillerSteamId);
 
             // A bang head next to the killer: it neither sees him nor lights its fuse.
-            var bang = Monster(host.transform.position).GetComponentInChildren<EnemyBang>();
+            var bang = World.Monster(host.transform.position).GetComponentInChildren<EnemyBang>();
             EngineLoop.Steps(5);
             Assert.Equal(EnemyBang.State.Idle, bang.currentState);
             var vision = bang.GetComponentInChildren<EnemyVision>();
@@ -64,7 +64,7 @@ namespace Hunted.Tests
         {
             World.Round(players: 2);
             Level();
-            var enemy = Monster(new Vector3(30f, 0f, 30f)).GetComponentInChildren<Enemy>();
+            var enemy = World.Monster(new Vector3(30f, 0f, 30f)).GetComponentInChildren<Enemy>();
 
             enemy.PlayerAdded(902);
 
@@ -162,31 +162,11 @@ namespace Hunted.Tests
             foreach (var part in new[] { name }.Concat(parts))
             {
                 // Made a prefab before it wakes, so only its copies join the director's list.
-                var monster = Monster(Vector3.zero, active: false).gameObject;
+                var monster = World.Monster(Vector3.zero, active: false).gameObject;
                 monster.name = part;
                 setup.spawnObjects.Add(World.Prefab("Enemies/" + part, monster));
             }
             return setup;
-        }
-
-        /// <summary>A monster: its parent, and an enemy that sees, shows on screen, investigates and is a bang head.</summary>
-        private static EnemyParent Monster(Vector3 position, bool active = true)
-        {
-            var go = new GameObject("Monster");
-            go.SetActive(false);
-            go.transform.position = position;
-            go.AddComponent<PhotonView>();
-            var parent = go.AddComponent<EnemyParent>();
-            var enemy = World.Part<Enemy>(go, "Enemy");
-            enemy.gameObject.AddComponent<EnemyVision>();
-            enemy.gameObject.AddComponent<EnemyOnScreen>();
-            enemy.gameObject.AddComponent<EnemyStateInvestigate>();
-            enemy.gameObject.AddComponent<EnemyBang>();
-            go.SetActive(active);
-            // One made in the scene is already out, where it stands.
-            parent.SetupDone = parent.Spawned = active;
-            parent.SpawnedTimer = 300f;
-            return parent;
         }
 
         private static bool InRoom(Vector3 position, Vector3 centre) =>

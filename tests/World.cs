@@ -296,6 +296,26 @@ namespace Hunted.Tests
             return go;
         }
 
+        /// <summary>A monster: its parent, and an enemy that sees, shows on screen, investigates and is a bang head.</summary>
+        internal static EnemyParent Monster(Vector3 position, bool active = true)
+        {
+            var go = new GameObject("Monster");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<PhotonView>();
+            var parent = go.AddComponent<EnemyParent>();
+            var enemy = Part<Enemy>(go, "Enemy");
+            enemy.gameObject.AddComponent<EnemyVision>();
+            enemy.gameObject.AddComponent<EnemyOnScreen>();
+            enemy.gameObject.AddComponent<EnemyStateInvestigate>();
+            enemy.gameObject.AddComponent<EnemyBang>();
+            go.SetActive(active);
+            // One made in the scene is already out, where it stands.
+            parent.SetupDone = parent.Spawned = active;
+            parent.SpawnedTimer = 300f;
+            return parent;
+        }
+
         /// <summary>A valuable of that worth lying at that position, with the parts a player or bot carries.</summary>
         internal static ValuableObject Valuable(Vector3 at, float dollars)
         {
