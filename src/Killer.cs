@@ -85,14 +85,15 @@ internal static class KillerBody
     internal static void AddSound(Sound sound) { if (sound != null) ItemSounds.Add(sound); }
 
     /// <summary>
-    /// Scale and eye point are restored first, while _scaled still holds the avatar. Then the
-    /// collected sounds are dropped and both counters are zeroed.
+    /// Scale, eye point and shadows are restored first, while _scaled still holds the avatar. Then
+    /// the collected sounds are dropped and both counters are zeroed.
     /// </summary>
     internal static void Reset()
     {
         if (_scaled != null && _scaled.playerAvatarVisuals != null)
             _scaled.playerAvatarVisuals.transform.localScale = _baseScale;
         RestoreEyes();
+        RestoreShadows();
         _scaled = null;
         _soundOwner = null;
         Sounds.Clear();
@@ -171,6 +172,9 @@ internal static class KillerBody
     // are covered too.
     private static float _shadowTimer;
 
+    // Each renderer switched off, with the mode it had, so RestoreShadows can put it back.
+    private static readonly Dictionary<Renderer, ShadowCastingMode> Shadowless = new();
+
     private static void NoShadows(PlayerAvatar killer)
     {
         var renderers = new List<Renderer>(killer.GetComponentsInChildren<Renderer>(true));
@@ -188,8 +192,18 @@ internal static class KillerBody
             if (renderer == null || renderer.shadowCastingMode == ShadowCastingMode.Off) continue;
             // Particle renderers are left as they are.
             if (renderer is not ParticleSystemRenderer)
+            {
+                Shadowless.TryAdd(renderer, renderer.shadowCastingMode);
                 renderer.shadowCastingMode = ShadowCastingMode.Off;
+            }
         }
+    }
+
+    private static void RestoreShadows()
+    {
+        foreach (var pair in Shadowless)
+            if (pair.Key != null) pair.Key.shadowCastingMode = pair.Value;
+        Shadowless.Clear();
     }
 
     // ---- the tick ---------------------------------------------------------
@@ -210,8 +224,9 @@ internal static class KillerBody
 
         if (_scaled != killer)
         {
-            // The previous Killer gets their base scale back before the new avatar's base is read.
-            if (_scaled != null) _scaled.playerAvatarVisuals.transform.localScale = _baseScale;
+            // The previous Killer gets their base scale, eye point and shadows back before the new
+            // avatar's base is read.
+            if (_scaled != null) { _scaled.playerAvatarVisuals.transform.localScale = _baseScale; RestoreEyes(); RestoreShadows(); }
             _scaled = killer;
             _baseScale = killer.playerAvatarVisuals.transform.localScale;
             Hunted.Logger.LogInfo($"Killer {killer.playerName} scaled x{Tuning.Killer.Scale:0.##} (model {_baseScale} -> {_baseScale * Tuning.Killer.Scale}, this game is {(killer.isLocal ? "the killer" : "a survivor")}).");

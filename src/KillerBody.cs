@@ -49,17 +49,21 @@ namespace Hunted
         /// <summary>Time until the killer's shadows are next switched off.</summary>
         private static float _shadowTimer;
 
+        /// <summary>Each renderer switched off, with the mode it had, so it can be put back.</summary>
+        private static readonly Dictionary<Renderer, ShadowCastingMode> Shadowless = new Dictionary<Renderer, ShadowCastingMode>();
+
         /// <summary>True while <paramref name="sound"/> is one of the hunter's own playback slots.</summary>
         internal static bool IsKillerSound(Sound sound) => Sounds.Contains(sound);
 
 
-        /// <summary>Restores the visuals and camera — round end, or the player leaving.</summary>
+        /// <summary>Restores the visuals, shadows and camera — round end, or the player leaving.</summary>
         internal static void Reset()
         {
             if (_scaled != null)
                 _scaled.playerAvatarVisuals.transform.localScale = _baseScale;
 
             RestoreEyes();
+            RestoreShadows();
 
             _scaled = null;
             _soundOwner = null;
@@ -122,7 +126,20 @@ namespace Hunted
             foreach (var renderer in renderers)
                 if (renderer != null && renderer.shadowCastingMode != ShadowCastingMode.Off
                     && renderer is not ParticleSystemRenderer)
+                {
+                    Shadowless.TryAdd(renderer, renderer.shadowCastingMode);
                     renderer.shadowCastingMode = ShadowCastingMode.Off;
+                }
+        }
+
+
+        private static void RestoreShadows()
+        {
+            foreach (var pair in Shadowless)
+                if (pair.Key != null)
+                    pair.Key.shadowCastingMode = pair.Value;
+
+            Shadowless.Clear();
         }
 
 
@@ -144,10 +161,14 @@ namespace Hunted
             // A new killer: put the previous one back and remember this one's scale.
             if (_scaled != killer)
             {
-                // The old killer is restored before the base scale is overwritten; otherwise their
-                // original size would be lost.
+                // The old killer's size, eyes and shadows are restored before the base scale is
+                // overwritten; otherwise their original size would be lost.
                 if (_scaled != null)
+                {
                     _scaled.playerAvatarVisuals.transform.localScale = _baseScale;
+                    RestoreEyes();
+                    RestoreShadows();
+                }
 
                 _scaled = killer;
                 _baseScale = killer.playerAvatarVisuals.transform.localScale;

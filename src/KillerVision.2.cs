@@ -388,7 +388,9 @@ internal static class KillerVisionPatches
     [HarmonyPostfix]
     private static void PlayerName_Postfix(WorldSpaceUIPlayerName __instance)
     {
-        if (KillerRole.LocalIsKiller && !KillerVision.IsRevealed(__instance.playerAvatar))
+        // Only survivors' names go dark, as with subtitles.
+        if (KillerRole.LocalIsKiller && __instance.playerAvatar != null && !KillerRole.IsKiller(__instance.playerAvatar) &&
+            !KillerVision.IsRevealed(__instance.playerAvatar))
         {
             // This runs after the game's own Update, so it overrides the colour set for this
             // frame.

@@ -55,7 +55,9 @@ internal static class KillerVisionPatches
     [HarmonyPostfix]
     private static void PlayerName_Postfix(WorldSpaceUIPlayerName __instance)
     {
-        if (KillerRole.LocalIsKiller && !KillerVision.IsRevealed(__instance.playerAvatar))
+        // As with subtitles, only survivors' names go dark: the killer's own name stays.
+        if (KillerRole.LocalIsKiller && __instance.playerAvatar != null && !KillerRole.IsKiller(__instance.playerAvatar) &&
+            !KillerVision.IsRevealed(__instance.playerAvatar))
             __instance.text.color = new Color(1f, 1f, 1f, 0f);
     }
 }

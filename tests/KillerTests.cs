@@ -4,6 +4,7 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.UI;
 using Xunit;
@@ -89,6 +90,7 @@ namespace Hunted.Tests
             var collision = World.Make<PlayerCollision>("Player Collision");
             var killer = World.Avatar("Killer", "26k", true);
             killer.footstepSound = Footsteps();
+            var body = World.Part<MeshRenderer>(killer.playerAvatarVisuals, "Body");
             var survivor = Remote("Survivor", "26s", 2);
             var monster = World.Make<EnemyParent>("Monster");
             var monsterBody = monster.gameObject.AddComponent<BoxCollider>();
@@ -106,6 +108,14 @@ namespace Hunted.Tests
             Assert.Equal(1f, killer.footstepSound.Pitch);
             Assert.Contains((killer.GetComponent<Collider>(), (Collider)monsterBody), Physics.IgnoredPairs);
             Assert.DoesNotContain((survivor.GetComponent<Collider>(), (Collider)monsterBody), Physics.IgnoredPairs);
+            Assert.Equal(ShadowCastingMode.Off, body.shadowCastingMode);
+
+            // The role passes to the survivor: this game's camera and body are its own again.
+            ClientOf(survivor);
+            EngineLoop.Steps(40);
+            Assert.Equal(Vector3.one, killer.playerAvatarVisuals.transform.localScale);
+            Assert.Equal(0f, CameraPosition.instance.playerOffset.y);
+            Assert.Equal(ShadowCastingMode.On, body.shadowCastingMode);
         }
 
         // ---- 26, 30, 35: what the other players get of a remote killer ----
@@ -254,6 +264,7 @@ namespace Hunted.Tests
             }
             var (seenBody, unseenBody) = (Body(seen), Body(unseen));
             var (seenName, unseenName, unseenSubtitle) = (Label<WorldSpaceUIPlayerName>(seen), Label<WorldSpaceUIPlayerName>(unseen), Label<WorldSpaceUITTS>(unseen));
+            var killerName = Label<WorldSpaceUIPlayerName>(killer);
             World.Level();
             camera.transform.position = Vector3.up * 1.5f; // looking along +z
             seen.transform.position = new Vector3(0f, 0f, 5f);
@@ -267,6 +278,7 @@ namespace Hunted.Tests
             Assert.Equal(1f, seenName.color.a);
             Assert.Equal(0f, unseenName.color.a);
             Assert.Equal(0f, unseenSubtitle.color.a);
+            Assert.Equal(1f, killerName.color.a);
             unseen.playerHealth.UpdateHealthRPC(60, 100, true, false);
             EngineLoop.Steps(2);
             Assert.False(unseenBody.forceRenderingOff);
