@@ -19,7 +19,8 @@ internal static class ConfigSync
     /// </summary>
     private static readonly Dictionary<string, ConfigEntryBase> Entries = new();
     /// <summary>
-    /// This game's own serialized values, taken once in Init and used by Restore.
+    /// This game's own serialized values, taken in Init and again before a host's values are
+    /// applied, and used by Restore.
     /// </summary>
     private static readonly Dictionary<string, string> Own = new();
     private static ConfigFile? _file = null;
@@ -100,6 +101,15 @@ internal static class ConfigSync
 
     private static void Apply(string text)
     {
+        // The player's own values as they are now, edits made since Init included, are kept and
+        // written out before the host's replace them.
+        if (!_overridden)
+        {
+            foreach (var pair in Entries)
+                Own[pair.Key] = pair.Value.GetSerializedValue();
+            _file?.Save();
+        }
+
         var changed = 0;
         foreach (var line in text.Split('|'))
         {

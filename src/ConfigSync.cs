@@ -31,7 +31,7 @@ internal static class ConfigSync
             var entry = file[definition];
             var key = definition.Section + "." + definition.Key;
             Entries[key] = entry;
-            // Restore goes back to these values, as they were read at Init.
+            // Restore goes back to these values, taken again before a host's values are applied.
             Own[key] = entry.GetSerializedValue();
         }
 
@@ -107,6 +107,17 @@ internal static class ConfigSync
 
     private static void Apply(string text)
     {
+        if (!_overridden)
+        {
+            // The player's own values as they are now, edits made since Init included, are kept
+            // and written out before the host's replace them.
+            foreach (var pair in Entries)
+            {
+                Own[pair.Key] = pair.Value.GetSerializedValue();
+            }
+            _file.Save();
+        }
+
         var changed = 0;
         foreach (var part in text.Split('|'))
         {

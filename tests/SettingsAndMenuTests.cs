@@ -105,7 +105,9 @@ namespace Hunted.Tests
             var published = (string)PhotonNetwork.CurrentRoom.CustomProperties["Hunted.Config"];
             Assert.Contains("Survivor.MaxHealth=" + own, published.Split('|'));
 
-            // In another host's room, this client takes the host's values.
+            // Edited out of a room, then in another host's room, this client takes the host's values.
+            PhotonNetwork.InRoom = false;
+            maxHealth.SetSerializedValue("150");
             World.Clear();
             World.Game();
             PhotonNetwork.IsMasterClient = false;
@@ -116,12 +118,14 @@ namespace Hunted.Tests
             EngineLoop.Steps(40);
             Assert.Equal("250", maxHealth.GetSerializedValue());
             Assert.Contains("Info: Using the host's settings (1 differ from this game's own).", Plugin.Log);
-            Assert.Equal(file, File.ReadAllText(config.ConfigFilePath));
+            Assert.Equal(file.Replace("MaxHealth = " + own, "MaxHealth = 150"), File.ReadAllText(config.ConfigFilePath));
 
-            // Out of the room, its own values are back.
+            // Out of the room, its own values, the edit included, are back.
             PhotonNetwork.InRoom = false;
             EngineLoop.Steps(40);
-            Assert.Equal(own, maxHealth.GetSerializedValue());
+            Assert.Equal("150", maxHealth.GetSerializedValue());
+            maxHealth.SetSerializedValue(own);
+            config.Save();
         }
 
         [Fact]
