@@ -275,6 +275,7 @@ internal static class KillerWeapon
             // stays missing.
             if (!_spawning && (!_spawnedOnce || (_missingTimer += dt) > 2f))
             {
+                _missingTimer = 0f;
                 Hunted.Instance.StartCoroutine(SpawnWeapon(killer));
             }
             return;

@@ -171,10 +171,13 @@ internal static class KillerWeapon
         if (Weapon == null)
         {
             // The first spawn starts at once. After that, a new attempt starts only once the
-            // weapon has been missing for more than 2 s in total, and _spawning keeps two spawns
-            // from overlapping.
+            // weapon has been missing for more than 2 s since the last one, and _spawning keeps
+            // two spawns from overlapping.
             if (!_spawning && (!_spawnedOnce || (_missingTimer += dt) > 2f))
+            {
+                _missingTimer = 0f;
                 Hunted.Instance.StartCoroutine(SpawnWeapon(killer));
+            }
             return;
         }
         _missingTimer = 0f;

@@ -214,6 +214,18 @@ namespace Hunted.Tests
         }
 
         [Fact]
+        public void WithNoMeleeItemTheSwordIsTriedAgainEveryTwoSeconds()
+        {
+            Game();
+            World.Avatar("Killer", "282k", true);
+            World.Level();
+            int from = Plugin.Log.Count;
+            EngineLoop.Steps(300);
+
+            Assert.Equal(3, Plugin.Log.Skip(from).Count(line => line == "Error: No melee item found for the killer's weapon."));
+        }
+
+        [Fact]
         public void SwordEnergyDrainsRechargesInTheKillerRoomAndAHitCostsEnergyButNeverKills()
         {
             Game();
