@@ -72,6 +72,12 @@ internal static class KillerVision
             UnityEngine.Object.Destroy(_nightLight);
         }
         _nightLight = null;
+        if (_grading != null)
+        {
+            _grading.colorFilter.value = _filter;
+            _grading.postExposure.value = _exposure;
+        }
+        _grading = null;
     }
 
     internal static bool IsRevealed(PlayerAvatar player)
@@ -305,6 +311,10 @@ internal static class KillerVision
     }
 
     private static GameObject? _nightLight;
+    // The grading tinted for night vision, with its colour filter and exposure from before.
+    private static ColorGrading? _grading;
+    private static Color _filter;
+    private static float _exposure;
 
     private static void NightVision(Camera camera)
     {
@@ -326,6 +336,13 @@ internal static class KillerVision
         var grading = PostProcessing.Instance != null ? PostProcessing.Instance.colorGrading : null;
         if (grading != null)
         {
+            // Taken once for each grading, so Reset puts back the picture as it was.
+            if (!ReferenceEquals(_grading, grading))
+            {
+                _grading = grading;
+                _filter = grading.colorFilter.value;
+                _exposure = grading.postExposure.value;
+            }
             grading.colorFilter.value = new Color(0.6f, 1f, 0.65f);
             grading.postExposure.value = 0.6f;
         }
