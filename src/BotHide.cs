@@ -51,7 +51,8 @@ internal partial class Bot
             }
             return;
         }
-        _fleeingBang = false;
+        // Kept through the rest of a flight from a bomber or monster, so its end knows what it ran from.
+        if (_mode != Mode.Flee) _fleeingBang = false;
 
         // In the truck only bombers and monsters move it; the killer is ignored.
         if (_mode == Mode.Rest) return;

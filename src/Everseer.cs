@@ -106,7 +106,8 @@ internal static class Everseer
         // Only the killer's client runs the gauge and the input. Other clients follow the
         // replicated state.
         if (current && KillerRole.LocalIsKiller) LocalTick(dt);
-        else if (!current) { MaskOn = false; _laser = 0; }
+        // Show no longer runs, so the cores are hidden here rather than left lit where they stood.
+        else if (!current) { MaskOn = false; _laser = 0; HideCores(); }
         if (current)
         {
             KillerStaff.Tick(dt);
@@ -283,7 +284,7 @@ internal static class Everseer
     static void Show(float dt)
     {
         var killer = Killer();
-        if (killer == null || killer.isDisabled) return;
+        if (killer == null || killer.isDisabled) { HideCores(); return; }
         Find();
         // Boot progress from 0 to 1. Example: a 2 s charge, 1 s in, gives 0.5. The 0.1 floor
         // guards against a zero setting.
@@ -315,6 +316,12 @@ internal static class Everseer
         if (_laser == Fire) Beams(killer);
         foreach (var core in _cores)
             if (core != null && core.enabled != (_laser == Fire)) core.enabled = _laser == Fire;
+    }
+
+    static void HideCores()
+    {
+        foreach (var core in _cores)
+            if (core != null) core.enabled = false;
     }
 
     static void EyeLights(PlayerAvatar killer, float strength)
