@@ -107,7 +107,7 @@ internal static class Everseer
         // replicated state.
         if (current && KillerRole.LocalIsKiller) LocalTick(dt);
         // Show no longer runs, so the cores are hidden here rather than left lit where they stood.
-        else if (!current) { MaskOn = false; _laser = 0; HideCores(); }
+        else if (!current) { MaskOn = false; _laser = 0; ShowCores(false); }
         if (current)
         {
             KillerStaff.Tick(dt);
@@ -284,7 +284,7 @@ internal static class Everseer
     static void Show(float dt)
     {
         var killer = Killer();
-        if (killer == null || killer.isDisabled) { HideCores(); return; }
+        if (killer == null || killer.isDisabled) { ShowCores(false); return; }
         Find();
         // Boot progress from 0 to 1. Example: a 2 s charge, 1 s in, gives 0.5. The 0.1 floor
         // guards against a zero setting.
@@ -314,14 +314,13 @@ internal static class Everseer
         EyeLights(killer, state);
         BuildupSound(killer);
         if (_laser == Fire) Beams(killer);
-        foreach (var core in _cores)
-            if (core != null && core.enabled != (_laser == Fire)) core.enabled = _laser == Fire;
+        ShowCores(_laser == Fire);
     }
 
-    static void HideCores()
+    static void ShowCores(bool on)
     {
         foreach (var core in _cores)
-            if (core != null) core.enabled = false;
+            if (core != null && core.enabled != on) core.enabled = on;
     }
 
     static void EyeLights(PlayerAvatar killer, float strength)
