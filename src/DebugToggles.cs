@@ -27,7 +27,7 @@ internal static class DebugToggles
             return;
 
         _container = new GameObject("Hunted Debug Options", typeof(RectTransform));
-        var container = (RectTransform)_container.transform;
+        var container = _container.transform;
         container.SetParent(page, false);
         // Only x and y are scaled; a UI element needs no z scale.
         container.localScale = new Vector3(Scale, Scale, 1f);

@@ -33,7 +33,7 @@ namespace Hunted
             _page = page;
             _placedFor = -1;
             _container = new GameObject("Hunted Lobby Options", typeof(RectTransform));
-            RectTransform container = (RectTransform)_container.transform;
+            Transform container = _container.transform;
             container.SetParent(page, false);
             container.localScale = new Vector3(Scale, Scale, 1f);
 
@@ -61,10 +61,10 @@ namespace Hunted
             _placedFor = listed;
             // Each player row takes 32 units and there is a further 45 of gap: 4 players put the
             // panel at -173.
-            Vector3 canvas = lobby.playerListTransform.TransformPoint(new Vector3(0f, -32f * listed - 45f, 0f));
+            Vector3 below = lobby.playerListTransform.TransformPoint(new Vector3(0f, -32f * listed - 45f, 0f));
             // The point goes through world space from the player list's frame to the page's frame.
-            Vector3 local = _page.InverseTransformPoint(canvas);
-            ((RectTransform)_container.transform).localPosition = new Vector3(local.x, local.y, 0f);
+            Vector3 local = _page.InverseTransformPoint(below);
+            _container.transform.localPosition = new Vector3(local.x, local.y, 0f);
         }
 
         /// <summary>Moves the panel when the player count changes and shows it only to the host.</summary>
