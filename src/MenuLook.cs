@@ -25,7 +25,7 @@ internal static class MenuLook
     {
         // Runs on every Apply, even once the background exists, so menu trucks that appear again
         // are hidden again.
-        SilenceScene();
+        HideMenuTrucks();
         if (_background != null || MenuHolder.instance == null)
             return;
 
@@ -66,7 +66,7 @@ internal static class MenuLook
         _background.AddComponent<MenuBackground>();
     }
 
-    private static void SilenceScene()
+    private static void HideMenuTrucks()
     {
         foreach (TruckMenuAnimated truck in UnityEngine.Object.FindObjectsByType<TruckMenuAnimated>(FindObjectsSortMode.None))
             truck.gameObject.SetActive(false);
