@@ -48,15 +48,15 @@ internal static class EmbeddedAudio
             }
         }
 
-        var temp = AudioCustomLoader.LoadBytesToOGG(data);
-        if (temp == null)
+        var path = AudioCustomLoader.LoadBytesToOGG(data);
+        if (path == null)
         {
             Hunted.Logger.LogWarning($"Embedded audio {resource} did not encode.");
             yield break;
         }
 
-        // temp is used as a file path. The bytes are read back from that file as an OGG clip.
-        using var request = UnityWebRequestMultimedia.GetAudioClip("file://" + temp, AudioType.OGGVORBIS);
+        // The bytes are read back from that temporary file as an OGG clip.
+        using var request = UnityWebRequestMultimedia.GetAudioClip("file://" + path, AudioType.OGGVORBIS);
         yield return request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)
