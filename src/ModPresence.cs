@@ -1,7 +1,6 @@
 using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using Photon.Realtime;
 
 namespace Hunted;
 
@@ -36,10 +35,7 @@ internal static class ModPresence
         // every tick.
         if (!PhotonNetwork.LocalPlayer.CustomProperties.TryGetValue(PlayerKey, out object current) || !Equals(current, Build))
         {
-            Player local = PhotonNetwork.LocalPlayer;
-            Hashtable properties = new Hashtable();
-            properties.Add(PlayerKey, Build);
-            local.SetCustomProperties(properties);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PlayerKey, Build } });
         }
 
         // Only the master client reports, and only when there are at least two players.
