@@ -20,7 +20,7 @@ internal static class BangerPatches
         // instantiation datum is the banger marker string.
         bool spawnedAsBanger = Banger.SpawningHead
             || __instance.GetComponent<PhotonView>() is { InstantiationData: { Length: > 0 } data }
-            && data[0] is string s && s == "Hunted.Banger";
+            && data[0] is string s && s == Banger.Marker;
 
         if (!spawnedAsBanger)
             return;
@@ -38,9 +38,9 @@ internal static class BangerPatches
         // Runs for EVERY parent: only ours opts out.
         EnemyBang bang = __instance.GetComponentInChildren<EnemyBang>(true);
         BangerTag tag = bang != null ? bang.GetComponent<BangerTag>() : null;
-        // Tagged bangers skip vanilla Spawn until Awake2 is set; every other parent spawns as
+        // Tagged bangers skip vanilla Spawn until Summoned is set; every other parent spawns as
         // usual.
-        return tag == null || tag.Awake2;
+        return tag == null || tag.Summoned;
     }
 
     [HarmonyPostfix]
@@ -51,7 +51,7 @@ internal static class BangerPatches
         BangerTag tag = bang != null ? bang.GetComponent<BangerTag>() : null;
         if (tag == null) return;
 
-        tag.Awake2 = false;
+        tag.Summoned = false;
         tag.Thrown = false;
         // Held must be read before it is cleared, or OnSleep would never run.
         if (tag.Held) Banger.OnSleep(bang);
@@ -109,14 +109,14 @@ internal static class BangerPatches
         if (!Banger.IsBanger(__instance) || EnemyBangDirector.instance == null)
             return true;
 
-        var r = __instance.enemy.Rigidbody;
+        var rb = __instance.enemy.Rigidbody;
         // Falls back to the transform when there is no Rigidbody. Both ends are raised by the same
         // 0.15.
-        Vector3 head = (r != null ? r.transform.position : __instance.transform.position) + Vector3.up * 0.15f;
-        Vector3 room = EnemyBangDirector.instance.attackPosition + Vector3.up * 0.15f;
+        Vector3 head = (rb != null ? rb.transform.position : __instance.transform.position) + Vector3.up * 0.15f;
+        Vector3 target = EnemyBangDirector.instance.attackPosition + Vector3.up * 0.15f;
 
         // Linecast is true on a hit, meaning sight is blocked.
-        __result = Physics.Linecast(head, room, LayerMask.GetMask("Default"),
+        __result = Physics.Linecast(head, target, LayerMask.GetMask("Default"),
             QueryTriggerInteraction.Ignore);
         return false;
     }
@@ -133,10 +133,10 @@ internal static class BangerPatches
             return;
 
         // The 0.5 s floor caps the speed-up at 30x.
-        float ratio = Mathf.Max(0.5f, Tuning.Banger.FuseSeconds);
+        float fuseSeconds = Mathf.Max(0.5f, Tuning.Banger.FuseSeconds);
         // Vanilla adds deltaTime/15 a frame, so adding deltaTime/15 * (15/F - 1) makes the total
         // deltaTime/F. For example, F = 30 gives -0.5, and the fuse fills in 30 s instead of 15 s.
-        float deficit = 15f / ratio - 1f;             // < 0 when we're slower
+        float deficit = 15f / fuseSeconds - 1f;             // < 0 when we're slower
 
         // Clamp01 keeps the lerp inside 0..1 when a large frame step overshoots.
         __instance.fuseLerp = Mathf.Clamp01(__instance.fuseLerp

@@ -6,7 +6,7 @@ namespace Hunted
     /// <summary>Marks a bomber head and tracks its state, client side too.</summary>
     internal class BangerTag : MonoBehaviour
     {
-        internal bool Awake2;                 // it has been handed to the killer once
+        internal bool Summoned;               // it has been handed to the killer once
         internal bool Held;                   // the killer is holding it
         internal bool Thrown;
         internal Vector3 SummonPosition;      // where it was put in the killer's hands
@@ -23,7 +23,7 @@ namespace Hunted
     /// </summary>
     internal static class Banger
     {
-        private const string Marker = "Hunted.Banger";
+        internal const string Marker = "Hunted.Banger";
         private const byte TakeOutEvent = 77;
         private const byte HeldEvent = 78;
         private const byte ReleaseEvent = 79;
@@ -461,7 +461,7 @@ namespace Hunted
         // Puts one in the killer's hands, spawning one first if the round has none to reuse.
         private static System.Collections.IEnumerator Acquire(Vector3 position)
         {
-            EnemyBang banger = Known.FirstOrDefault(b => b != null && b.GetComponent<BangerTag>() is BangerTag tag && !tag.Awake2 && !b.enemy.EnemyParent.Spawned);
+            EnemyBang banger = Known.FirstOrDefault(b => b != null && b.GetComponent<BangerTag>() is BangerTag tag && !tag.Summoned && !b.enemy.EnemyParent.Spawned);
 
             if (banger == null)
             {
@@ -494,10 +494,10 @@ namespace Hunted
                 }
 
                 parent.SetupDone = true;
-                Enemy enemyTp = clone.GetComponentInChildren<Enemy>();
-                if (enemyTp != null)
+                Enemy enemy = clone.GetComponentInChildren<Enemy>();
+                if (enemy != null)
                 {
-                    enemyTp.EnemyTeleported(position);
+                    enemy.EnemyTeleported(position);
                 }
 
                 float wait = 0f;
@@ -514,16 +514,16 @@ namespace Hunted
                 }
             }
 
-            BangerTag tg = banger.GetComponent<BangerTag>();
-            if (tg == null)
+            BangerTag tag = banger.GetComponent<BangerTag>();
+            if (tag == null)
             {
                 _acquiring = false;
                 yield break;
             }
-            tg.SummonPosition = position;
-            tg.Awake2 = true;
-            tg.Held = true;
-            tg.Thrown = false;
+            tag.SummonPosition = position;
+            tag.Summoned = true;
+            tag.Held = true;
+            tag.Thrown = false;
             banger.enemy.EnemyParent.DespawnedTimer = 0;
             _hostHeld = banger;
             _acquiring = false;
@@ -679,12 +679,12 @@ namespace Hunted
                 return;
             }
             // A target off the walkable mesh is treated like a crawling one
-            bool standIn = quarry.Crawling || !UnityEngine.AI.NavMesh.SamplePosition(quarry.Position, out _, 0.5f, -1);
+            bool crawling = quarry.Crawling || !UnityEngine.AI.NavMesh.SamplePosition(quarry.Position, out _, 0.5f, -1);
 
             director.currentState = EnemyBangDirector.State.Retreat;
             director.attackPosition = quarry.Position;
             director.attackVisionPosition = quarry.Vision;
-            director.playerTargetCrawling = standIn;
+            director.playerTargetCrawling = crawling;
         }
 
         // Walks a thrown head toward its quarry at the killer's pace.
@@ -699,9 +699,9 @@ namespace Hunted
 
             // Came to rest somewhere off the walkable mesh
             UnityEngine.AI.NavMeshAgent agent = banger.enemy.NavMeshAgent.Agent;
-            if (agent != null && !agent.isOnNavMesh && UnityEngine.AI.NavMesh.SamplePosition(position, out UnityEngine.AI.NavMeshHit board, 1.5f, -1))
+            if (agent != null && !agent.isOnNavMesh && UnityEngine.AI.NavMesh.SamplePosition(position, out UnityEngine.AI.NavMeshHit hit, 1.5f, -1))
             {
-                agent.Warp(board.position);
+                agent.Warp(hit.position);
             }
 
             PlayerController killer = PlayerController.instance;
