@@ -35,7 +35,7 @@ internal static class Everseer
     static int _laser;
     static float _laserTimer, _laserSince;
 
-    const int Reach = 2;
+    const int StrikeBeam = 2;
     /// <summary>
     /// Indices 0 and 1 are the visible eye beams, and 2 is the hidden strike beam. Beams() walks
     /// all three.
@@ -233,8 +233,8 @@ internal static class Everseer
     {
         // Remote clients call ApplyLaser rather than SetLaser, so they never rebroadcast and their
         // timers stay untouched.
-        if (data.Code == LaserEvent && data.CustomData is object[] { Length: > 0 } d0 && d0[0] is int state) ApplyLaser(state);
-        if (data.Code == MaskEvent && data.CustomData is object[] { Length: > 0 } d3 && d3[0] is bool on) MaskOn = on;
+        if (data.Code == LaserEvent && data.CustomData is object[] { Length: > 0 } laserData && laserData[0] is int state) ApplyLaser(state);
+        if (data.Code == MaskEvent && data.CustomData is object[] { Length: > 0 } maskData && maskData[0] is bool on) MaskOn = on;
     }
 
     static PlayerAvatar Killer() =>
@@ -384,11 +384,11 @@ internal static class Everseer
         var hurt = go.GetComponentInChildren<HurtCollider>(true);
         if (hurt != null) Configure(hurt, index, killer);
         // The strike beam is made invisible and silent but keeps its hurt collider.
-        if (index == 2)
+        if (index == StrikeBeam)
         {
             foreach (var renderer in go.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
             foreach (var light in go.GetComponentsInChildren<Light>(true)) light.enabled = false;
-            foreach (var source2 in go.GetComponentsInChildren<AudioSource>(true)) source2.mute = true;
+            foreach (var audio in go.GetComponentsInChildren<AudioSource>(true)) audio.mute = true;
             foreach (var sound in new[] { beam.soundLaserStart, beam.soundLaserStartGlobal, beam.soundLaserEnd, beam.soundLaserEndGlobal,
                                           beam.soundLaserLoop, beam.soundLaserHitStart, beam.soundLaserHitEnd, beam.soundLaserHitLoop, beam.soundLaserGrace })
                 if (sound != null) sound.Volume = 0f;
@@ -454,7 +454,7 @@ internal static class Everseer
             // Reconfigured every frame so the damage follows whether the killer is in the room
             // right now.
             if (beam.hurtCollider != null) Configure(beam.hurtCollider, i, killer);
-            if (i == 2)
+            if (i == StrikeBeam)
                 beam.LaserActive(EyePosition(killer, 0), pivot, false, 0, 0, 0);
             else
             {
@@ -504,7 +504,7 @@ internal static class Everseer
 
     static void Configure(HurtCollider hurt, int index, PlayerAvatar killer)
     {
-        hurt.playerLogic = index == 2; // only the hidden strike beam hurts players
+        hurt.playerLogic = index == StrikeBeam; // only the hidden strike beam hurts players
         // Example: 25 damage with an empowerment of 1.5 gives 37.5, which rounds to 38.
         hurt.playerDamage = Mathf.RoundToInt(HuntedConfig.LaserDamage.Value * (KillerRoom.Contains(killer.transform.position) ? Tuning.Killer.KillerRoomEmpowerment : 1f));
         hurt.playerDamageCooldown = Tuning.Everseer.LaserHitCooldown;

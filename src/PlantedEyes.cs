@@ -127,12 +127,12 @@ internal static class PlantedEyes
     private static void OnEvent(EventData data)
     {
         // Payloads of the wrong length or type are ignored rather than throwing.
-        if (data.Code == PlantEvent && data.CustomData is object[] data1
-            && data1.Length > 2 && data1[0] is int id && data1[1] is Vector3 position && data1[2] is Vector3 normal)
+        if (data.Code == PlantEvent && data.CustomData is object[] plant
+            && plant.Length > 2 && plant[0] is int id && plant[1] is Vector3 position && plant[2] is Vector3 normal)
             Create(id, position, normal);
 
-        else if (data.Code == DestroyEvent && data.CustomData is object[] data0
-                 && data0.Length > 0 && data0[0] is int destroyed)
+        else if (data.Code == DestroyEvent && data.CustomData is object[] removal
+                 && removal.Length > 0 && removal[0] is int destroyed)
             Remove(destroyed);
     }
 
@@ -327,9 +327,9 @@ internal static class PlantedEyes
     /// </summary>
     private static void Hold(float dt, bool holding)
     {
-        var perspective = CameraUtils.Instance != null ? CameraUtils.Instance.MainCamera : null;
-        var aimed = holding && perspective != null
-            ? Aimed(perspective.transform.position, perspective.transform.forward)
+        var camera = CameraUtils.Instance != null ? CameraUtils.Instance.MainCamera : null;
+        var aimed = holding && camera != null
+            ? Aimed(camera.transform.position, camera.transform.forward)
             : null;
 
         // Aiming at a different eye, or at none, clears the old eye's progress, so every hold
@@ -374,8 +374,8 @@ internal static class PlantedEyes
         if (_holdLoop == null)
         {
             if (!playing) return;
-            var director = TruckScreenText.instance != null ? TruckScreenText.instance : Object.FindObjectOfType<TruckScreenText>();
-            var chat = director != null ? director.chargeChatLoop : null;
+            var screen = TruckScreenText.instance != null ? TruckScreenText.instance : Object.FindObjectOfType<TruckScreenText>();
+            var chat = screen != null ? screen.chargeChatLoop : null;
             if (chat == null || chat.Sounds == null || chat.Sounds.Length == 0) return;
 
             var holder = new GameObject("Hunted Eye Hold");
