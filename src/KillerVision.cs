@@ -212,7 +212,7 @@ internal static class KillerVision
             return;
 
         // Fog start stays at least 1 m short of the end, and the far clip sits 1 m beyond it.
-        var start = Mathf.Min((float)HuntedConfig.KillerFogStart.Value, far - 1f);
+        var start = Mathf.Min(HuntedConfig.KillerFogStart.Value, far - 1f);
         director.OverrideFogDistance(new Vector2(start, far), 0.2f);
         director.FarClipPlaneOverride(far + 1f, 0.2f);
     }
