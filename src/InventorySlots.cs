@@ -28,10 +28,10 @@ namespace Hunted {
         }
 
         internal static void Tick() {
-            InventoryUI inner = InventoryUI.instance;
+            InventoryUI ui = InventoryUI.instance;
             // Does nothing until Remember has seen this exact InventoryUI; a new UI waits for its
             // own LayoutSetup.
-            if (inner == null || inner != _ui || _spots == null || _positions == null || _labels == null) {
+            if (ui == null || ui != _ui || _spots == null || _positions == null || _labels == null) {
                 return;
             }
 
@@ -68,11 +68,11 @@ namespace Hunted {
 
             _applied = allowed;
 
-            inner.inventorySpots = _spots.Take(allowed).ToArray();
-            inner.bindingLabels = _labels.Take(allowed).ToArray();
-            inner.slotPositionsX = _positions.Take(allowed).ToArray();
+            ui.inventorySpots = _spots.Take(allowed).ToArray();
+            ui.bindingLabels = _labels.Take(allowed).ToArray();
+            ui.slotPositionsX = _positions.Take(allowed).ToArray();
             // Resized to the new count along with the other arrays.
-            inner.previousBindings = new string[allowed];
+            ui.previousBindings = new string[allowed];
         }
     }
 }

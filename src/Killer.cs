@@ -127,7 +127,7 @@ internal static class KillerBody
         position.playerOffset = offset;
 
         var crouch = CameraCrouchPosition.instance;
-        var craw = CameraCrawlPosition.instance;
+        var crawl = CameraCrawlPosition.instance;
         // Multiplying is not idempotent, so each drop is scaled only while no base is stored.
         // RestoreEyes clears the base, which lets the next Killer scale it again.
         if (crouch != null && !_baseCrouchDrop.HasValue)
@@ -137,11 +137,11 @@ internal static class KillerBody
             Hunted.Logger.LogDebug($"Killer's eyes: raised {offset.y - _baseEyeOffset.Value:0.##} m to an offset of {offset.y:0.##}, crouch drop {_baseCrouchDrop:0.##} -> {crouch.Position:0.##}.");
         }
 
-        if (craw != null && !_baseCrawlDrop.HasValue)
+        if (crawl != null && !_baseCrawlDrop.HasValue)
         {
-            _baseCrawlDrop = craw.Position;
-            craw.Position *= Tuning.Killer.Scale;
-            Hunted.Logger.LogDebug($"Killer's eyes: crawl drop {_baseCrawlDrop:0.##} -> {craw.Position:0.##}.");
+            _baseCrawlDrop = crawl.Position;
+            crawl.Position *= Tuning.Killer.Scale;
+            Hunted.Logger.LogDebug($"Killer's eyes: crawl drop {_baseCrawlDrop:0.##} -> {crawl.Position:0.##}.");
         }
     }
 

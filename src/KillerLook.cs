@@ -228,7 +228,7 @@ namespace Hunted
         internal static void ColourOutfit(PlayerCosmetics cosmetics)
         {
             // True when the killer is the Everseer; this switches the whole palette.
-            bool seal = KillerKinds.Current == KillerKind.Everseer;
+            bool everseer = KillerKinds.Current == KillerKind.Everseer;
 
             PlayerEyes eyesComponent = cosmetics.playerAvatarVisuals != null ? cosmetics.playerAvatarVisuals.playerEyes : null;
             Transform[] eyes = eyesComponent == null
@@ -248,11 +248,11 @@ namespace Hunted
                 Color skin = material.HasProperty("_AlbedoColor") ? material.GetColor("_AlbedoColor") : Color.white;
                 bool mask = part.cosmetic != null && IsOverlay(part.cosmetic.cosmeticAsset); // sits over a mask, keeps its texture
                 bool garment = part.cosmetic != null && !mask;                              // every other cosmetic is cloth
-                Color paint = seal ? (garment ? EverseerCloth : EverseerBody) : (garment ? CosmeticRed : Color.white);
+                Color paint = everseer ? (garment ? EverseerCloth : EverseerBody) : (garment ? CosmeticRed : Color.white);
                 SetColor(material, "_AlbedoColor", new Color(paint.r, paint.g, paint.b, skin.a));
                 // A white texture leaves the paint flat. Mask overlays and the Everseer's cloth
                 // keep their textures, so only their colour changes.
-                if (!mask && !(seal && garment))
+                if (!mask && !(everseer && garment))
                     SetTexture(material, "_AlbedoTexture", Texture2D.whiteTexture);
                 // Parts with a non-zero tintType lose their emission, so the paint is not lit from
                 // within.

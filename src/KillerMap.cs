@@ -105,7 +105,7 @@ namespace Hunted
     internal static class KillerMapObjects
     {
         // Custom markers that sit on a grabbable object.
-        private static bool LiesAbout(MapCustom custom)
+        private static bool OnGrabbable(MapCustom custom)
         {
             return custom != null && custom.GetComponentInParent<PhysGrabObject>(true) != null;
         }
@@ -123,7 +123,7 @@ namespace Hunted
         {
             // Other players' maps keep every custom marker; only the killer's map drops those on
             // grabbable objects.
-            return !KillerRole.LocalIsKiller || !LiesAbout(mapCustom);
+            return !KillerRole.LocalIsKiller || !OnGrabbable(mapCustom);
         }
 
         // Clears valuable markers already on the map, and custom markers on grabbable objects.
@@ -133,7 +133,7 @@ namespace Hunted
             foreach (MapValuable marker in UnityEngine.Object.FindObjectsByType<MapValuable>(FindObjectsSortMode.None))
                 UnityEngine.Object.Destroy(marker.gameObject);
             foreach (MapCustomEntity entity in UnityEngine.Object.FindObjectsByType<MapCustomEntity>(FindObjectsSortMode.None))
-                if (LiesAbout(entity.mapCustom))
+                if (OnGrabbable(entity.mapCustom))
                     UnityEngine.Object.Destroy(entity.gameObject);
         }
 
