@@ -86,8 +86,8 @@ namespace Hunted {
         private static void RayCheck_Postfix(PhysGrabber __instance) {
             // While already holding something the look target is left alone.
             if (!__instance.isLocal || !KillerRole.IsKiller(__instance.playerAvatar) || __instance.grabbed) return;
-            var raw = __instance.currentlyLookingAtPhysGrabObject;
-            if (raw == null || !KillerGrab.Blocked(raw) || Aim.instance == null) return;
+            var sighted = __instance.currentlyLookingAtPhysGrabObject;
+            if (sighted == null || !KillerGrab.Blocked(sighted) || Aim.instance == null) return;
             __instance.currentlyLookingAtPhysGrabObject = null;
             Aim.instance.SetState(Aim.State.Nothing);
         }

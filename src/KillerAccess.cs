@@ -194,12 +194,12 @@ namespace Hunted {
                 if (!killer.isLocal && eye.Find("Hunted Eye Light") == null) {
                     var lightObject = new GameObject("Hunted Eye Light");
                     lightObject.transform.SetParent(eye, false);
-                    var l = lightObject.AddComponent<Light>();
-                    l.type = LightType.Point;
-                    l.color = new Color(1f, 0.05f, 0.05f);
-                    l.range = Tuning.Killer.EyeLightRange;
-                    l.intensity = Tuning.Killer.EyeLightIntensity;
-                    l.shadows = LightShadows.None;
+                    var light = lightObject.AddComponent<Light>();
+                    light.type = LightType.Point;
+                    light.color = new Color(1f, 0.05f, 0.05f);
+                    light.range = Tuning.Killer.EyeLightRange;
+                    light.intensity = Tuning.Killer.EyeLightIntensity;
+                    light.shadows = LightShadows.None;
                 }
             }
             // The pupil is the black disc over the iris; left unlit it is what draws the face.

@@ -190,11 +190,11 @@ internal static class KillerVision
         var exposed = subject.Exposed;
         // Crawling takes the higher crawl threshold unless the survivor is also tumbling; a
         // tumbling survivor falls through to the crouch threshold on the next line.
-        var crouching = subject.Crawling && !subject.Tumbling && !exposed;
-        var moving = (subject.Crouching || subject.Tumbling) && !exposed;
+        var crawling = subject.Crawling && !subject.Tumbling && !exposed;
+        var crouching = (subject.Crouching || subject.Tumbling) && !exposed;
         // A standing or exposed survivor gets a threshold of zero, and since the score never drops
         // below zero, they are shown whenever they are not disabled.
-        var threshold = crouching ? CrawlThreshold : moving ? CrouchThreshold : 0f;
+        var threshold = crawling ? CrawlThreshold : crouching ? CrouchThreshold : 0f;
         var offset = subject.Target - camera.transform.position;
         var distance = offset.magnitude;
         spot.InRange = distance <= ProximityRange;
@@ -229,7 +229,7 @@ internal static class KillerVision
         if (spot.Shown != spot.Logged)
         {
             spot.Logged = spot.Shown;
-            var state = exposed ? "in the killer room" : crouching ? "crawling" : moving ? subject.Tumbling ? "tumbled" : "crouching" : "standing";
+            var state = exposed ? "in the killer room" : crawling ? "crawling" : crouching ? subject.Tumbling ? "tumbled" : "crouching" : "standing";
             Hunted.Logger.LogDebug($"Killer {(spot.Shown ? "spotted" : "lost")} {subject.Name} at {distance:0.#} m ({state}, score {spot.Score:0.##} of {threshold:0.##}).");
         }
     }
@@ -270,11 +270,11 @@ internal static class KillerVision
                 // Distinct is needed because the parent's children can include the avatar and its
                 // visuals, which would list the same renderer twice.
                 spot.Renderers = found.Where(r => r != null && r is not ParticleSystemRenderer).Distinct().ToArray();
-                if (!spot.RenderersLogged && avatar is PlayerAvatar player2 && spot.Renderers.Length > 0)
+                if (!spot.RenderersLogged && avatar is PlayerAvatar caught && spot.Renderers.Length > 0)
                 {
                     spot.RenderersLogged = true;
-                    var model = player2.playerAvatarVisuals;
-                    Hunted.Logger.LogDebug($"Hiding {spot.Renderers.Length} renderers of {player2.playerName} (model is a child of the avatar: {model != null && model.transform.IsChildOf(player2.transform)}, model renderers: {(model != null ? model.GetComponentsInChildren<Renderer>(true).Length : 0)}).");
+                    var model = caught.playerAvatarVisuals;
+                    Hunted.Logger.LogDebug($"Hiding {spot.Renderers.Length} renderers of {caught.playerName} (model is a child of the avatar: {model != null && model.transform.IsChildOf(caught.transform)}, model renderers: {(model != null ? model.GetComponentsInChildren<Renderer>(true).Length : 0)}).");
                 }
             }
             // Renderers follow Shown alone, not InRange. This differs from the rule that

@@ -35,8 +35,7 @@ internal static class KillerWeaponPatches
         // over to later weapon instances.
         _baseTumble ??= (__instance.hurtCollider.playerTumbleTime,
             __instance.hurtCollider.playerTumbleForce, __instance.hurtCollider.playerTumbleTorque);
-        var push = _baseTumble.Value.tumbleTime * Tuning.Sword.TumbleMultiplier;
-        __instance.hurtCollider.playerTumbleTime = push;
+        __instance.hurtCollider.playerTumbleTime = _baseTumble.Value.tumbleTime * Tuning.Sword.TumbleMultiplier;
         __instance.hurtCollider.playerTumbleForce = _baseTumble.Value.tumbleForce * Tuning.Sword.TumbleMultiplier;
         __instance.hurtCollider.playerTumbleTorque = _baseTumble.Value.tumbleTorque * Tuning.Sword.TumbleMultiplier;
         // Players only: enemies and physics objects are left alone.
