@@ -80,7 +80,7 @@ namespace Hunted.Tests
             return camera;
         }
 
-        // ---- 26. body ----
+        // ---- body ----
 
         [Fact]
         public void KillerBodyIsScaledEyesRaisedSoundsPitchedColliderScaledAndMonstersPassed()
@@ -118,7 +118,7 @@ namespace Hunted.Tests
             Assert.Equal(ShadowCastingMode.On, body.shadowCastingMode);
         }
 
-        // ---- 26, 30, 35: what the other players get of a remote killer ----
+        // ---- what the other players get of a remote killer ----
 
         [Fact]
         public void SurvivorsHearHimLouderSeeHisAuraAndEyesAndHaveNoSlots()
@@ -148,7 +148,7 @@ namespace Hunted.Tests
             Assert.All(ui.GetComponentsInChildren<CanvasGroup>(), group => Assert.Equal(0f, group.alpha));
         }
     
-        // ---- 27. limits ----
+        // ---- limits ----
 
         [Fact]
         public void KillerCannotSprintCrouchBeHurtTumbleOrGrabLootCartsMonstersAndHeads()
@@ -192,7 +192,7 @@ namespace Hunted.Tests
             Assert.True(box.grabbed);
         }
 
-        // ---- 28. sword ----
+        // ---- sword ----
 
         [Fact]
         public void SwordIsSpawnedPublishedEquippedInSlotZeroAndKeptAtItsSize()
@@ -253,7 +253,7 @@ namespace Hunted.Tests
             Assert.Equal(life - HuntedConfig.EnergyPerSurvivorHit.Value, battery.batteryLife, 3);
         }
 
-        // ---- 29. vision ----
+        // ---- vision ----
 
         [Fact]
         public void KillerSeesOnlySurvivorsInSightAndAHurtOneIsRevealed()
@@ -316,7 +316,7 @@ namespace Hunted.Tests
             Assert.Equal(Tuning.Killer.BrightnessBoost, post.colorGrading.brightness.value);
         }
 
-        // ---- 30. look ----
+        // ---- look ----
 
         [Fact]
         public void KillerWearsTheOutfitWithGlowingEyesHisAuraIsForOthersAndHisHudBarsHidden()
@@ -347,7 +347,7 @@ namespace Hunted.Tests
             Assert.False(energy.gameObject.activeSelf);
         }
 
-        // ---- 31. map ----
+        // ---- map ----
 
         [Fact]
         public void KillersMapShowsEveryRoomNoValuablesFallenHeadsAndHisZoom()
@@ -376,7 +376,7 @@ namespace Hunted.Tests
             Assert.Equal(5f * Tuning.Map.KillerZoomOut, mapCamera.orthographicSize, 3);
         }
 
-        // ---- 32. rescue ----
+        // ---- rescue ----
 
         [Fact]
         public void KillerFloatsBackAfterFallingIntoAHole()
@@ -397,7 +397,7 @@ namespace Hunted.Tests
             Assert.InRange(Vector3.Distance(killer.transform.position, floor + Vector3.up * 1.2f), 0f, 0.6f);
         }
 
-        // ---- 35. inventory ----
+        // ---- inventory ----
 
         [Fact]
         public void KillerHasTwoSlotsAndTheSwordsIconShowsWhileItIsOut()

@@ -1,4 +1,4 @@
-// Job 33 (the Skelespawn's bomber heads) and job 34 (the Everseer's mask, laser, staff and planted eyes).
+// The Skelespawn's bomber heads and the Everseer's mask, laser, staff and planted eyes.
 using System;
 using System.Linq;
 using ExitGames.Client.Photon;
@@ -31,7 +31,7 @@ namespace Hunted.Tests
             var tag = head.GetComponent<BangerTag>();
             Assert.True(tag.Held);
             Assert.Equal(Camera.main.transform.position + Camera.main.transform.forward * 2f, head.transform.position);
-            Assert.Same(head.enemy.Rigidbody.physGrabObject, PhysGrabber.instance.grabbedPhysGrabObject); // job 27: a held head is his to grab
+            Assert.Same(head.enemy.Rigidbody.physGrabObject, PhysGrabber.instance.grabbedPhysGrabObject); // a held head is his to grab
 
             Press(InputKey.Interact);
             EngineLoop.Steps(3);
