@@ -77,7 +77,7 @@ internal static class Everseer
     {
         // The gauge itself is not touched here. Clearing _ready makes the next LocalTick refill it
         // to 100.
-        _ready = false; MaskOn = false; _laser = 0;
+        _ready = false; MaskOn = false; _laser = Off;
         _laserTimer = 0f;
         foreach (var beam in _beams)
             if (beam != null) UnityEngine.Object.Destroy(beam.gameObject);
@@ -107,7 +107,7 @@ internal static class Everseer
         // replicated state.
         if (current && KillerRole.LocalIsKiller) LocalTick(dt);
         // Show no longer runs, so the cores are hidden here rather than left lit where they stood.
-        else if (!current) { MaskOn = false; _laser = 0; ShowCores(false); }
+        else if (!current) { MaskOn = false; _laser = Off; ShowCores(false); }
         if (current)
         {
             KillerStaff.Tick(dt);
