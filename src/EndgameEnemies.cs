@@ -170,11 +170,11 @@ internal static class EndgameEnemyPatches
         var truckOpen = RoundDirector.instance.allExtractionPointsCompleted;
         // The position of the nearest active player. The cast to Vector3? makes an empty list give
         // null rather than the origin, and RandomPoint then ignores distance.
-        var players = SemiFunc.PlayerGetList().Where(p => p && !p.isDisabled).Select(p => (Vector3?)p.transform.position)
+        var playerPosition = SemiFunc.PlayerGetList().Where(p => p && !p.isDisabled).Select(p => (Vector3?)p.transform.position)
             .OrderBy(p => (p.Value - __instance.transform.position).sqrMagnitude).FirstOrDefault();
         var point = truckOpen
-            ? EndgameEnemies.RandomPoint(__instance.EnemyParent, players, minDistance)
-            : KillerRoom.RandomPoint(players, minDistance);
+            ? EndgameEnemies.RandomPoint(__instance.EnemyParent, playerPosition, minDistance)
+            : KillerRoom.RandomPoint(playerPosition, minDistance);
         if (!point)
         {
             // With no point found, the game's own teleport runs.

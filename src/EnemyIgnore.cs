@@ -230,8 +230,8 @@ internal static class EnemyIgnore
     public static float NearestDistance(UnityEngine.Vector3 position)
     {
         // With no enabled players in the list, this returns 9.
-        var num = 999f;
-        var num2 = 9f;
+        var nearest = 999f;
+        var result = 9f;
         foreach (var player in FilterList(GameDirector.instance.PlayerList))
         {
             if (player == null || player.isDisabled)
@@ -239,13 +239,13 @@ internal static class EnemyIgnore
                 continue;
             }
             var distance = UnityEngine.Vector3.Distance(position, player.PlayerVisionTarget.VisionTransform.position);
-            if (distance < num)
+            if (distance < nearest)
             {
-                num = distance;
-                num2 = distance;
+                nearest = distance;
+                result = distance;
             }
         }
-        return num2;
+        return result;
     }
 
     /// <summary>The player list without the Killer, or the whole list when that would be empty.</summary>

@@ -26,21 +26,21 @@ internal static class MonsterPatches
             return true;
         }
 
-        var survivors = Tuning.Monsters.MonstersPerTier;
+        var perTier = Tuning.Monsters.MonstersPerTier;
         __instance.enemyListCurrent.Clear();
 
-        var usedLevel3 = PickTier(__instance, __instance.enemiesDifficulty3, survivors, "level 3", null);
+        var usedLevel3 = PickTier(__instance, __instance.enemiesDifficulty3, perTier, "level 3", null);
         // The level-3 picks are excluded, so no entry appears in both tiers.
-        var usedLevel2 = PickTier(__instance, __instance.enemiesDifficulty2, survivors, "level 2", [.. usedLevel3]);
+        PickTier(__instance, __instance.enemiesDifficulty2, perTier, "level 2", [.. usedLevel3]);
 
         // No level-1 entries are added, so that amount is 0. The others match the per-tier count.
         __instance.amountCurve1Value = 0;
-        __instance.amountCurve2Value = survivors;
-        __instance.amountCurve3Value = survivors;
+        __instance.amountCurve2Value = perTier;
+        __instance.amountCurve3Value = perTier;
         __instance.despawnedTimeMultiplier = 1f;
         __instance.totalAmount = __instance.enemyListCurrent.Count;
 
-        Hunted.Logger.LogInfo($"Monsters: {survivors} of level 3 and {survivors} of level 2.");
+        Hunted.Logger.LogInfo($"Monsters: {perTier} of level 3 and {perTier} of level 2.");
         // False skips the game's own count.
         return false;
     }
