@@ -59,7 +59,7 @@ internal partial class Bot : MonoBehaviour
     /// <summary>
     /// The boost is kept per slot by BotAvatar, not on this mind.
     /// </summary>
-    private float _boostUntil => BotAvatar.BoostUntil(Slot);
+    private float BoostUntil => BotAvatar.BoostUntil(Slot);
 
     /// <summary>
     /// The mind is a separate object placed at the avatar's pose; the avatar itself is only driven.

@@ -143,7 +143,7 @@ internal partial class Bot
         CheckProgress();
 
         // Stamina: full while boosted, drained by sprinting, recovered otherwise.
-        bool boosted = Time.time < _boostUntil;
+        bool boosted = Time.time < BoostUntil;
         if (boosted)
         {
             // Held full for as long as the boost lasts.
@@ -180,7 +180,7 @@ internal partial class Bot
     private void Act()
     {
         float now = Time.time;
-        bool boosted = now < _boostUntil;
+        bool boosted = now < BoostUntil;
         float distance = KillerKnown ? Vector3.Distance(transform.position, _lastKnown) : float.PositiveInfinity;
 
         switch (_mode)

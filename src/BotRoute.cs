@@ -30,8 +30,8 @@ internal partial class Bot
                 // When you arrive at this corner, and when the killer could arrive at the same one.
                 float youAt = along / speed;
                 // The killer only has to get within 2 m of the corner.
-                float sheAt = Mathf.Max(0f, Vector3.Distance(_lastKnown, b) - 2f) / killerSpeed;
-                if (sheAt < youAt && youAt < 8f)
+                float killerAt = Mathf.Max(0f, Vector3.Distance(_lastKnown, b) - 2f) / killerSpeed;
+                if (killerAt < youAt && youAt < 8f)
                 {
                     // Reached 12 m along at 4 m/s is 3 s: 25 × (1 − 3/8) ≈ 15.6.
                     risk += 25f * (1f - (youAt / 8f));

@@ -12,7 +12,7 @@ internal partial class Bot
 
     private bool KillerKnown => Time.time - _lastNoticed < MemorySeconds;
     private float MemorySeconds => Tuning.Bots.MemorySeconds;
-    private float BoostLeft => Mathf.Max(0f, _boostUntil - Time.time);
+    private float BoostLeft => Mathf.Max(0f, BoostUntil - Time.time);
     /// <summary>
     /// A boost with 1.5 s or less left counts as none.
     /// </summary>
@@ -81,13 +81,13 @@ internal partial class Bot
     {
         Vector3 eye = EyeFor(Stance);
         // With no eyes the killer is placed 1000 m up, out of any range.
-        Vector3 her = BotIntel.HasEyes ? BotIntel.EyePosition : eye + (Vector3.up * 1000f);
-        Vector3 to = her - eye;
+        Vector3 killerEye = BotIntel.HasEyes ? BotIntel.EyePosition : eye + (Vector3.up * 1000f);
+        Vector3 to = killerEye - eye;
         float gap = to.magnitude;
-        float heActual = BotIntel.KillerSpeed;
+        float killerSpeed = BotIntel.KillerSpeed;
         // Full range when it moves over 2.5, 60% over 0.4, 20% otherwise. A range of 20 becomes 12
         // m.
-        _heard = gap <= Tuning.Bots.HearRange * (heActual > 2.5f ? 1f : heActual > 0.4f ? 0.6f : 0.2f);
+        _heard = gap <= Tuning.Bots.HearRange * (killerSpeed > 2.5f ? 1f : killerSpeed > 0.4f ? 0.6f : 0.2f);
 
         _seen = false;
         // A glance looks all around, ignoring facing. Between glances, sight covers about 75°
@@ -100,15 +100,15 @@ internal partial class Bot
         if (gap <= Tuning.Bots.SightRange && gap > 0.01f
             && (glance || Vector3.Dot(transform.forward, to / gap) >= 0.25f))
         {
-            _seen = !Physics.Linecast(eye, her, SightMask, QueryTriggerInteraction.Ignore);
+            _seen = !Physics.Linecast(eye, killerEye, SightMask, QueryTriggerInteraction.Ignore);
         }
 
         if (_seen || _heard)
         {
-            _lastKnown = her;
+            _lastKnown = killerEye;
             _lastNoticed = Time.time;
             _killerVelocity = BotIntel.KillerVelocity;
-            BotIntel.Report(her, _killerVelocity);
+            BotIntel.Report(killerEye, _killerVelocity);
         }
         else if (BotIntel.ReportedAt > _lastNoticed && Time.time - BotIntel.ReportedAt >= 1f)
         {
