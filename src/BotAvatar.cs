@@ -526,7 +526,7 @@ internal static class BotAvatar
         avatar.rbVelocity = localVelocity;
         // Any non-zero stance counts as crouching, and Crawl also sets crawling. Sliding is always
         // false here.
-        avatar.SetState((uint)stance > 0u, sprinting, stance == Bot.StanceKind.Crawl, false, moving);
+        avatar.SetState(stance != Bot.StanceKind.Stand, sprinting, stance == Bot.StanceKind.Crawl, false, moving);
     }
 
     /// <summary>

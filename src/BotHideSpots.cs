@@ -236,7 +236,7 @@ internal static class BotHideSpots
         // The ray starts 5 cm up, so cover counts only between about 0.55 m and 1.25 m above the
         // floor.
         return Physics.Raycast(floor + Vector3.up * 0.05f, Vector3.up, out var hit, MaxGap, _mask,
-            QueryTriggerInteraction.Ignore) && hit.distance >= 0.5f;
+            QueryTriggerInteraction.Ignore) && hit.distance >= MinGap;
     }
 
     /// <summary>

@@ -74,7 +74,7 @@ internal partial class Bot
     private bool RouteHolds()
     {
         return _agent != null && _agent.hasPath && TryPath(_agent.destination, out int corners, out _)
-            && PathRisk(corners, RunSpeed) < RunWithinMetres;
+            && PathRisk(corners, RunSpeed) < 10f;
     }
 
     /// <summary>
