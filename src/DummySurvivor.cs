@@ -160,22 +160,22 @@ internal class DummySurvivor : MonoBehaviour
 
         // Checked every 0.2 s: anything not part of the dummy within 1.1 units above it makes it
         // tumble.
-        var standing = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.up, out var hit, 1.1f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore) &&
+        var covered = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.up, out var hit, 1.1f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore) &&
                        hit.collider.GetComponentInParent<DummySurvivor>() != this;
-        if (standing != Tumbling)
-            Apply(standing);
+        if (covered != Tumbling)
+            Apply(covered);
     }
 
     private void CarryLogic(Camera camera)
     {
         // Only the killer, with the weapon stowed, can carry it.
-        var you = KillerRole.LocalIsKiller && !KillerWeapon.WeaponInHand();
+        var canCarry = KillerRole.LocalIsKiller && !KillerWeapon.WeaponInHand();
 
         if (_carried)
         {
             // Releasing grab, drawing the weapon or losing the killer role drops it and gives
             // physics back.
-            if (!you || !SemiFunc.InputHold(InputKey.Grab))
+            if (!canCarry || !SemiFunc.InputHold(InputKey.Grab))
             {
                 _carried = false;
                 _body.isKinematic = false;
@@ -183,7 +183,7 @@ internal class DummySurvivor : MonoBehaviour
                 return;
             }
         }
-        else if (you && SemiFunc.InputDown(InputKey.Grab) && Physics.Raycast(camera.transform.position, camera.transform.forward, out var aim, 4f, ~0, QueryTriggerInteraction.Ignore) && aim.collider.GetComponentInParent<DummySurvivor>() == this)
+        else if (canCarry && SemiFunc.InputDown(InputKey.Grab) && Physics.Raycast(camera.transform.position, camera.transform.forward, out var aim, 4f, ~0, QueryTriggerInteraction.Ignore) && aim.collider.GetComponentInParent<DummySurvivor>() == this)
         {
             _carried = true;
             // Held at the distance it was picked up from, kept between 1.3 and 3.5.
