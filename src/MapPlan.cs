@@ -62,25 +62,25 @@ namespace Hunted
 			var centreX = (wideColumns - 1) / 2f;
 			var centreY = (rows - 1) / 2f;
 			var closest = result.Rooms.Min(cell => Mathf.Abs(cell.x - centreX) + Mathf.Abs(cell.y - centreY));
-			var centre = result.Rooms.Where(c => Mathf.Abs(c.x - centreX) + Mathf.Abs(c.y - centreY) <= closest + 0.01f).ToList();
-			result.Killer = centre[Random.Range(0, centre.Count)];
+			var central = result.Rooms.Where(c => Mathf.Abs(c.x - centreX) + Mathf.Abs(c.y - centreY) <= closest + 0.01f).ToList();
+			result.Killer = central[Random.Range(0, central.Count)];
 			kept.Add(result.Killer);
 
 			// Rooms are taken out one at a time in random order: a removal stays only if no
 			// remaining room is the only link between others and the killer room is not a
 			// straight piece. The best of twenty tries is kept.
-			var result_ = new HashSet<Vector2Int>(result.Rooms);
+			var full = new HashSet<Vector2Int>(result.Rooms);
 			// Always keeps at least 2 rooms and never more than all of them. 30 cells at fill 0.7
 			// keep 21 and aim to remove 9.
-			var toRemove = result_.Count - Mathf.Clamp(Mathf.CeilToInt(result_.Count * fill), 2, result_.Count);
+			var toRemove = full.Count - Mathf.Clamp(Mathf.CeilToInt(full.Count * fill), 2, full.Count);
 			var shortBy = toRemove;
-			var candidates = result_.Where(c => !kept.Contains(c)).ToList();
+			var candidates = full.Where(c => !kept.Contains(c)).ToList();
 			for (var pass = 0; pass < 20 && shortBy > 0; pass++)
 			{
 				// Every pass restarts from the full grid. A pass replaces the result only when it
 				// leaves fewer removals undone, so if no pass removes anything, Rooms stays the
 				// full grid.
-				var map = new HashSet<Vector2Int>(result_);
+				var map = new HashSet<Vector2Int>(full);
 				var left = toRemove;
 				foreach (var cell in candidates.OrderBy(_ => Random.value))
 				{
@@ -119,9 +119,9 @@ namespace Hunted
 		static bool Straight(HashSet<Vector2Int> rooms, Vector2Int room)
 		{
 			bool Has(Vector2Int offset) => rooms.Contains(room + offset);
-			var right = Has(Vector2Int.up) && Has(Vector2Int.down) && !Has(Vector2Int.left) && !Has(Vector2Int.right);
-			var left = Has(Vector2Int.left) && Has(Vector2Int.right) && !Has(Vector2Int.up) && !Has(Vector2Int.down);
-			return right || left;
+			var vertical = Has(Vector2Int.up) && Has(Vector2Int.down) && !Has(Vector2Int.left) && !Has(Vector2Int.right);
+			var horizontal = Has(Vector2Int.left) && Has(Vector2Int.right) && !Has(Vector2Int.up) && !Has(Vector2Int.down);
+			return vertical || horizontal;
 		}
 
 		static bool AllConnectedWithout(HashSet<Vector2Int> rooms, Vector2Int missing)
