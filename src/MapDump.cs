@@ -64,23 +64,23 @@ namespace Hunted
 
 			var builder = new StringBuilder();
 			builder.AppendLine($"Level layout {width}x{height}  (# room, P passage corridor, E extraction, d dead end, X special, M mega, T truck, K killer room, . empty)");
-			var trucks = new StringBuilder("  trucks N  ");
+			var northRow = new StringBuilder("  trucks N  ");
 			// This row prints above the highest y. A column gets a T only when the second truck's
 			// room stands beyond the far row (positive z); otherwise no column is marked.
 			var truckColumn = SecondTruck.Tile != null && SecondTruck.RoomPosition.z > 1f ? SecondTruck.Tile.x : -1;
-			for (var x = 0; x < width; x++) trucks.Append(x == truckColumn ? " T" : " .");
-			builder.AppendLine(trucks.ToString());
+			for (var x = 0; x < width; x++) northRow.Append(x == truckColumn ? " T" : " .");
+			builder.AppendLine(northRow.ToString());
 			for (var y = height - 1; y >= 0; y--)
 			{
 				builder.Append($"  y={y,-2}      ");
 				for (var x = 0; x < width; x++) builder.Append(' ').Append(grid[x, y] == KillerRoom.Tile ? 'K' : Letter(grid[x, y]));
 				builder.AppendLine();
 			}
-			var farTrucks = new StringBuilder("  trucks S  ");
+			var southRow = new StringBuilder("  trucks S  ");
 			// The first truck always stands below row 0 at the middle column, width / 2. For width
 			// 7 that is column 3.
-			for (var x = 0; x < width; x++) farTrucks.Append(x == width / 2 ? " T" : " .");
-			builder.AppendLine(farTrucks.ToString());
+			for (var x = 0; x < width; x++) southRow.Append(x == width / 2 ? " T" : " .");
+			builder.AppendLine(southRow.ToString());
 
 			var rooms = 0;
 			var connections = 0;
