@@ -103,7 +103,7 @@ internal static class MapDump
 
         // Each door is counted once, only to the right and upward. A connected level with n rooms
         // needs n - 1 doors, so 12 rooms with 14 doors give 3 loops.
-        int tiles = 0, connections = 0, crowded = 0;
+        int tiles = 0, connections = 0, straight = 0;
         foreach (LevelGenerator.Tile tile in grid)
         {
             if (tile.active == false)
@@ -120,11 +120,11 @@ internal static class MapDump
                 !Active(tile.x, tile.y + 1) && !Active(tile.x, tile.y - 1);
             if (straightVertical || straightHorizontal)
             {
-                crowded++;
+                straight++;
             }
         }
         string types = string.Join(" ", grid.Cast<LevelGenerator.Tile>().Where(t => t.active).GroupBy(Letter).OrderBy(g => g.Key).Select(g => $"{g.Key}={g.Count()}"));
-        sb.AppendLine($"  {tiles} rooms, {connections} doors, {connections - (tiles - 1)} loops, {crowded} straight 1-wide stretches; {types}");
+        sb.AppendLine($"  {tiles} rooms, {connections} doors, {connections - (tiles - 1)} loops, {straight} straight 1-wide stretches; {types}");
         sb.AppendLine(TruckReport(generator));
 
         Hunted.Logger.LogDebug("\n" + sb.ToString().TrimEnd());
@@ -134,11 +134,11 @@ internal static class MapDump
     {
         var parts = new System.Collections.Generic.List<string>();
         // At most four names are kept; the generator's own root is skipped to keep paths short.
-        for (Transform position = transform; position != null && parts.Count < 4; position = position.parent)
+        for (Transform current = transform; current != null && parts.Count < 4; current = current.parent)
         {
-            if (position.name != "Level Generator")
+            if (current.name != "Level Generator")
             {
-                parts.Add(position.name);
+                parts.Add(current.name);
             }
         }
         parts.Reverse();
@@ -186,8 +186,8 @@ internal static class MapDump
             int plugs = blockName.Length == 0 ? -1 : Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
                 .Count(t => t.name.StartsWith(blockName) && Vector3.Distance(t.position, door) < 3f);
             // Four meters back toward the grid, landing inside the tile in front of the door.
-            Vector3 above = door + new Vector3(0f, 1f, door.z > 1f ? -4f : 4f); // inside the far end of the row
-            string tile = generator.TryGetModuleAtPosition(above, out Module module) ? $"{module.name} ({module.type})" : "none found";
+            Vector3 tileAtDoor = door + new Vector3(0f, 1f, door.z > 1f ? -4f : 4f); // inside the far end of the row
+            string tile = generator.TryGetModuleAtPosition(tileAtDoor, out Module module) ? $"{module.name} ({module.type})" : "none found";
             sb.AppendLine(DoorwayReport("first truck", Vector3.zero, Vector3.back));
             sb.AppendLine(DoorwayReport("second truck", door, door.z > 1f ? Vector3.forward : Vector3.back));
             sb.AppendLine($"  second truck door at {door}: {connections} connect objects and {plugs} wall plugs within 3 m, tile module: {tile}");
