@@ -32,12 +32,12 @@ static class SurvivorSprint
         // 70.
         controller.EnergyStart = Tuning.Survivor.Stamina + stamina * 10;
         controller.EnergyCurrent = controller.EnergyStart;
-        var walk = controller.playerOriginalSprintSpeed;
+        var sprint = controller.playerOriginalSprintSpeed;
         // This scales the sprint speed read before the change. A speed of 5 with the default 1.2
         // becomes 6.
-        controller.playerOriginalSprintSpeed = walk * Tuning.Survivor.SprintSpeedMultiplier;
+        controller.playerOriginalSprintSpeed = sprint * Tuning.Survivor.SprintSpeedMultiplier;
         controller.SprintSpeed = controller.playerOriginalSprintSpeed;
         Hunted.Logger.LogInfo(
-            $"Stamina {stock:0.#} -> {controller.EnergyStart:0.#}, sprint speed {walk:0.##} -> {controller.playerOriginalSprintSpeed:0.##} (drain {controller.EnergySprintDrain:0.##} per second, {controller.EnergyStart / Mathf.Max(0.01f, controller.EnergySprintDrain + controller.SprintSpeedUpgrades):0.#} s of sprinting).");
+            $"Stamina {stock:0.#} -> {controller.EnergyStart:0.#}, sprint speed {sprint:0.##} -> {controller.playerOriginalSprintSpeed:0.##} (drain {controller.EnergySprintDrain:0.##} per second, {controller.EnergyStart / Mathf.Max(0.01f, controller.EnergySprintDrain + controller.SprintSpeedUpgrades):0.#} s of sprinting).");
     }
 }
