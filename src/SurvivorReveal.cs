@@ -100,10 +100,10 @@ static class SurvivorReveal
     private static void Update(Subject subject, HashSet<Component> seen)
     {
         seen.Add(subject.Key);
-        var source = Sources.Any(source => source(subject));
+        var matched = Sources.Any(source => source(subject));
         // A source that keeps matching keeps pushing the deadline forward. With the default of 3
         // s, the reveal ends 3 s after the survivor last matched.
-        if (source) RevealedUntil[subject.Key] = Time.time + Tuning.KillerRoom.RevealLingerSeconds;
+        if (matched) RevealedUntil[subject.Key] = Time.time + Tuning.KillerRoom.RevealLingerSeconds;
         var lingering = RevealedUntil.TryGetValue(subject.Key, out var until) && Time.time < until;
         if (!lingering)
         {
