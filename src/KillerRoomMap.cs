@@ -62,11 +62,11 @@ internal static class KillerRoomMap
             light.color = Red(light.color);
             light.intensity *= Tuning.KillerRoom.LightIntensityMultiplier;
             light.range *= Tuning.KillerRoom.LightRangeMultiplier;
-            var emission = light.GetComponent<PropLight>();
-            if (emission && emission.lightComponent)
+            var propLight = light.GetComponent<PropLight>();
+            if (propLight && propLight.lightComponent)
             {
                 // The recorded original intensity is scaled too, so it matches the dimmed light.
-                emission.originalIntensity *= Tuning.KillerRoom.LightIntensityMultiplier;
+                propLight.originalIntensity *= Tuning.KillerRoom.LightIntensityMultiplier;
             }
         }
 
