@@ -100,14 +100,14 @@ internal static class ValuableSpawner
     // Slots drawn at random, skipping any that has a player next to it.
     private static bool TrySpawnOne(ValuableDirector director)
     {
-        List<PlayerAvatar> survivors = SemiFunc.PlayerGetList();
+        List<PlayerAvatar> players = SemiFunc.PlayerGetList();
         float minDistance = Tuning.Valuables.MinPlayerDistance;
         foreach (ValuableVolume slot in Slots.Where(s => s != null).OrderBy(_ => Random.value))
         {
             // Disabled players do not count as near a slot.
-            bool nearSurvivor = survivors.Any(p => p != null && !p.isDisabled &&
+            bool nearPlayer = players.Any(p => p != null && !p.isDisabled &&
                 Vector3.Distance(p.transform.position, slot.transform.position) < minDistance);
-            if (!nearSurvivor && Spawn(director, slot))
+            if (!nearPlayer && Spawn(director, slot))
             {
                 return true;
             }
