@@ -13,9 +13,9 @@ internal static class RoundHud
 
     internal static void Tick()
     {
-        var arena = KillerRole.ModeActive && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated;
+        var inRound = KillerRole.ModeActive && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated;
 
-        var result = arena ? EscapeRule.Result : null;
+        var result = inRound ? EscapeRule.Result : null;
         if (!string.IsNullOrEmpty(result))
         {
             // The result card replaces the clock.
@@ -33,7 +33,7 @@ internal static class RoundHud
             return;
         }
 
-        var left = arena ? EscapeRule.SecondsLeft : null;
+        var left = inRound ? EscapeRule.SecondsLeft : null;
         if (left == null)
         {
             SetClock(null);
