@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace Hunted;
@@ -116,7 +115,7 @@ internal static class RoomAlert
             float wave = 0f;
             foreach ((float hz, float amp) in partials)
             {
-                wave += amp * Mathf.Sin(2 * (float)Math.PI * hz * t);
+                wave += amp * Mathf.Sin(2 * Mathf.PI * hz * t);
             }
             // The partial amplitudes add up to 2, so halving the sum keeps it within ±1. The swell
             // and the 0.9 factor then cap the peak at 0.9.
@@ -149,7 +148,7 @@ internal static class RoomAlert
                 foreach ((float ratio, float amp) in partials)
                 {
                     // At 165 Hz the partials sound at 165, 331.65, 455.4, 671.55 and 891 Hz.
-                    wave += amp * Mathf.Sin(2 * (float)Math.PI * hz * ratio * t);
+                    wave += amp * Mathf.Sin(2 * Mathf.PI * hz * ratio * t);
                 }
                 samples[i] += envelope * wave;
             }
