@@ -26,7 +26,7 @@ internal static class RoomAlert
         // Built on the first play and reused afterwards, so the bell clip is generated only once.
         _sound ??= new Sound
         {
-            Sounds = new[] { Build() },
+            Sounds = new[] { BuildBell() },
             Type = AudioManager.AudioType.Normal,
             SpatialBlend = 1f,
             Volume = 1f,
@@ -129,7 +129,7 @@ internal static class RoomAlert
     private static AudioClip _humClip;
 
     /// <summary>One gong strike, the partials ringing at non-harmonic ratios so they read as bell inharmonics instead of one note.</summary>
-    private static AudioClip Build()
+    private static AudioClip BuildBell()
     {
         // 66150 samples is 1.5 s at 44.1 kHz.
         float[] samples = new float[66150];
