@@ -152,7 +152,7 @@ internal static class GridPatch
         // tiles with several active neighbours so the level doubles back on
         // itself with loops instead of one long corridor. Adding a tile only
         // ever connects it to the layout, so the layout stays one piece.
-        int fill_target = Mathf.Min(columns * rows, Mathf.CeilToInt(columns * rows * fill));
+        int fillTarget = Mathf.Min(columns * rows, Mathf.CeilToInt(columns * rows * fill));
         int filled = 0;
         for (int x = 1; x <= columns; x++)
         {
@@ -223,7 +223,7 @@ internal static class GridPatch
             }
         }
 
-        while (filled < fill_target)
+        while (filled < fillTarget)
         {
             var candidates = new List<LevelGenerator.Tile>();
             for (int x = 1; x <= columns; x++)
@@ -290,6 +290,6 @@ internal static class GridPatch
             if (Active(grid, tile.x, tile.y + 1, width, height)) { connections++; }
         }
         Hunted.Logger.LogInfo($"Map grid {width}x{height}: {tiles} tiles, {connections} connections ({connections - (tiles - 1)} loops), " +
-            $"{fill_target} of {columns * rows} inner cells ({columns}x{rows}) filled, {extraction} extraction rooms wanted, second truck above column {furthest}.");
+            $"{fillTarget} of {columns * rows} inner cells ({columns}x{rows}) filled, {extraction} extraction rooms wanted, second truck above column {furthest}.");
     }
 }
