@@ -176,7 +176,7 @@ internal static class SurvivorBoost
         // 0.
         if (_until > 0f)
         {
-            PlayerController walk = PlayerController.instance;
+            PlayerController controller = PlayerController.instance;
             if (local != null && _until > Time.time && !local.isDisabled)
             {
                 _standUpTimer -= Time.deltaTime;
@@ -186,10 +186,10 @@ internal static class SurvivorBoost
                     _standUpTimer = 0.2f;
                     StandUp(local);
                 }
-                if (walk != null)
+                if (controller != null)
                 {
                     // Keeps stamina full for the whole boost.
-                    walk.EnergyCurrent = walk.EnergyStart;
+                    controller.EnergyCurrent = controller.EnergyStart;
                 }
                 if (PostProcessing.Instance != null)
                 {
@@ -200,10 +200,10 @@ internal static class SurvivorBoost
             {
                 _until = 0f;
                 Publish(0);
-                if (walk != null)
+                if (controller != null)
                 {
                     // Stamina is refilled once more as the boost ends.
-                    walk.EnergyCurrent = walk.EnergyStart;
+                    controller.EnergyCurrent = controller.EnergyStart;
                 }
             }
         }
