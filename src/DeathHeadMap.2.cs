@@ -19,13 +19,13 @@ internal static class DeathHeadMap
             return;
 
         // Shown only when the head's room is explored or has no map module.
-        var room = __instance.GetComponent<RoomVolumeCheck>();
+        var volumes = __instance.GetComponent<RoomVolumeCheck>();
         // No room known means the pin is left to its normal behaviour.
-        if (room == null || room.CurrentRooms.Count == 0)
+        if (volumes == null || volumes.CurrentRooms.Count == 0)
             return;
 
-        var currentRoom = room.CurrentRooms[0];
-        if (currentRoom != null && (currentRoom.Explored || currentRoom.MapModule == null))
+        var room = volumes.CurrentRooms[0];
+        if (room != null && (room.Explored || room.MapModule == null))
         {
             // Resetting the hide timer every frame keeps the pin from ever hiding.
             pin.mapCustomHideTimer = 0f;
