@@ -6,7 +6,7 @@ namespace Hunted;
 
 internal static class ExtractionPoints
 {
-    private static readonly List<ExtractionPoint> List = new();
+    private static readonly List<ExtractionPoint> Points = new();
 
     /// <summary>
     /// Instance ID of the level generator the list was built for; a new generator triggers a
@@ -16,7 +16,7 @@ internal static class ExtractionPoints
 
     internal static void Reset()
     {
-        List.Clear();
+        Points.Clear();
         _builtFor = 0;
     }
 
@@ -44,13 +44,13 @@ internal static class ExtractionPoints
         var generator = LevelGenerator.Instance;
         // Before the level is generated, whatever list is cached is returned without a rebuild.
         if (generator == null || !generator.Generated || RoundDirector.instance == null)
-            return List;
+            return Points;
 
-        if (_builtFor == generator.GetInstanceID()) return List;
+        if (_builtFor == generator.GetInstanceID()) return Points;
         _builtFor = generator.GetInstanceID();
 
-        List.Clear();
-        List.AddRange(RoundDirector.instance.extractionPointList
+        Points.Clear();
+        Points.AddRange(RoundDirector.instance.extractionPointList
             .Where(go => go != null)
             .Select(go => go.GetComponent<ExtractionPoint>())
             .Where(p => p != null && !IsInsideTruck(p.transform.position))
@@ -58,7 +58,7 @@ internal static class ExtractionPoints
             .OrderBy(p => System.Math.Round(p.transform.position.x, 1))
             .ThenBy(p => System.Math.Round(p.transform.position.z, 1)));
 
-        Hunted.Logger.LogInfo($"Found {List.Count} extraction points outside the truck.");
-        return List;
+        Hunted.Logger.LogInfo($"Found {Points.Count} extraction points outside the truck.");
+        return Points;
     }
 }

@@ -7,12 +7,12 @@ namespace Hunted {
     /// Cache of this level's extraction points outside the truck, rebuilt once per generated level.
     /// </summary>
     internal static class ExtractionPoints {
-        private static readonly List<ExtractionPoint> List = new() { };
+        private static readonly List<ExtractionPoint> Points = new();
 
         private static int _builtFor;
 
         internal static void Reset() {
-            List.Clear();
+            Points.Clear();
             _builtFor = 0;
         }
 
@@ -39,28 +39,28 @@ namespace Hunted {
         internal static IReadOnlyList<ExtractionPoint> Get() {
             LevelGenerator level = LevelGenerator.Instance;
             if (level == null || !level.Generated || RoundDirector.instance == null) {
-                return List;
+                return Points;
             }
 
             // Rebuilt only when the level instance changes; before generation this returns
             // whatever is cached, which is empty after Reset.
             if (_builtFor == level.GetInstanceID()) {
-                return List;
+                return Points;
             }
 
             _builtFor = level.GetInstanceID();
-            List.Clear();
+            Points.Clear();
 
             // Ordering by position rounded to 0.1 gives an order that depends only on where the
             // points are, so tiny float differences do not swap them.
-            List.AddRange(RoundDirector.instance.extractionPointList
+            Points.AddRange(RoundDirector.instance.extractionPointList
                 .Where(go => go != null)
                 .Select(go => go.GetComponent<ExtractionPoint>())
                 .Where(p => p != null && !IsInsideTruck(p.transform.position))
                 .OrderBy(p => System.Math.Round(p.transform.position.x, 1))
                 .ThenBy(p => System.Math.Round(p.transform.position.z, 1)));
-            Hunted.Logger.LogInfo($"Found {List.Count} extraction points outside the truck.");
-            return List;
+            Hunted.Logger.LogInfo($"Found {Points.Count} extraction points outside the truck.");
+            return Points;
         }
     }
 }
