@@ -81,12 +81,12 @@ namespace Hunted
 
             // Manhattan distance to the grid centre. All tiles tied within 0.01 of the best are
             // candidates, and one is chosen at random.
-            float Closest(LevelGenerator.Tile tile) =>
+            float DistanceToCentre(LevelGenerator.Tile tile) =>
                 Mathf.Abs(tile.x - centreX) + Mathf.Abs(tile.y - centreY);
-            float closest = tiles.Min(Closest);
+            float closest = tiles.Min(DistanceToCentre);
             // With an even grid size several tiles tie, so the room's position varies from level
             // to level.
-            _tile = tiles.Where(tile => Closest(tile) <= closest + 0.01f).OrderBy(_ => Random.value).First();
+            _tile = tiles.Where(tile => DistanceToCentre(tile) <= closest + 0.01f).OrderBy(_ => Random.value).First();
 
             Vector3 centre = generator.GridGetTilePosition(_tile.x, _tile.y);
 
