@@ -266,8 +266,8 @@ namespace BepInEx.Configuration
                 text.AppendLine();
             }
 
-            var lines = _entries.Keys.Concat(_orphans.Keys).Select(d => d.Section).Distinct().OrderBy(s => s, StringComparer.Ordinal);
-            foreach (var section in lines)
+            var sections = _entries.Keys.Concat(_orphans.Keys).Select(d => d.Section).Distinct().OrderBy(s => s, StringComparer.Ordinal);
+            foreach (var section in sections)
             {
                 text.AppendLine("[" + section + "]");
                 text.AppendLine();
