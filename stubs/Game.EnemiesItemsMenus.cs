@@ -262,7 +262,7 @@ public class EnemyVision : MonoBehaviour
                     Vector3 target = player.PlayerVisionTarget != null && player.PlayerVisionTarget.VisionTransform != null
                         ? player.PlayerVisionTarget.VisionTransform.position : player.transform.position;
                     bool seen = !ignored && Vector3.Distance(transform.position, target) <= range
-                        && !Physics.Linecast(transform.position, target, (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                        && !Physics.Linecast(transform.position, target, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
                     VisionTriggered[id] = seen;
                     if (seen && onVisionTriggered != null) onVisionTriggered();
                 }
