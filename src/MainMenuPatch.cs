@@ -39,12 +39,12 @@ internal static class MainMenuPatch
 
     static (bool Hide, string Label) Classify(Button button)
     {
-        UnityEvent call = button.onClick;
+        UnityEvent onClick = button.onClick;
         // Only calls set up on the button are seen; listeners added from code at run time are not
         // counted.
-        for (int i = 0; i < call.GetPersistentEventCount(); i++)
+        for (int i = 0; i < onClick.GetPersistentEventCount(); i++)
         {
-            switch (call.GetPersistentMethodName(i))
+            switch (onClick.GetPersistentMethodName(i))
             {
                 case "ButtonEventSinglePlayer" or "ButtonEventPlayRandom" or "ButtonEventTutorial":
                     return (true, null);
