@@ -273,11 +273,11 @@ internal static class BotHideSpots
 
         if (KillerRoomRules.CannotHideAt(floor)) return;
 
-        var eyes = floor + Vector3.up * 0.03f;
+        var position = floor + Vector3.up * 0.03f;
 
         // Something solid right where a hider would lie.
         if (Physics.CheckCapsule(
-                eyes + Vector3.up * 0.22f, eyes + Vector3.up * 0.3f, 0.18f, _mask, QueryTriggerInteraction.Ignore))
+                position + Vector3.up * 0.22f, position + Vector3.up * 0.3f, 0.18f, _mask, QueryTriggerInteraction.Ignore))
         {
             return;
         }
@@ -285,29 +285,29 @@ internal static class BotHideSpots
         foreach (var spot in Spots)
         {
             // The spacing is the newcomer's own, checked against every existing spot of any kind.
-            if ((spot.Position - eyes).sqrMagnitude < spacing * spacing) return;
+            if ((spot.Position - position).sqrMagnitude < spacing * spacing) return;
         }
 
         // On the navmesh in plan, within half a metre vertically.
-        if (!UnityEngine.AI.NavMesh.SamplePosition(eyes, out var on, 2.5f, -1) ||
-            Mathf.Abs(on.position.y - eyes.y) > 0.5f)
+        if (!UnityEngine.AI.NavMesh.SamplePosition(position, out var on, 2.5f, -1) ||
+            Mathf.Abs(on.position.y - position.y) > 0.5f)
         {
             return;
         }
 
         // And reachable from it: nothing in the way between the navmesh point and the spot.
-        var seat = on.position + Vector3.up * 0.3f;
-        var feet = eyes + Vector3.up * 0.3f;
-        var gap = feet - seat;
+        var from = on.position + Vector3.up * 0.3f;
+        var to = position + Vector3.up * 0.3f;
+        var gap = to - from;
         // When the spot and the navmesh point are within 0.2 m, no obstruction check is made.
         if (gap.magnitude > 0.2f &&
-            Physics.SphereCast(seat, 0.18f, gap.normalized, out _, gap.magnitude, _mask,
+            Physics.SphereCast(from, 0.18f, gap.normalized, out _, gap.magnitude, _mask,
                 QueryTriggerInteraction.Ignore))
         {
             return;
         }
 
-        Spots.Add(new Spot { Position = eyes, Entry = on.position, Kind = kind });
+        Spots.Add(new Spot { Position = position, Entry = on.position, Kind = kind });
     }
 
 }
