@@ -83,15 +83,15 @@ internal class DummySurvivor : MonoBehaviour
 
         // Only the flat part of the look direction is used, so looking up or down does not move
         // the spot.
-        var around = Vector3.ProjectOnPlane(camera.transform.forward, Vector3.up).normalized;
-        var position = player.transform.position + around * 3f + Vector3.up * 1.5f;
+        var forward = Vector3.ProjectOnPlane(camera.transform.forward, Vector3.up).normalized;
+        var position = player.transform.position + forward * 3f + Vector3.up * 1.5f;
         Vector3 ground;
         // Cast 6 units down from 1.5 above the aimed point; 0.05 up keeps it from starting inside
         // the floor.
         if (Physics.Raycast(position, Vector3.down, out var hit, 6f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
             ground = hit.point + Vector3.up * 0.05f;
         else
-            ground = player.transform.position + around * 2f;
+            ground = player.transform.position + forward * 2f;
 
         var container = new GameObject("Hunted Dummy Survivor");
         container.transform.position = ground;
