@@ -148,8 +148,8 @@ internal static class EnemyIgnore
     public static List<PlayerAvatar> FilterList(List<PlayerAvatar> source)
     {
         // With no killer chosen, the game's own list passes through untouched.
-        var killer = KillerRole.KillerSteamId;
-        if (killer == null) return source;
+        var killerSteamId = KillerRole.KillerSteamId;
+        if (killerSteamId == null) return source;
 
         // Compares the source, killer removed, against the cached list; an identical result
         // returns the cache without rebuilding it.
@@ -159,7 +159,7 @@ internal static class EnemyIgnore
         {
             // Null entries are kept, so the filtered list lines up with the source apart from the
             // killer.
-            if (player != null && player.steamID == killer) continue;
+            if (player != null && player.steamID == killerSteamId) continue;
 
             if (count >= Filtered.Count || Filtered[count] != player)
             {
@@ -177,7 +177,7 @@ internal static class EnemyIgnore
         Filtered.Clear();
         foreach (var player in source)
         {
-            if (player == null || player.steamID != killer) Filtered.Add(player);
+            if (player == null || player.steamID != killerSteamId) Filtered.Add(player);
         }
         return Filtered;
     }
