@@ -30,7 +30,7 @@ namespace Hunted
             var level3 = PickTier(__instance, __instance.enemiesDifficulty3, perTier, "level 3", null);
             // The level 2 pick excludes everything the level 3 pick chose, so the same setup never
             // fills both tiers.
-            var level2 = PickTier(__instance, __instance.enemiesDifficulty2, perTier, "level 2", new HashSet<EnemySetup>(level3));
+            PickTier(__instance, __instance.enemiesDifficulty2, perTier, "level 2", new HashSet<EnemySetup>(level3));
 
             __instance.amountCurve1Value = 0;
             __instance.amountCurve2Value = perTier;
