@@ -90,7 +90,7 @@ internal static class BotIntel
     }
 
     /// <summary>
-    /// How desperate the hunter should be. Climbs through the round and saturates once the escape is open.
+    /// How desperate the hunted bots should be. Climbs through the round and saturates once the escape is open.
     /// </summary>
     internal static float Urgency
     {
