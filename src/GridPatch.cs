@@ -166,9 +166,9 @@ namespace Hunted
 			generator.LevelHeight = height;
 			generator.LevelGrid = grid;
 
-			var modulePosition = LevelGenerator.ModuleWidth * LevelGenerator.TileSize;
+			var roomSize = LevelGenerator.ModuleWidth * LevelGenerator.TileSize;
 			// The second truck's room stands beyond the far row, in line with its column.
-			SecondTruck.RoomPosition = new Vector3(secondTruckColumn * modulePosition - width / 2 * modulePosition, 0f, height * modulePosition);
+			SecondTruck.RoomPosition = new Vector3(secondTruckColumn * roomSize - width / 2 * roomSize, 0f, height * roomSize);
 			// Turned round so its doorway faces the map.
 			SecondTruck.RoomRotation = Quaternion.Euler(0f, 180f, 0f);
 
