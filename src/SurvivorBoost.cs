@@ -234,10 +234,10 @@ internal static class SurvivorBoost
             }
             if (boosted)
             {
-                float then;
+                float next;
                 // A missing entry reads as 0, so a newly boosted player is pulsed at once.
-                Pulse.TryGetValue(player, out then);
-                if (Time.time >= then)
+                Pulse.TryGetValue(player, out next);
+                if (Time.time >= next)
                 {
                     // Pulsed every 0.6 s while boosted.
                     Pulse[player] = Time.time + 0.6f;
