@@ -23,11 +23,11 @@ internal static class RoundHud
 
             if (BigMessageUI.instance != null)
             {
-                var survivors = result.Contains("ESCAPED");
+                var survivorsWon = result.Contains("ESCAPED");
                 SemiFunc.UIBigMessage(
                     result,
-                    survivors ? "{check}" : "{!}",
-                    25f, Color.white, survivors ? Color.green : Color.red);
+                    survivorsWon ? "{check}" : "{!}",
+                    25f, Color.white, survivorsWon ? Color.green : Color.red);
             }
 
             return;
