@@ -100,11 +100,11 @@ internal static class EscapeRule
             Hunted.Logger.LogInfo($"Time limit: {minutes} minutes.");
         }
 
-        var all = SemiFunc.PlayerGetList().Where(p => p != null && !KillerRole.IsKiller(p)).ToList();
+        var survivors = SemiFunc.PlayerGetList().Where(p => p != null && !KillerRole.IsKiller(p)).ToList();
         // With no survivors in the list at all, no outcome is decided.
-        if (all.Count == 0) return;
+        if (survivors.Count == 0) return;
 
-        var alive = all.Where(p => !p.isDisabled && !p.deadSet).ToList();
+        var alive = survivors.Where(p => !p.isDisabled && !p.deadSet).ToList();
 
         // Death takes priority over escape when both could apply.
         if (alive.Count == 0)
