@@ -141,11 +141,11 @@ namespace Hunted
         {
             Vector3 spot = point.extractionArea != null ? point.extractionArea.transform.position
                 : point.transform.position;
-            var synthetic = spot + Vector3.up * 0.6f;
+            var above = spot + Vector3.up * 0.6f;
             var zone = ZoneColliderOf(point);
-            if (zone != null && zone.enabled && zone.gameObject.activeInHierarchy && !Inside(zone, synthetic))
+            if (zone != null && zone.enabled && zone.gameObject.activeInHierarchy && !Inside(zone, above))
                 return zone.bounds.center;
-            return synthetic;
+            return above;
         }
 
         internal static int HaulAt(ExtractionPoint point)
