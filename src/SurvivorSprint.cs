@@ -23,14 +23,14 @@ static class SurvivorSprint
             !KillerRole.ModeActive || controller.playerOriginalSprintSpeed <= 0 ||
             controller.playerAvatarScript == null) return;
         _applied = controller;
-        var stamina = StatsManager.instance != null
+        var upgrades = StatsManager.instance != null
             ? StatsManager.instance.playerUpgradeStamina.GetValueOrDefault(
                 SemiFunc.PlayerGetSteamID(controller.playerAvatarScript))
             : 0;
         var stock = controller.EnergyStart;
         // Each stamina upgrade level adds 10. With the default 50 and two upgrades, the result is
         // 70.
-        controller.EnergyStart = Tuning.Survivor.Stamina + stamina * 10;
+        controller.EnergyStart = Tuning.Survivor.Stamina + upgrades * 10;
         controller.EnergyCurrent = controller.EnergyStart;
         var sprint = controller.playerOriginalSprintSpeed;
         // This scales the sprint speed read before the change. A speed of 5 with the default 1.2
