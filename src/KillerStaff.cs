@@ -208,8 +208,8 @@ internal static class KillerStaff
         var tuning = Tuning.Everseer;
         // The result is percent per second. With 20 s per use and 5 uses: 100 / 20 / 5 = 1 %/s, so
         // each 20 % bar takes 20 s. The divisors are kept at 0.1 s and 1 use at least.
-        var secondsPerPercent = 100f / Mathf.Max(0.1f, HuntedConfig.StaffSecondsPerUse.Value) / Mathf.Max(1, tuning.WandMaxUses);
-        var rate = secondsPerPercent * (KillerRoom.Contains(killer.transform.position) ? tuning.WandRoomRechargeMultiplier : 1f);
+        var percentPerSecond = 100f / Mathf.Max(0.1f, HuntedConfig.StaffSecondsPerUse.Value) / Mathf.Max(1, tuning.WandMaxUses);
+        var rate = percentPerSecond * (KillerRoom.Contains(killer.transform.position) ? tuning.WandRoomRechargeMultiplier : 1f);
         // Charging happens only below 100 %.
         if (battery.batteryLife < 100f) battery.ReceiveCharge(rate * dt);
     }
