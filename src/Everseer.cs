@@ -290,13 +290,13 @@ internal static class Everseer
         // guards against a zero setting.
         float boot = Mathf.Clamp01((Time.time - _laserSince) / Mathf.Max(0.1f, HuntedConfig.LaserChargeSeconds.Value));
         // The eyes wind up with the charge, pulse while ready and stay lit while firing.
-        float state = !MaskOn ? 0f
+        float glow = !MaskOn ? 0f
             : _laser == Boot ? Mathf.Lerp(0.4f, 0.8f, boot)
             : _laser == Ready ? 0.85f + 0.15f * Mathf.Sin(Time.time * 12f)
             : 0.6f;
         if (MaskOn && killer.isLocal)
         {
-            ScreenTint.Request(new Color(0.55f, 0.1f, 1f), 0.35f * state, 0.85f * state);
+            ScreenTint.Request(new Color(0.55f, 0.1f, 1f), 0.35f * glow, 0.85f * glow);
             if (_laser == Ready && ItemInfoUI.instance != null)
             {
                 // The bound key is shown underlined and bold.
@@ -311,7 +311,7 @@ internal static class Everseer
             _pulseAt = Time.time + (_laser == Ready ? 0.15f : (_laser == Boot ? Mathf.Lerp(0.5f, 0.2f, boot) : 0.4f));
             killer.playerHealth.SetMaterialSpecial(Purple);
         }
-        EyeLights(killer, state);
+        EyeLights(killer, glow);
         BuildupSound(killer);
         if (_laser == Fire) Beams(killer);
         ShowCores(_laser == Fire);
@@ -443,10 +443,10 @@ internal static class Everseer
     {
         if (killer.localCamera == null) return;
         var aim = killer.localCamera.transform;
-        var pivot = aim.position + aim.forward * HuntedConfig.LaserRange.Value;
+        var farPoint = aim.position + aim.forward * HuntedConfig.LaserRange.Value;
         // Starts 0.5 ahead of the camera and ignores triggers.
         bool hit = Physics.Raycast(aim.position + aim.forward * 0.5f, aim.forward, out var wall, HuntedConfig.LaserRange.Value, SightMask, QueryTriggerInteraction.Ignore);
-        var target = hit ? wall.point : pivot;
+        var target = hit ? wall.point : farPoint;
         for (int i = 0; i < 3; i++)
         {
             var beam = Beam(i, killer);
@@ -455,7 +455,7 @@ internal static class Everseer
             // right now.
             if (beam.hurtCollider != null) Configure(beam.hurtCollider, i, killer);
             if (i == StrikeBeam)
-                beam.LaserActive(EyePosition(killer, 0), pivot, false, 0, 0, 0);
+                beam.LaserActive(EyePosition(killer, 0), farPoint, false, 0, 0, 0);
             else
             {
                 var source = EyePosition(killer, i);
