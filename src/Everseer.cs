@@ -216,14 +216,13 @@ internal static class Everseer
 
     static void SetLaser(int state)
     {
-        var v = Tuning.Everseer;
         // A repeated state keeps its running timer and sends nothing.
         if (_laser == state)
         {
             return;
         }
         // Only Boot and Fire count down. Ready and Off wait on input or the mask.
-        _laserTimer = state == Fire ? v.LaserShotSeconds : state == Boot ? HuntedConfig.LaserChargeSeconds.Value : 0f;
+        _laserTimer = state == Fire ? Tuning.Everseer.LaserShotSeconds : state == Boot ? HuntedConfig.LaserChargeSeconds.Value : 0f;
         ApplyLaser(state);
         if (SemiFunc.IsMultiplayer())
             PhotonNetwork.RaiseEvent(LaserEvent, new object[] { state }, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
@@ -396,11 +395,11 @@ internal static class Everseer
         else if (killer.isLocal)
         {
             // The killer's own view: thinner and fainter beams.
-            var v = Tuning.Everseer;
-            beam.beamThickness *= v.LaserOwnThickness;
-            VisualClone.Recolour(go, Purple * v.LaserOwnAlpha, 1.5f);
+            var tuning = Tuning.Everseer;
+            beam.beamThickness *= tuning.LaserOwnThickness;
+            VisualClone.Recolour(go, Purple * tuning.LaserOwnAlpha, 1.5f);
             foreach (var line in go.GetComponentsInChildren<LineRenderer>(true))
-            { line.startColor = new Color(line.startColor.r, line.startColor.g, line.startColor.b, v.LaserOwnAlpha); line.endColor = new Color(line.endColor.r, line.endColor.g, line.endColor.b, v.LaserOwnAlpha); }
+            { line.startColor = new Color(line.startColor.r, line.startColor.g, line.startColor.b, tuning.LaserOwnAlpha); line.endColor = new Color(line.endColor.r, line.endColor.g, line.endColor.b, tuning.LaserOwnAlpha); }
             // The muzzle particles would sit right in the killer's view.
             if (beam.shootTransform != null)
                 foreach (var puff in beam.shootTransform.GetComponentsInChildren<ParticleSystem>(true)) puff.gameObject.SetActive(false);
@@ -483,7 +482,7 @@ internal static class Everseer
             if (shader == null) return null;
             _coreMaterial = new Material(shader) { name = "Hunted Laser Core", hideFlags = HideFlags.HideAndDontSave };
         }
-        var v = Tuning.Everseer;
+        var tuning = Tuning.Everseer;
         var go = new GameObject($"Hunted Laser Core {index}");
         var core = go.AddComponent<LineRenderer>();
         core.sharedMaterial = _coreMaterial;
@@ -493,9 +492,9 @@ internal static class Everseer
         core.shadowCastingMode = ShadowCastingMode.Off;
         core.receiveShadows = false;
         bool own = killer.isLocal;
-        var coreColour = new Color(0.8f, 0.45f, 1f, own ? v.LaserOwnAlpha : 1f);
+        var coreColour = new Color(0.8f, 0.45f, 1f, own ? tuning.LaserOwnAlpha : 1f);
         core.startColor = core.endColor = coreColour;
-        core.widthMultiplier = v.LaserCoreWidth * (own ? v.LaserOwnThickness : v.LaserThickness);
+        core.widthMultiplier = tuning.LaserCoreWidth * (own ? tuning.LaserOwnThickness : tuning.LaserThickness);
         // Starts hidden. Show() enables it only while firing.
         core.enabled = false;
         _cores[index] = core;
