@@ -306,12 +306,12 @@ internal static class PlantedEyes
             if (off > radius) continue;
 
             // Anything between the ray's start and the eye's surface hides it.
-            var hit = along - Mathf.Sqrt(Mathf.Max(0f, radius * radius - off * off));
+            var surface = along - Mathf.Sqrt(Mathf.Max(0f, radius * radius - off * off));
             // The 0.05 of slack keeps the eye's own wall, hit right at the sphere's surface, from
             // hiding it.
-            if (Physics.Raycast(origin, direction, out var blocking, hit,
+            if (Physics.Raycast(origin, direction, out var blocking, surface,
                                 Everseer.SightMask, QueryTriggerInteraction.Ignore)
-                && blocking.distance < hit - 0.05f)
+                && blocking.distance < surface - 0.05f)
                 continue;
 
             nearest = along;
