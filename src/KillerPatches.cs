@@ -47,9 +47,9 @@ namespace Hunted
                 ? Tuning.Sword.HeldSpeedMultiplier
                 : Everseer.MaskOn ? Tuning.Everseer.MaskSpeedMultiplier : HuntedConfig.KillerWalkSpeed;
             // Inside his room his pace is scaled.
-            float inside = KillerRoom.Contains(__instance.transform.position) ? Tuning.Killer.KillerRoomEmpowerment : 1f;
+            float roomScale = KillerRoom.Contains(__instance.transform.position) ? Tuning.Killer.KillerRoomEmpowerment : 1f;
             __state = __instance.MoveSpeed;
-            _speedFactor = pace * inside;
+            _speedFactor = pace * roomScale;
             // With MoveSpeed 2, pace 0.8 and room scale 1.5, FixedUpdate runs with 2.4.
             __instance.MoveSpeed = __state * _speedFactor;
         }
