@@ -245,11 +245,11 @@ namespace Hunted
 
                 // The paint keeps the material's own alpha. Materials without _AlbedoColor fall
                 // back to white, which gives alpha 1.
-                Color skin = material.HasProperty("_AlbedoColor") ? material.GetColor("_AlbedoColor") : Color.white;
+                Color original = material.HasProperty("_AlbedoColor") ? material.GetColor("_AlbedoColor") : Color.white;
                 bool mask = part.cosmetic != null && IsOverlay(part.cosmetic.cosmeticAsset); // sits over a mask, keeps its texture
                 bool garment = part.cosmetic != null && !mask;                              // every other cosmetic is cloth
                 Color paint = everseer ? (garment ? EverseerCloth : EverseerBody) : (garment ? CosmeticRed : Color.white);
-                SetColor(material, "_AlbedoColor", new Color(paint.r, paint.g, paint.b, skin.a));
+                SetColor(material, "_AlbedoColor", new Color(paint.r, paint.g, paint.b, original.a));
                 // A white texture leaves the paint flat. Mask overlays and the Everseer's cloth
                 // keep their textures, so only their colour changes.
                 if (!mask && !(everseer && garment))
