@@ -238,9 +238,9 @@ internal static class KillerVision
     {
         foreach (var pair in Spots)
         {
-            var avatar = pair.Key;
+            var key = pair.Key;
             var spot = pair.Value;
-            if (avatar == null)
+            if (key == null)
             {
                 continue;
             }
@@ -251,8 +251,8 @@ internal static class KillerVision
                 spot.RendererRefresh = Time.time + 0.25f;
                 // Inactive children are included, so renderers that are switched on later are
                 // hidden too.
-                var found = new List<Renderer>(avatar.GetComponentsInChildren<Renderer>(true));
-                if (avatar is PlayerAvatar player)
+                var found = new List<Renderer>(key.GetComponentsInChildren<Renderer>(true));
+                if (key is PlayerAvatar player)
                 {
                     if (player.transform.parent != null)
                     {
@@ -270,7 +270,7 @@ internal static class KillerVision
                 // Distinct is needed because the parent's children can include the avatar and its
                 // visuals, which would list the same renderer twice.
                 spot.Renderers = found.Where(r => r != null && r is not ParticleSystemRenderer).Distinct().ToArray();
-                if (!spot.RenderersLogged && avatar is PlayerAvatar caught && spot.Renderers.Length > 0)
+                if (!spot.RenderersLogged && key is PlayerAvatar caught && spot.Renderers.Length > 0)
                 {
                     spot.RenderersLogged = true;
                     var model = caught.playerAvatarVisuals;
