@@ -435,9 +435,9 @@ internal static class KillerWeapon
         foreach (var preferred in new[] { "sword", "baton", "hammer", "pan" })
         {
             if (candidates.FirstOrDefault(i => i.itemName.IndexOf(preferred, System.StringComparison.OrdinalIgnoreCase) >= 0)
-                is var hit && hit != null)
+                is var match && match != null)
             {
-                return hit;
+                return match;
             }
         }
         // Null when no melee item uses a battery; SpawnWeapon logs this and retries later.
