@@ -172,11 +172,11 @@ internal static class KillerVision
         }
 
         // The score is capped a little above the stance's threshold, so it falls back quickly.
-        var hold = threshold + RevealLingerSeconds * DecayPerSecond;
+        var ceiling = threshold + RevealLingerSeconds * DecayPerSecond;
 
         // Weak sight decays at the faster rate.
         var rate = charge > DecayPerSecond ? charge - DecayPerSecond : charge - FastDecayPerSecond;
-        spot.Score = Mathf.Clamp(spot.Score + rate * step, 0f, hold);
+        spot.Score = Mathf.Clamp(spot.Score + rate * step, 0f, ceiling);
 
         // Stepping down into a harder stance while seen keeps the hider shown for a while.
         if (threshold > spot.Threshold && spot.Shown) spot.HoldUntil = Time.time + RevealLingerSeconds;
