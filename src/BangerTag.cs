@@ -41,7 +41,7 @@ namespace Hunted
         internal static bool SpawningHead;
 
         // The host's side.
-        private static EnemyBang _hostHeld;       // the one in the killers' hands
+        private static EnemyBang _hostHeld;       // the one in the killer's hands
         private static bool _acquiring;
         private static bool _releaseRequested;
         private static bool _loggedMissing;
