@@ -27,7 +27,7 @@ static class SurvivorSprint
             ? StatsManager.instance.playerUpgradeStamina.GetValueOrDefault(
                 SemiFunc.PlayerGetSteamID(controller.playerAvatarScript))
             : 0;
-        var stock = controller.EnergyStart;
+        var stamina = controller.EnergyStart;
         // Each stamina upgrade level adds 10. With the default 50 and two upgrades, the result is
         // 70.
         controller.EnergyStart = Tuning.Survivor.Stamina + upgrades * 10;
@@ -38,6 +38,6 @@ static class SurvivorSprint
         controller.playerOriginalSprintSpeed = sprint * Tuning.Survivor.SprintSpeedMultiplier;
         controller.SprintSpeed = controller.playerOriginalSprintSpeed;
         Hunted.Logger.LogInfo(
-            $"Stamina {stock:0.#} -> {controller.EnergyStart:0.#}, sprint speed {sprint:0.##} -> {controller.playerOriginalSprintSpeed:0.##} (drain {controller.EnergySprintDrain:0.##} per second, {controller.EnergyStart / Mathf.Max(0.01f, controller.EnergySprintDrain + controller.SprintSpeedUpgrades):0.#} s of sprinting).");
+            $"Stamina {stamina:0.#} -> {controller.EnergyStart:0.#}, sprint speed {sprint:0.##} -> {controller.playerOriginalSprintSpeed:0.##} (drain {controller.EnergySprintDrain:0.##} per second, {controller.EnergyStart / Mathf.Max(0.01f, controller.EnergySprintDrain + controller.SprintSpeedUpgrades):0.#} s of sprinting).");
     }
 }
