@@ -252,17 +252,17 @@ internal static class BotHideSpots
             return false;
         }
 
-        var tight = 0;
+        var waist = 0;
         var shoulder = 0;
         for (var angle = 0f; angle < 360f; angle += 45f)
         {
             var dir = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;
-            if (Physics.Raycast(floor + Vector3.up * 0.5f, dir, 1.4f, _mask, QueryTriggerInteraction.Ignore)) tight++;
+            if (Physics.Raycast(floor + Vector3.up * 0.5f, dir, 1.4f, _mask, QueryTriggerInteraction.Ignore)) waist++;
             if (Physics.Raycast(floor + Vector3.up * 1.5f, dir, 1.4f, _mask, QueryTriggerInteraction.Ignore)) shoulder++;
         }
         // Of eight directions 45 degrees apart, at least five must hit within 1.4 m at waist
         // height and three at shoulder height.
-        return tight >= 5 && shoulder >= 3;
+        return waist >= 5 && shoulder >= 3;
     }
 
     private static void TryAdd(Vector3 floor, Kind kind, float spacing)
